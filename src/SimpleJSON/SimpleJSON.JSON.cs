@@ -1,0 +1,16 @@
+namespace SimpleJSON
+{
+	public static class JSON
+	{
+        public static JSONNode Parse(string aJSON)
+        {
+            return JSONNode.Parse(aJSON);
+        }
+
+		public static JSONNode Create()
+        {
+			return JSONNode.Parse("{}");
+		}
+		
+	}
+}
