@@ -426,9 +426,8 @@ public class MainGUI : MonoBehaviour
             }
             else
             {
-                // After the reconnect button is pressed, only the connecting spinner shows.
-                // Because m_bSocketIOConnectionLost stays set, the spinner remains until the
-                // client becomes Ready.
+                // After the reconnect button is pressed, only the connecting spinner shows, until
+                // the client becomes Ready or the reconnect fails and the error shows again.
                 if (m_bTryReconnect)
                 {
                     // Connecting displayed
@@ -499,6 +498,7 @@ public class MainGUI : MonoBehaviour
                     }
                     else
                     {
+                        m_bSocketIOError = false;
                         NetworkUtil.DownloadNodeConfig();
                         NetworkUtil.DownloadEventList();
                         NetworkUtil.DownloadBoatList();
@@ -544,44 +544,44 @@ public class MainGUI : MonoBehaviour
                     }
                 }
 
-                // Handling if one event was clicked
-                if (iPressedEvent != -1)
-                {
-                    m_v2EventScrollPosition.y = 0;               
-
-                    Sound_Ambient.Click();
-                    // Clears the data of the previous event before the new one is assigned and its
-                    // channel joined.
-                    EventData.ResetData();
-                    EventData.m_SailingEvent = GlobalData.m_lEvents[iPressedEvent];
-
-                    // intialize the event
-                    InitializeEvent(EventData.m_SailingEvent);
-
-                    // reset filter
-                    this.m_cbClass.SelectedItemIndex = 0;
-                    // -1 cannot equal any combo index, so the next race-screen frame always runs
-                    // the filter and sort pass again.
-                    this.m_iCurrentSelectedClassIndex = -1;
-                    this.m_DatePicker.SelectedItemIndex = -1;
-
-                    m_bStatusDesc = true;
-                    m_bForceSortStatus = true;
-                    m_GUIStage = GUIStage.RaceSelectionStage;
-                    
-                    // DateTime.Parse throws if the event Start or End strings are not in a
-                    // parseable format.
-                    m_DatePicker.StartDate = DateTime.Parse(EventData.m_SailingEvent.Start);
-                    m_DatePicker.EndDate = DateTime.Parse(EventData.m_SailingEvent.End);
-
-                    m_DatePicker.CreateCalendar();
-                }
-
                 GUI.EndScrollView();
                 GUI.EndGroup();
 
                 // Event List Slider (needed for Windows Platform)
                 m_v2EventScrollPosition.y = GUI.VerticalSlider(new Rect(1500, 150, 50, (m_bUse16_10 ? 800 : 1000)), m_v2EventScrollPosition.y, 0, m_iEventScrollViewHeight - (m_bUse16_10 ? 850 : 1050), m_GUISkin_Menu.verticalSlider, m_GUISkin_Menu.verticalSliderThumb);
+            }
+
+            // Handling if one event was clicked
+            if (iPressedEvent != -1)
+            {
+                m_v2EventScrollPosition.y = 0;               
+
+                Sound_Ambient.Click();
+                // Clears the data of the previous event before the new one is assigned and its
+                // channel joined.
+                EventData.ResetData();
+                EventData.m_SailingEvent = GlobalData.m_lEvents[iPressedEvent];
+
+                // intialize the event
+                InitializeEvent(EventData.m_SailingEvent);
+
+                // reset filter
+                this.m_cbClass.SelectedItemIndex = 0;
+                // -1 cannot equal any combo index, so the next race-screen frame always runs
+                // the filter and sort pass again.
+                this.m_iCurrentSelectedClassIndex = -1;
+                this.m_DatePicker.SelectedItemIndex = -1;
+
+                m_bStatusDesc = true;
+                m_bForceSortStatus = true;
+                m_GUIStage = GUIStage.RaceSelectionStage;
+                
+                // DateTime.Parse throws if the event Start or End strings are not in a
+                // parseable format.
+                m_DatePicker.StartDate = DateTime.Parse(EventData.m_SailingEvent.Start);
+                m_DatePicker.EndDate = DateTime.Parse(EventData.m_SailingEvent.End);
+
+                m_DatePicker.CreateCalendar();
             }
         }
         else
@@ -965,6 +965,8 @@ public class MainGUI : MonoBehaviour
 
         // download landscape and label configuration file
         NetworkUtil.DownloadLandscape(sailingEvent.LandscapeFile.FileName, int.Parse(sailingEvent.LandscapeFile.Version));
+        if (m_bLabelError)
+            NetworkUtil.DownloadLabels(sailingEvent.LabelFile.FileName, int.Parse(sailingEvent.LabelFile.Version));
 
         // Enable Node Channel to receive the race updates        
         GlobalData.m_Race = race;
@@ -1295,6 +1297,7 @@ public class MainGUI : MonoBehaviour
     private void OnSocketIOConnectionLost(string errorMessage)
     {
         m_bSocketIOConnectionLost = true;
+        m_bTryReconnect = false;
         this.m_sErrorMessageLost = errorMessage;
     }
 

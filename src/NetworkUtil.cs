@@ -432,7 +432,7 @@ using SimpleJSON;
         }
         else
         {
-            Messenger<string>.Broadcast("boat list error", "Error while downloading boat list!");
+            Messenger<string>.Broadcast("landscape error", "Error while downloading landscape!");
             DebugUtil.LogError("error while downloading landscape file: " + m_WWWEventLandscape.error);
             if (m_WWWEventLandscape != null)
             {
@@ -504,12 +504,12 @@ using SimpleJSON;
         // Determine race category code
         string raceType = raceCode.Substring(2, 4).ToUpper();
 
-        // load the files of every cluster class and of the class matching the race category
+        // load the files of every course-boat class and of the class matching the race category
 	    bool result = true;
        foreach(BoatClass bclass in bclasses)
         {
             
-           if(bclass.Type == BoatClass.E_Type.E_CLUSTER || (bclass.RSC.Equals (raceType)))
+           if(bclass.Type != RaceData.TrackerType.Competitor || (bclass.RSC.Equals (raceType)))
            {
 
                 result = result && bclass.LoadFiles(m_sBaseUrl + m_sSailingOS);

@@ -172,9 +172,9 @@ public class XmlUtil
 									if(height != null) bf.Height = float.Parse(height);
 									if(length != null) bf.Length = float.Parse(length);
 
-									// Only untyped files carry an object list, taken from the name
+									// Boat files carry the object list, taken from the name
 									// attribute of each child node.
-									if(BoatFile.GetTypeFromString(type) == BoatFileType.UNTYPED)
+									if(BoatFile.GetTypeFromString(type) == BoatFile.BoatFileType.Boat)
 									{
 										foreach (XmlNode obj_nodes in bf_node.ChildNodes)
 										{
