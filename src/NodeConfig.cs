@@ -36,7 +36,7 @@ public class NodeConfig : MonoBehaviour {
 
     private static bool IsAlternative(NodeServer server) {
         // Only servers whose domain contains this host are considered alternatives.
-        return server.State == NodeServer.ServerState.Ok && !object.ReferenceEquals(server, m_NodeServer) && server.Domain.Contains("feedhost.example");
+        return server.State == NodeServer.ServerState.Active && !object.ReferenceEquals(server, m_NodeServer) && server.Domain.Contains("feedhost.example");
     }
 
 }

@@ -63,6 +63,18 @@ namespace SocketIOClient
 						return string.Format("{0}::{1}:{2}", msgType, Endpoint, MessageText);
 				}
 			}
+
+			/// <summary>Fills msg from the wire form "type:id:endpoint:data" (an id may end in '+').</summary>
+			protected static T Parse<T>(T msg, string data) where T : Message
+			{
+				string[] parts = data.Split(new char[] { ':' }, 4);
+				int id;
+				if (parts.Length > 1 && int.TryParse(parts[1].TrimEnd('+'), out id))
+					msg.AckId = id;
+				msg.Endpoint    = parts.Length > 2 ? parts[2] : string.Empty;
+				msg.MessageText = parts.Length > 3 ? parts[3] : string.Empty;
+				return msg;
+			}
 		}
 	}
 }

@@ -1,0 +1,178 @@
+// Stand-in for the Unity player: runs the frame loop at about 30 frames a second and takes commands, one a line, from stdin.
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+
+public static class Program
+{
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+    public static void Main()
+    {
+        string dataPath = Environment.GetEnvironmentVariable("PLAYER_DATA_PATH");
+        if (!string.IsNullOrEmpty(dataPath))
+        {
+            Engine.PersistentDataPath = dataPath;
+        }
+        BlockingCollection<string> lines = new BlockingCollection<string>();
+        Thread reader = new Thread(() =>
+        {
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                lines.Add(line);
+            }
+            lines.CompleteAdding();
+        });
+        reader.IsBackground = true;
+        reader.Start();
+
+        Scene.Build();
+        Stopwatch clock = Stopwatch.StartNew();
+        double last = 0, waitUntil = 0;
+        while (!Engine.HasQuit)
+        {
+            double now = clock.Elapsed.TotalSeconds;
+            if (now >= waitUntil)
+            {
+                string line;
+                if (lines.TryTake(out line))
+                {
+                    waitUntil = now + Run(line.Trim());
+                }
+                else if (lines.IsCompleted)
+                {
+                    Application.Quit();
+                    break;
+                }
+            }
+            Engine.Frame((float)(now - last));
+            last = now;
+            double rest = 1.0 / 30 - (clock.Elapsed.TotalSeconds - now);
+            if (rest > 0)
+            {
+                Thread.Sleep(TimeSpan.FromSeconds(rest));
+            }
+        }
+        Console.Out.Flush();
+        Environment.Exit(0);
+    }
+
+    // Runs one command and returns how long the loop runs before the next one is taken.
+    static double Run(string line)
+    {
+        string[] words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        string arg = words.Length > 1 ? words[1].Trim() : string.Empty;
+        float x, y;
+        switch (words.Length > 0 ? words[0] : string.Empty)
+        {
+            case "wait":
+                double seconds;
+                if (double.TryParse(arg, NumberStyles.Float, Inv, out seconds))
+                {
+                    return seconds;
+                }
+                break;
+            case "screen":
+                foreach (GUIElement e in GUI.Drawn)
+                {
+                    Console.WriteLine(string.Join("\t", e.Kind, Escape(e.Text), Numbers(e.Rect.x, e.Rect.y, e.Rect.width, e.Rect.height)) + (e.Enabled ? "" : "\tdisabled"));
+                }
+                Console.WriteLine();
+                return 0;
+            case "click":
+                string[] xy = arg.Split(' ');
+                if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, Inv, out x) && float.TryParse(xy[1], NumberStyles.Float, Inv, out y))
+                {
+                    Input.Click(x, y);
+                    return 0;
+                }
+                GUIElement hit = GUI.Drawn.LastOrDefault(e => Escape(e.Text) == arg);
+                if (hit == null)
+                {
+                    Console.WriteLine("? not drawn: " + arg);
+                    return 0;
+                }
+                Input.Click(hit.Rect.x + hit.Rect.width / 2, hit.Rect.y + hit.Rect.height / 2);
+                return 0;
+            case "key":
+                KeyCode key;
+                if (Enum.TryParse(arg, out key))
+                {
+                    Input.PressKey(key);
+                    return 0;
+                }
+                break;
+            case "scene":
+                foreach (GameObject go in Engine.SceneObjects)
+                {
+                    Console.WriteLine(Describe(go));
+                }
+                Console.WriteLine();
+                return 0;
+            case "quit":
+                Application.Quit();
+                return 0;
+        }
+        Console.WriteLine("? unknown command: " + line);
+        return 0;
+    }
+
+    static string Escape(string text)
+    {
+        return (text ?? string.Empty).Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\t", "\\t");
+    }
+
+    static string Numbers(params float[] values)
+    {
+        return string.Join(",", values.Select(v => Math.Round(v).ToString(Inv)));
+    }
+
+    // One scene line: path, active, world position, then the state of the components a renderer shows.
+    static string Describe(GameObject go)
+    {
+        string path = go.name;
+        for (Transform t = go.transform.parent; t != null; t = t.parent)
+        {
+            path = t.name + "/" + path;
+        }
+        Vector3 p = go.transform.position;
+        StringBuilder s = new StringBuilder(path + "\t" + (go.activeInHierarchy ? "active" : "inactive") + "\t" + string.Join(",", new[] { p.x, p.y, p.z }.Select(v => v.ToString("0.##", Inv))));
+        Renderer r = go.GetComponent<Renderer>();
+        if (r != null)
+        {
+            s.Append("\trenderer " + (r.enabled ? "on " : "off ") + (r.material == null ? "-" : r.material.name));
+        }
+        Camera c = go.GetComponent<Camera>();
+        if (c != null)
+        {
+            s.Append("\tcamera " + (c.enabled ? "on" : "off"));
+        }
+        Light l = go.GetComponent<Light>();
+        if (l != null)
+        {
+            s.Append("\tlight " + (l.enabled ? "on" : "off"));
+        }
+        AudioSource a = go.GetComponent<AudioSource>();
+        if (a != null)
+        {
+            s.Append("\taudio " + (a.isPlaying ? "playing" : "stopped") + (a.mute ? " muted" : ""));
+        }
+        TextMesh m = go.GetComponent<TextMesh>();
+        if (m != null)
+        {
+            s.Append("\ttext " + Escape(m.text));
+        }
+        Animation n = go.GetComponent<Animation>();
+        if (n != null)
+        {
+            s.Append("\tanimation " + (n.currentClip ?? "-"));
+        }
+        return s.ToString();
+    }
+}
