@@ -67,9 +67,13 @@ public static class Program
     static double Run(string line)
     {
         string[] words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0)
+        {
+            return 0;
+        }
         string arg = words.Length > 1 ? words[1].Trim() : string.Empty;
         float x, y;
-        switch (words.Length > 0 ? words[0] : string.Empty)
+        switch (words[0])
         {
             case "wait":
                 double seconds;
@@ -119,7 +123,7 @@ public static class Program
                 Application.Quit();
                 return 0;
         }
-        Console.WriteLine("? unknown command: " + line);
+        Console.WriteLine("? unknown command or argument: " + line);
         return 0;
     }
 
@@ -146,7 +150,7 @@ public static class Program
         Renderer r = go.GetComponent<Renderer>();
         if (r != null)
         {
-            s.Append("\trenderer " + (r.enabled ? "on " : "off ") + (r.material == null ? "-" : r.material.name));
+            s.Append("\trenderer " + (r.enabled ? "on " : "off ") + (r.sharedMaterial == null || r.sharedMaterial.name.Length == 0 ? "-" : r.sharedMaterial.name));
         }
         Camera c = go.GetComponent<Camera>();
         if (c != null)

@@ -61,7 +61,7 @@ public static class Scene
         }
         GameObject texturing = Obj("Texturing", null);
         GameObject flagCam = Obj("TexRaceFlag", texturing);
-        flagCam.AddComponent<Camera>().targetTexture = new RenderTexture(256, 256, 24, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
+        flagCam.AddComponent<Camera>().targetTexture = new RenderTexture(256, 256, 24, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { name = "RaceFlag" };
         Mesh(Obj("Plane001", Obj("Flag", flagCam)));
         Obj("TexCamLabel", texturing).AddComponent<Camera>();
 

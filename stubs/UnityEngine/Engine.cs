@@ -45,13 +45,13 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Input.BeginFrame();
-            foreach (MonoBehaviour b in Behaviours())
-                if (!b.m_Started && Runs(b)) { b.m_Started = true; Send(b, "Start"); }
+            StartNew();
             SendAll("FixedUpdate");
             SendAll("Update");
             foreach (MonoBehaviour b in Behaviours())
                 foreach (Coroutine c in b.m_Coroutines.ToArray())
                     if (!b.m_Destroyed && b.gameObject.activeInHierarchy && !c.Step()) b.m_Coroutines.Remove(c);
+            StartNew(); // behaviours added during Update start before LateUpdate and rendering
             SendAll("LateUpdate");
             foreach (Camera cam in Camera.allCameras)
             {
@@ -80,6 +80,12 @@ namespace UnityEngine
             foreach (GameObject go in SceneObjects.ToArray())
                 foreach (Component c in go.m_Components) if (c is MonoBehaviour b && !b.m_Destroyed) list.Add(b);
             return list;
+        }
+
+        static void StartNew()
+        {
+            foreach (MonoBehaviour b in Behaviours())
+                if (!b.m_Started && Runs(b)) { b.m_Started = true; Send(b, "Start"); }
         }
 
         static bool Runs(MonoBehaviour b) { return !b.m_Destroyed && b.enabled && b.gameObject.activeInHierarchy; }

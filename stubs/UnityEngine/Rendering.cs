@@ -78,6 +78,7 @@ namespace UnityEngine
             }
             set { m_Material = value; m_Owned = false; }
         }
+        public Material sharedMaterial { get { return m_Material; } }
 
         // World-space box of the mesh (or, for a TextMesh, a size estimated from its text: 0.5 x 1 units per character).
         public Bounds bounds
