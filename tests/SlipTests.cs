@@ -43,4 +43,17 @@ public class SlipTests
         ErrorThenRetryLoadsTheRace(h, "android/labels.unity3d", "Error while downloading labels!");
         Assert.Contains(h.Scene(), e => e[0] == "Texturing/TexCamLabel/Template");
     }
+
+    [Fact]
+    public void FailedReconnectShowsTheErrorAgainAndReconnectOnceBackRestores()
+    {
+        using var h = new Harness();
+        h.WaitFor("recent events");
+        h.StopServer();
+        h.Click("reconnect", 60);
+        Assert.True(Has(h.WaitFor(s => Has(s, "Lost connection to sailing server!") && Has(s, "reconnect"), 30, "lost connection"), "quit app"));
+        h.StartServer();
+        h.Click("reconnect");
+        h.WaitFor(s => Has(s, "recent events") && !Has(s, "Lost connection to sailing server!") && !Has(s, "reconnect"), 30, "connection back");
+    }
 }
