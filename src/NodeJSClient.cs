@@ -43,10 +43,13 @@ public class NodeJSClient
             Messenger<string>.Broadcast("socketio error", "Error while connecting to sailing server!");
             return;
         }
-        m_SocketClient = new SocketIOCClient();
-        m_SocketClient.OnOpened += OnOpened;
-        m_SocketClient.OnAcknowledge += OnAcknowledge;
-        m_SocketClient.OnMessage += OnMessage;
+        // The same socket client is kept, so that a failed reconnect still counts as a lost connection.
+        if (m_SocketClient == null) {
+            m_SocketClient = new SocketIOCClient();
+            m_SocketClient.OnOpened += OnOpened;
+            m_SocketClient.OnAcknowledge += OnAcknowledge;
+            m_SocketClient.OnMessage += OnMessage;
+        }
         m_SocketClient.StartConnection(NodeConfig.m_NodeServer.Domain);
     }
 
