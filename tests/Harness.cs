@@ -14,7 +14,7 @@ using Xunit;
 public sealed class Harness : IDisposable
 {
     public static readonly string Root = FindRoot();
-    static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+    static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
 
     public readonly string Data = TempDir();
     public readonly string PlayerData = TempDir();
