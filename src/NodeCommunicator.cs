@@ -216,6 +216,10 @@ public class NodeCommunicator : MonoBehaviour {
                 else if (type == NodeChannel.ChannelType.Event) {
                     Messenger<NodeChannel>.Broadcast("channel data changed", newChannel);
                 }
+                else if (type == NodeChannel.ChannelType.Race) {
+                    // A race opened again starts from the full stream, since its live data was cleared.
+                    InitChannel(newChannel, NodeChannel.ChannelEventType.ChannelInit);
+                }
             }
         }
         else {

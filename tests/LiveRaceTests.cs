@@ -99,7 +99,7 @@ public class LiveRaceTests
     }
 
     [Fact]
-    public void BackReturnsToRaceList()
+    public void BackReturnsToRaceListAndReopens()
     {
         using var h = Open();
         h.WaitFor("replay", 30);
@@ -107,5 +107,9 @@ public class LiveRaceTests
         h.WaitFor(s => Harness.Has(s, "Filter by:") && Harness.Has(s, "live"), 10, "race list");
         var scene = h.Scene();
         Assert.All(Boats, b => Assert.Null(Boat(scene, b)));
+        h.Click("live");
+        AssertLive(h.WaitFor("replay", 30));
+        scene = h.Scene();
+        Assert.All(Boats, b => Assert.NotNull(Boat(scene, b)));
     }
 }
