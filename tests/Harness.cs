@@ -14,12 +14,14 @@ using Xunit;
 public sealed class Harness : IDisposable
 {
     public static readonly string Root = FindRoot();
-    static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+    static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
 
     public readonly string Data = TempDir();
     public readonly string PlayerData = TempDir();
     Process m_Server, m_Player;
-    readonly BlockingCollection<string> m_Lines = new BlockingCollection<string>();
+    BlockingCollection<string> m_Lines;
+    /// <summary>Standard error of the server and player (the player's Debug log).</summary>
+    public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
 
     public Harness(Action<Harness> prepare = null)
     {
@@ -52,7 +54,8 @@ public sealed class Harness : IDisposable
     public void StartPlayer()
     {
         m_Player = Start(Bin("Player"), null);
-        m_Player.OutputDataReceived += (s, e) => { if (e.Data != null) m_Lines.Add(e.Data); else m_Lines.CompleteAdding(); };
+        var lines = m_Lines = new BlockingCollection<string>();
+        m_Player.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
         m_Player.BeginOutputReadLine();
     }
 
@@ -63,7 +66,7 @@ public sealed class Harness : IDisposable
         if (arg != null) info.ArgumentList.Add(arg);
         info.Environment["PLAYER_DATA_PATH"] = PlayerData;
         var p = Process.Start(info);
-        p.ErrorDataReceived += (s, e) => { };
+        p.ErrorDataReceived += (s, e) => { if (e.Data != null) Log.Enqueue(e.Data); };
         p.BeginErrorReadLine();
         return p;
     }
@@ -77,6 +80,11 @@ public sealed class Harness : IDisposable
     List<string[]> Block(string command)
     {
         Send(command);
+        return Read();
+    }
+
+    List<string[]> Read()
+    {
         var block = new List<string[]>();
         string line;
         while (m_Lines.TryTake(out line, 20000) && line.Length > 0)
@@ -86,6 +94,13 @@ public sealed class Harness : IDisposable
 
     /// <summary>What the last GUI pass drew: kind, text, rect and, where GUI.enabled was off, "disabled".</summary>
     public List<string[]> Screen() => Block("screen");
+
+    /// <summary>The screens of the next n frames, one a frame.</summary>
+    public List<List<string[]>> Screens(int n)
+    {
+        for (int i = 0; i < n; i++) Send("screen");
+        return Enumerable.Range(0, n).Select(i => Read()).ToList();
+    }
 
     /// <summary>The scene: path, active, position and component states.</summary>
     public List<string[]> Scene() => Block("scene");

@@ -157,6 +157,11 @@ public static class Program
         {
             s.Append("\tcamera " + (c.enabled ? "on" : "off"));
         }
+        Skybox k = go.GetComponent<Skybox>();
+        if (k != null)
+        {
+            s.Append("\tskybox " + (k.material == null ? "-" : k.material.name));
+        }
         Light l = go.GetComponent<Light>();
         if (l != null)
         {
