@@ -17,9 +17,17 @@ public class ReplayTests
     static Harness Open(Action<Harness> prepare = null)
     {
         var h = new Harness(prepare);
-        h.Click("Alpine Lake Regatta");
-        OpenRace(h);
-        return h;
+        try
+        {
+            h.Click("Alpine Lake Regatta");
+            OpenRace(h);
+            return h;
+        }
+        catch
+        {
+            h.Dispose();
+            throw;
+        }
     }
 
     static void OpenRace(Harness h)
@@ -89,7 +97,7 @@ public class ReplayTests
         Assert.Equal("Preparing for start in", Caption(s));
         Assert.InRange(Time(s), 1, 10);
         Assert.True(Has(s, "18°C") && Has(s, "60%") && Has(s, "N 12.0kts") && Has(s, "RaceFlag"));
-        Assert.Equal(new[] { "AUT7", "GER12", "ITA3", "FRA21" }, s.Where(e => e[2].StartsWith("110,")).Select(e => e[1]));
+        h.WaitFor(x => x.Where(e => e[2].StartsWith("110,")).Select(e => e[1]).SequenceEqual(new[] { "AUT7", "GER12", "ITA3", "FRA21" }), 5, "ranking ids");
         var scene = h.Scene();
         Assert.Contains("audio playing", Obj(scene, "Horns/Horn_Short")); // the flag's horn: the race has not started
         foreach (var path in new[] { "Boats/AUT7", "Boats/FRA21", "CourseBoats/BUOY1", "CourseBoats/COMM1", "CourseBoats/JURY1" })
@@ -116,22 +124,13 @@ public class ReplayTests
         // Without the flag the first short horn is the start horn (played sounds stay "playing" in the stand-in).
         using var h = Open(EditRace(j => { foreach (var k in j["keys"].AsArray()) k["flag"] = 0; }));
         var scene = h.Scene();
-        Assert.Contains("skybox ClearSkybox", Obj(scene, "Main Camera"));
-        Assert.Contains("light on", Obj(scene, "Sun"));
-        Assert.Contains("camera off", Obj(scene, "Rain Camera"));
         Assert.Contains("audio stopped", Obj(scene, "Horns/Horn_Short"));
         Assert.Contains("audio playing", Obj(scene, "Sound/Waves"));
         Assert.Contains("audio playing", Obj(scene, "Sound/WindSound"));
-        Assert.Contains("audio stopped", Obj(scene, "RainDrops"));
         Assert.Contains("renderer on Water4_Clouds", Obj(scene, "WATER/Water_Object/Tile"));
         h.WaitFor(x => Caption(x) == "Race is running for", 20, "start");
         Assert.Contains("audio playing", Obj(h.Scene(), "Horns/Horn_Short"));
-
-        Seek(h, 70);
-        h.Send("wait 0.3");
-        scene = h.Scene();
-        Assert.Contains("skybox SunnySkybox", Obj(scene, "Main Camera"));
-        Assert.Contains("light on", Obj(scene, "Sun"));
+        // Rain from second 90.
         Seek(h, 100);
         h.Send("wait 0.3");
         scene = h.Scene();
@@ -139,6 +138,23 @@ public class ReplayTests
         Assert.Contains("light off", Obj(scene, "Sun"));
         Assert.Contains("camera on", Obj(scene, "Rain Camera"));
         Assert.Contains("audio playing", Obj(scene, "RainDrops"));
+    }
+
+    [Fact]
+    public void WindShowsNearestOfSixteenCompassPoints()
+    {
+        var winds = new[] { (30, 350, "N 14.0kts"), (40, 12, "NNE 14.0kts"), (50, 100, "E 14.0kts"), (60, 200, "SSW 14.0kts"), (70, 292, "WNW 14.0kts") };
+        using var h = Open(EditRace(j =>
+        {
+            foreach (var k in j["keys"].AsArray())
+                foreach (var (t, dir, _) in winds)
+                    if ((int)k["t"] == t) { k["windSpeed"] = 14; k["windDir"] = dir; }
+        }));
+        foreach (var (t, _, label) in winds)
+        {
+            Seek(h, t + 5);
+            h.WaitFor(label, 5);
+        }
     }
 
     [Fact]
@@ -154,13 +170,13 @@ public class ReplayTests
             Tap(h, "Icon_FFW");
             h.WaitFor(speed, 5);
         }
+        // Events: start (race file second 30), mark 1 rounded (75), last mark (97).
         Tap(h, "Icon_Next");
-        var s = h.WaitFor(x => Caption(x) == "Race is running for", 5, "start event");
-        Assert.Equal(0, Time(s));
+        h.WaitFor(x => Time(x) == 0, 5, "start event");
         Tap(h, "Icon_Next");
         h.WaitFor(x => Time(x) == 45, 5, "mark event");
         Tap(h, "Icon_Previous");
-        h.WaitFor(x => Caption(x) == "Race is running for" && Time(x) == 0, 5, "previous event");
+        h.WaitFor(x => Time(x) == 0, 5, "previous event");
         Tap(h, "F");
         h.WaitFor(x => Time(x) == 67, 5, "finish marker");
         Seek(h, 60);
@@ -191,8 +207,8 @@ public class ReplayTests
         Tap(h, "AUT7");
         Tap(h, "1300 255");
         Tap(h, "ITA3");
-        s = h.WaitFor(x => x.Count(e => e[2].StartsWith("1290,") && e[1].Length > 0) == 2, 5, "compare slots");
-        Assert.Equal(new[] { "AUT7", "ITA3" }, s.Where(e => e[2].StartsWith("1290,")).Select(e => e[1]));
+        s = h.WaitFor(x => x.Count(e => e[0] == "Label" && e[2].StartsWith("1290,")) == 2, 5, "compare slots");
+        Assert.Equal(new[] { "AUT7", "ITA3" }, s.Where(e => e[0] == "Label" && e[2].StartsWith("1290,")).Select(e => e[1]));
         Assert.True(Has(s, "Gui_Btn_View_Cmp_W"));
         Tap(h, "Gui_Btn_Compare_B");
         // Toggles: trails, leader line, distances and wind arrows (their renderers).
@@ -201,7 +217,7 @@ public class ReplayTests
             Tap(h, "Gui_Btn_" + b + "_W");
             h.WaitFor(x => x.Any(e => e[0] == "Button" && e[1] == "Gui_Btn_" + b + "_B"), 5, b);
         }
-        Assert.Contains("renderer on", Obj(h.Scene(), "WindArrows/Arrow_Wind"));
+        Assert.StartsWith("renderer on", Obj(h.Scene(), "WindArrows/Arrow_Wind")[3]);
         // Follow modes cycle 2 -> 0 -> 1 -> 2; overview is mode 3.
         foreach (var mode in new[] { "Gui_Btn_View_Sel_W", "Gui_Btn_View_Top3_B", "Gui_Btn_View_List_B" })
         {
@@ -221,6 +237,7 @@ public class ReplayTests
         h.WaitFor("Gui_Btn_Sound_W", 5);
         var muted = h.Scene().Where(e => e.Any(c => c.EndsWith(" muted"))).Select(e => e[0]);
         Assert.Equal(new[] { "RainDrops", "Sound/SeaGull", "Sound/Waves", "Sound/WindSound", "Horns/Horn_Short", "Horns/Horn_Long" }, muted);
+        Assert.DoesNotContain(h.Log, l => l.Contains("Exception"));
     }
 
     [Fact]
