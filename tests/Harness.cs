@@ -23,12 +23,12 @@ public sealed class Harness : IDisposable
     /// <summary>Standard error of the server and player (the player's Debug log).</summary>
     public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
 
-    public Harness(Action<Harness> prepare = null)
+    public Harness(Action<Harness> prepare = null, bool player = true)
     {
         CopyDir(Path.Combine(Root, "stubs/DataServer/data"), Data);
         prepare?.Invoke(this);
         StartServer();
-        StartPlayer();
+        if (player) StartPlayer();
     }
 
     public static string Bin(string project) => Path.Combine(Root, "stubs", project, "bin", Config, "net10.0", project + ".dll");

@@ -39,13 +39,8 @@ namespace UnityEngine
             foreach (string l in lines) longest = Math.Max(longest, l.Length);
             return new Vector2(longest * Size * 0.5f, lines.Length * Size * 1.2f);
         }
-        public float CalcHeight(GUIContent content, float width)
-        {
-            int count = 0;
-            foreach (string l in (content.text ?? string.Empty).Split('\n'))
-                count += Math.Max(1, (int)Math.Ceiling(l.Length * Size * 0.5f / Math.Max(width, 1f)));
-            return count * Size * 1.2f;
-        }
+        // Unity's styles do not word-wrap unless wordWrap is set, so the width does not matter.
+        public float CalcHeight(GUIContent content, float width) { return CalcSize(content).y; }
     }
 
     public class GUISkin : Object
@@ -134,7 +129,8 @@ namespace UnityEngine
         public static void BeginGroup(Rect position) { Push(position, Vector2.zero); }
         public static void EndGroup() { (s_Offset, s_Clip) = s_Groups.Pop(); }
 
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { Push(position, scrollPosition); return scrollPosition; }
+        // Content coordinates are those of viewRect: its top-left shows at the view's top-left when not scrolled.
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { Push(position, new Vector2(scrollPosition.x + viewRect.x, scrollPosition.y + viewRect.y)); return scrollPosition; }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontal, GUIStyle vertical) { return BeginScrollView(position, scrollPosition, viewRect); }
         public static void EndScrollView() { EndGroup(); }
 
