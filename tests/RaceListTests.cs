@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Xunit;
 
 public class RaceListTests
@@ -170,9 +172,14 @@ public class RaceListTests
     {
         using Harness h = new Harness(x => File.WriteAllText(x.Static(Conf), Servers("dead")));
         h.WaitFor("Error while connecting to sailing server!", 60);
-        File.WriteAllText(h.Static(Conf), Servers("node1"));
+        // The answer to the retry's config request comes some frames later, as over a real network (a FIFO the server reads).
+        File.Delete(h.Static(Conf));
+        Process.Start("mkfifo", h.Static(Conf)).WaitForExit();
         h.Click("retry");
-        h.WaitFor("Alpine Lake Regatta", 60);
+        h.Send("wait 0.5");
+        h.Screen();
+        Task.Run(() => File.WriteAllText(h.Static(Conf), Servers("node1"))).Wait(10000);
+        h.WaitFor("Alpine Lake Regatta");
     }
 
     [Fact]
