@@ -48,9 +48,10 @@ public class RaceListTests
     }
 
     // A new channel version, written beside the folder and moved in (the server polls the folder).
-    internal static void Push(Harness h, string channel, int n, string json)
+    internal static void Push(Harness h, string channel, int n, string json, string app = "SAXT_PROD")
     {
-        string dir = Path.Combine(h.Data, "channels/SAXT_PROD", channel);
+        string dir = Path.Combine(h.Data, "channels", app, channel);
+        Directory.CreateDirectory(dir);
         File.WriteAllText(dir + ".tmp", json);
         File.Move(dir + ".tmp", Path.Combine(dir, n + ".json"));
     }

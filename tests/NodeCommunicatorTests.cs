@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using SimpleJSON;
+using UnityEngine;
+using Xunit;
+using Type = NodeChannel.ChannelType;
+using Ev = NodeChannel.ChannelEventType;
+
+public class NodeCommunicatorTests : IDisposable
+{
+    readonly Harness h = new Harness(null, false);
+    readonly GameObject m_Go = new GameObject("Node");
+    readonly NodeCommunicator m_Node;
+    readonly List<NodeChannel> m_Broadcasts = new List<NodeChannel>();
+    readonly Callback<NodeChannel> m_Listener;
+
+    public NodeCommunicatorTests()
+    {
+        m_Node = m_Go.AddComponent<NodeCommunicator>();
+        m_Listener = c => m_Broadcasts.Add(c);
+        Messenger<NodeChannel>.AddListener("channel data changed", m_Listener);
+    }
+
+    public void Dispose()
+    {
+        Messenger<NodeChannel>.RemoveListener("channel data changed", m_Listener);
+        UnityEngine.Object.Destroy(m_Go);
+        Engine.Frame(0f);
+        NodeCommunicator.ClearAllData();
+        GlobalData.m_Race = null;
+        EventData.m_CurrentChannel = null;
+        h.Dispose();
+    }
+
+    static object Field(string name, object owner = null) => typeof(NodeCommunicator).GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(owner);
+
+    static void Run(Func<bool> done, string what)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(watch.Elapsed.TotalSeconds < 10, "timed out: " + what);
+            Engine.Frame(0.03f);
+            Thread.Sleep(10);
+        }
+    }
+
+    // No init download pending or running.
+    bool Idle() => !(bool)Field("m_bDownloadInitData", m_Node) && Field("m_CurrentInitCoroutine") == null;
+
+    // What the server's joinWithSync acknowledgement does, then frames until the init data is in.
+    void Ack(NodeChannel c, Ev type, int sync)
+    {
+        c.GetAcknowledgement(type).ack("{\"ACK\":[{\"cachePath\":\"http://static.sailing-data.example/nodejs/cache\",\"currentSync\":" + sync + "}]}");
+        Run(Idle, "init of " + c.m_sChannelName);
+    }
+
+    NodeChannel Join(string app, string name, Type type, int sync)
+    {
+        NodeChannel c = new NodeChannel(app, name, string.Empty, type);
+        if (!m_Node.m_dicEstablishedChannels.ContainsKey(app))
+            m_Node.m_dicEstablishedChannels[app] = new Dictionary<string, NodeChannel>();
+        m_Node.m_dicEstablishedChannels[app][name] = c;
+        Ack(c, Ev.Join, sync);
+        return c;
+    }
+
+    void Push(NodeChannel c, int sync) => m_Node.UpdateChannel(JSON.Parse("{\"Channel\":\"" + c.m_sAppName + "|" + c.m_sChannelName + "\",\"sync\":" + sync + "}"));
+
+    static string Update(string path, string value) => "[{\"cmd\":\"u\",\"path\":\"" + path + "\",\"value\":\"" + value + "\"}]";
+
+    [Fact]
+    public void ARejoinMovesAChannelOnlyForward()
+    {
+        RaceListTests.Push(h, "12schedule_json", 1, "[{\"cmd\":\"d\",\"path\":\"competitions.106\"}]");
+        NodeChannel c = Join("SAXT_PROD", "12schedule_json", Type.Event, 1);
+        JSONNode data = c.m_JSONData;
+        File.Delete(Path.Combine(h.Data, "channels/SAXT_PROD/12schedule_json/1.json"));
+        int broadcasts = m_Broadcasts.Count;
+        Ack(c, Ev.Rejoin, 0);
+        Assert.Equal(1, c.m_iCurrentVersion);
+        Assert.Same(data, c.m_JSONData);
+        Assert.Equal(broadcasts, m_Broadcasts.Count);
+
+        RaceListTests.Push(h, "12schedule_json", 1, "[]");
+        RaceListTests.Push(h, "12schedule_json", 2, Update("competitions.101.status", "finished"));
+        Ack(c, Ev.Rejoin, 2);
+        Assert.Equal(2, c.m_iCurrentVersion);
+        Assert.Equal("finished", c.m_JSONData["competitions"][0]["status"].Value);
+        Assert.Same(c, m_Broadcasts.Last());
+    }
+
+    [Fact]
+    public void UpdatesOfChannelsNotShownAreKeptButNotBroadcast()
+    {
+        NodeChannel shown = Join("SAXT_PROD", "12schedule_json", Type.Event, 0), other = Join("SAXT_PROD", "13schedule_json", Type.Event, 0);
+        EventData.m_CurrentChannel = shown;
+        int broadcasts = m_Broadcasts.Count;
+        RaceListTests.Push(h, "13schedule_json", 1, Update("competitions.202.status", "live"));
+        Push(other, 1);
+        Run(() => other.m_JSONData["competitions"][1]["status"].Value == "live", "update of event 13");
+        Assert.Equal(broadcasts, m_Broadcasts.Count);
+        RaceListTests.Push(h, "12schedule_json", 1, Update("competitions.104.status", "live"));
+        Push(shown, 1);
+        Run(() => m_Broadcasts.Count > broadcasts, "broadcast of event 12");
+        Assert.Same(shown, m_Broadcasts.Last());
+
+        NodeChannel race = new NodeChannel("SAILING_PROD", "SADNG1M02_json", string.Empty, Type.Race);
+        m_Node.m_dicEstablishedChannels["SAILING_PROD"] = new Dictionary<string, NodeChannel> { [race.m_sChannelName] = race };
+        Push(race, 7);
+        Assert.Equal(7, race.m_iCurrentVersion);
+        Assert.Empty((SortedDictionary<int, string>)Field("m_dicCachedLiveMessages"));
+    }
+
+    [Fact]
+    public void EachConnectPicksAnotherActiveServer()
+    {
+        List<string> errors = new List<string>();
+        Callback<string> onError = e => errors.Add(e);
+        Messenger<string>.AddListener("socketio error", onError);
+        NodeServer live = new NodeServer("node1.feedhost.example", 1, "node1", "active"), dead = new NodeServer("dead.feedhost.example", 1, "dead", "active");
+        NodeConfig.m_lNodeServers = new List<NodeServer> { live, dead };
+        NodeConfig.m_NodeServer = null;
+        NodeConfig.m_Random = new System.Random(Enumerable.Range(0, 100).First(s => new System.Random(s).Next(2) == 1));
+        NodeJSClient client = NodeJSClient.GetInstance("SAXT_PROD");
+        try
+        {
+            client.Connect();
+            Assert.Same(dead, NodeConfig.m_NodeServer);
+            Run(() => errors.Count > 0, "connect error");
+            Assert.Equal("Error while connecting to sailing server!", errors[0]);
+            client.Connect();
+            Assert.Same(live, NodeConfig.m_NodeServer);
+            Run(() => client.m_State == NodeJSClient.NodeStates.Ready, "connected");
+        }
+        finally
+        {
+            client.Disconnect();
+            Messenger<string>.RemoveListener("socketio error", onError);
+            NodeConfig.m_NodeServer = null;
+        }
+    }
+}
