@@ -627,7 +627,6 @@ public class NodeCommunicator : MonoBehaviour {
                 Messenger<NodeChannel>.Broadcast("channel data changed", channel);
             }
         }
-        m_CurrentUpdateCoroutine = null;
     }
 
 

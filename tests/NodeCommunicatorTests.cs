@@ -96,6 +96,21 @@ public class NodeCommunicatorTests : IDisposable
     }
 
     [Fact]
+    public void AGapInCachedRaceVersionsIsFetchedAgain()
+    {
+        GlobalData.m_Race = (Race)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Race));
+        GlobalData.m_Race.CompetitionProperties = new Race.RaceCompetitionProperties("SADNG1M02", "", "Race 2", "Men", "", "");
+        NodeChannel c = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0);
+        var cache = (SortedDictionary<int, string>)Field("m_dicCachedLiveMessages");
+        Assert.Equal(new[] { 0 }, cache.Keys);
+        c.m_iCurrentVersion = 1; // version 1 counts as applied but is not cached
+        Thread.Sleep(3000);
+        Push(c, 3);
+        Run(() => cache.Count == 4, "versions 0 to 3 cached");
+        Assert.Equal(new[] { 0, 1, 2, 3 }, cache.Keys);
+    }
+
+    [Fact]
     public void UpdatesOfChannelsNotShownAreKeptButNotBroadcast()
     {
         NodeChannel shown = Join("SAXT_PROD", "12schedule_json", Type.Event, 0), other = Join("SAXT_PROD", "13schedule_json", Type.Event, 0);
