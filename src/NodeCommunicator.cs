@@ -193,7 +193,7 @@ public class NodeCommunicator : MonoBehaviour {
     /// <summary>
     /// Before connection, the channel is only queued in m_dicInitChannels. After connection, a new
     /// channel is joined; a known channel is joined, rejoined or, if already ready, its data is
-    /// rebroadcast.
+    /// rebroadcast (an event) or initialised again (a race).
     /// </summary>
     public void JoinChannel(string appName, string channelName, string eventCodeChannelName, NodeChannel.ChannelType type, SocketIOClient.SocketIOCClient client) {
         CheckAppChannelStructure(appName);
@@ -217,7 +217,6 @@ public class NodeCommunicator : MonoBehaviour {
                     Messenger<NodeChannel>.Broadcast("channel data changed", newChannel);
                 }
                 else if (type == NodeChannel.ChannelType.Race) {
-                    // A race opened again starts from the full stream, since its live data was cleared.
                     InitChannel(newChannel, NodeChannel.ChannelEventType.ChannelInit);
                 }
             }
