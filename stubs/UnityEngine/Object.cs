@@ -257,7 +257,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount { get { return m_Children.Count; } }
         public void Translate(Vector3 v) { position += rotation * v; }
         public void Rotate(Vector3 eulerAngles) { m_LocalRotation = m_LocalRotation * Quaternion.Euler(eulerAngles); }
         public void LookAt(Vector3 worldPosition) { rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up); }

@@ -36,11 +36,9 @@ namespace UnityEngine
         public void SetFloat(string key, float value) { m_Values[key] = value; }
         public Color GetColor(string key) { return Get<Color>(key); }
         public void SetColor(string key, Color value) { m_Values[key] = value; }
-        public Vector4 GetVector(string key) { return Get<Vector4>(key); }
         public void SetVector(string key, Vector4 value) { m_Values[key] = value; }
         public Texture GetTexture(string key) { return Get<Texture>(key); }
         public void SetTexture(string key, Texture value) { m_Values[key] = value; }
-        public Vector2 GetTextureOffset(string key) { return Get<Vector2>(key + "_ST"); }
         public void SetTextureOffset(string key, Vector2 offset) { m_Values[key + "_ST"] = offset; }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
