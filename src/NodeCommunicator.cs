@@ -423,7 +423,12 @@ public class NodeCommunicator : MonoBehaviour {
                     WWW updateData = new WWW(updateDataUrl);
                     yield return updateData;
 
-                    if (!string.IsNullOrEmpty(updateData.error)) {
+                    // A race left and opened again while this version was downloading counts from
+                    // a new init, so the answer of the old count is dropped.
+                    if (channel.m_iCurrentVersion != lastDownloadedVersion + 1) {
+                        DebugUtil.Log("update for channel " + channel.m_sChannelName + " dropped, the channel was initialised again");
+                    }
+                    else if (!string.IsNullOrEmpty(updateData.error)) {
                         m_bDownloadError = true;
                         // On failure the version is rolled back so that the same version is
                         // fetched again after the error pause.
