@@ -78,7 +78,7 @@ public class ComboBox
         {
 			if(Input.touchCount == 0) {
 				// Move list continously after it has been moved to make a fading flickable list
-				m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2ScrollPos.y, Time.deltaTime, maxRectHeight - ((MainGUI.m_bUse16_10) ? 600.0f : 800.0f));
+				m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2ScrollPos.y, Time.deltaTime, listRect.height - maxRectHeight);
 			} 
 			else if(Input.touchCount > 0) {
 				Touch touch = Input.GetTouch(0);
@@ -109,7 +109,7 @@ public class ComboBox
 				else {
 					// Move list continously
 					if(!scrollRect.Contains(Vector2.Scale(pos,MainGUI.m_v2GUIScaleInverse))) {
-						m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2ScrollPos.y, Time.deltaTime, maxRectHeight - ((MainGUI.m_bUse16_10) ? 600.0f : 800.0f));
+						m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2ScrollPos.y, Time.deltaTime, listRect.height - maxRectHeight);
 					}
 				}
 			}

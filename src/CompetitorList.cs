@@ -276,7 +276,9 @@ public class CompetitorList : MonoBehaviour
                 // multiplied by the inverse GUI scale.
                 if (touch.phase == TouchPhase.Began && m_ListRect.Contains(Vector2.Scale(v2Pos, MainGUI.m_v2GUIScaleInverse)))
                 {
-                    // A new touch inside the list stops any leftover scroll movement.
+                    // A new touch inside the list stops any leftover scroll movement and counts as a
+                    // tap until it moves; its end, which the GUI sees after this, is then no tap.
+                    m_bTouchMoved = false;
                     m_fTouchDeltaY = 0;
                 }
                 else if (touch.phase == TouchPhase.Moved)
@@ -296,7 +298,6 @@ public class CompetitorList : MonoBehaviour
                 }
                 else
                 {
-                    m_bTouchMoved = false;
                     if (!m_ListRect.Contains(Vector2.Scale(v2Pos, MainGUI.m_v2GUIScaleInverse)))
                     {
                         m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2RankingScrollPosition.y, Time.deltaTime, m_iRankingListHeight - 600);

@@ -14,7 +14,7 @@ public class ReplayTests
     const string Race = "races/SADNG1M01.json";
 
     // Opens the replay "Race 1" of the first event and waits for the racing screen.
-    static Harness Open(Action<Harness> prepare = null)
+    internal static Harness Open(Action<Harness> prepare = null)
     {
         var h = new Harness(prepare);
         try
@@ -51,9 +51,9 @@ public class ReplayTests
     // Race time on screen in seconds (after the status caption).
     static int Time(List<string[]> s) => (int)TimeSpan.ParseExact(After(s, Caption(s)), @"mm\:ss", null).TotalSeconds;
 
-    static string[] Obj(List<string[]> scene, string path) => scene.FirstOrDefault(e => e[0] == path);
+    internal static string[] Obj(List<string[]> scene, string path) => scene.FirstOrDefault(e => e[0] == path);
 
-    static void Tap(Harness h, string text)
+    internal static void Tap(Harness h, string text)
     {
         h.Send("click " + text);
         h.Send("wait 0.2");
@@ -66,7 +66,7 @@ public class ReplayTests
         h.Send("wait 0.2");
     }
 
-    static void Pause(Harness h)
+    internal static void Pause(Harness h)
     {
         Tap(h, "Icon_Pause");
         h.WaitFor("Icon_Play");

@@ -38,7 +38,7 @@ public static class Program
         while (!Engine.HasQuit)
         {
             double now = clock.Elapsed.TotalSeconds;
-            if (now >= waitUntil)
+            if (now >= waitUntil && !Input.Touching)
             {
                 string line;
                 if (lines.TryTake(out line))
@@ -104,6 +104,17 @@ public static class Program
                 }
                 Input.Click(hit.Rect.x + hit.Rect.width / 2, hit.Rect.y + hit.Rect.height / 2);
                 return 0;
+            case "tap":
+            case "swipe":
+            case "swipe2":
+            case "pinch":
+                float[] n = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.TryParse(v, NumberStyles.Float, Inv, out x) ? x : float.NaN).ToArray();
+                if (n.Length == (words[0] == "tap" ? 2 : 4) && !n.Contains(float.NaN))
+                {
+                    Touch(words[0], n);
+                    return 0;
+                }
+                break;
             case "key":
                 KeyCode key;
                 if (Enum.TryParse(arg, out key))
@@ -125,6 +136,36 @@ public static class Program
         }
         Console.WriteLine("? unknown command or argument: " + line);
         return 0;
+    }
+
+    // A finger's way over the frames, in screen pixels with y from the bottom: a tap is down and up at one point,
+    // a move takes ten frames. swipe2 moves two fingers 40 pixels apart together; pinch moves two fingers on a
+    // horizontal line through (X, Y) from the distance FROM to TO.
+    static void Touch(string gesture, float[] n)
+    {
+        int frames = gesture == "tap" ? 2 : 11;
+        Vector2[][] fingers = new Vector2[gesture == "tap" || gesture == "swipe" ? 1 : 2][];
+        for (int f = 0; f < fingers.Length; f++)
+        {
+            fingers[f] = new Vector2[frames];
+            for (int k = 0; k < frames; k++)
+            {
+                float t = k / (frames - 1f), side = f == 0 ? -1f : 1f;
+                switch (gesture)
+                {
+                    case "tap":
+                        fingers[f][k] = new Vector2(n[0], n[1]);
+                        break;
+                    case "pinch":
+                        fingers[f][k] = new Vector2(n[0] + side * Mathf.Lerp(n[2], n[3], t) / 2f, n[1]);
+                        break;
+                    default:
+                        fingers[f][k] = Vector2.Lerp(new Vector2(n[0], n[1]), new Vector2(n[2], n[3]), t) + new Vector2(fingers.Length == 2 ? side * 20f : 0f, 0f);
+                        break;
+                }
+            }
+        }
+        Input.Touch(fingers);
     }
 
     static string Escape(string text)
@@ -156,6 +197,8 @@ public static class Program
         if (c != null)
         {
             s.Append("\tcamera " + (c.enabled ? "on" : "off"));
+            Vector3 f = go.transform.forward;
+            s.Append("\tforward " + string.Join(",", new[] { f.x, f.y, f.z }.Select(v => v.ToString("0.###", Inv))));
         }
         Skybox k = go.GetComponent<Skybox>();
         if (k != null)

@@ -130,7 +130,13 @@ namespace UnityEngine
         public static void EndGroup() { (s_Offset, s_Clip) = s_Groups.Pop(); }
 
         // Content coordinates are those of viewRect: its top-left shows at the view's top-left when not scrolled.
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { Push(position, new Vector2(scrollPosition.x + viewRect.x, scrollPosition.y + viewRect.y)); return scrollPosition; }
+        // The scroll position is kept within the content, as Unity's scroll view does.
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
+        {
+            scrollPosition = new Vector2(Mathf.Clamp(scrollPosition.x, 0f, Math.Max(0f, viewRect.width - position.width)), Mathf.Clamp(scrollPosition.y, 0f, Math.Max(0f, viewRect.height - position.height)));
+            Push(position, new Vector2(scrollPosition.x + viewRect.x, scrollPosition.y + viewRect.y));
+            return scrollPosition;
+        }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontal, GUIStyle vertical) { return BeginScrollView(position, scrollPosition, viewRect); }
         public static void EndScrollView() { EndGroup(); }
 
