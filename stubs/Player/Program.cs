@@ -138,34 +138,18 @@ public static class Program
         return 0;
     }
 
-    // A finger's way over the frames, in screen pixels with y from the bottom: a tap is down and up at one point,
-    // a move takes ten frames. swipe2 moves two fingers 40 pixels apart together; pinch moves two fingers on a
-    // horizontal line through (X, Y) from the distance FROM to TO.
+    // The fingers' ways, in screen pixels with y from the bottom: a tap is down and up at one point, a move takes ten
+    // frames. swipe2 moves two fingers 40 pixels apart together; pinch moves two fingers on a horizontal line through
+    // (X, Y) from the distance FROM to TO.
     static void Touch(string gesture, float[] n)
     {
+        Vector2 a = new Vector2(n[0], n[1]), b = gesture == "tap" ? a : new Vector2(n[2], n[3]), d = new Vector2(20f, 0f);
+        Vector2[][] ends = gesture == "swipe2" ? new[] { new[] { a - d, b - d }, new[] { a + d, b + d } }
+            : gesture == "pinch" ? new[] { new[] { new Vector2(a.x - n[2] / 2f, a.y), new Vector2(a.x - n[3] / 2f, a.y) },
+                                           new[] { new Vector2(a.x + n[2] / 2f, a.y), new Vector2(a.x + n[3] / 2f, a.y) } }
+            : new[] { new[] { a, b } };
         int frames = gesture == "tap" ? 2 : 11;
-        Vector2[][] fingers = new Vector2[gesture == "tap" || gesture == "swipe" ? 1 : 2][];
-        for (int f = 0; f < fingers.Length; f++)
-        {
-            fingers[f] = new Vector2[frames];
-            for (int k = 0; k < frames; k++)
-            {
-                float t = k / (frames - 1f), side = f == 0 ? -1f : 1f;
-                switch (gesture)
-                {
-                    case "tap":
-                        fingers[f][k] = new Vector2(n[0], n[1]);
-                        break;
-                    case "pinch":
-                        fingers[f][k] = new Vector2(n[0] + side * Mathf.Lerp(n[2], n[3], t) / 2f, n[1]);
-                        break;
-                    default:
-                        fingers[f][k] = Vector2.Lerp(new Vector2(n[0], n[1]), new Vector2(n[2], n[3]), t) + new Vector2(fingers.Length == 2 ? side * 20f : 0f, 0f);
-                        break;
-                }
-            }
-        }
-        Input.Touch(fingers);
+        Input.Touch(ends.Select(e => Enumerable.Range(0, frames).Select(k => Vector2.Lerp(e[0], e[1], k / (frames - 1f))).ToArray()).ToArray());
     }
 
     static string Escape(string text)
