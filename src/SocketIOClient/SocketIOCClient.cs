@@ -150,16 +150,17 @@ namespace SocketIOClient
 			{
 				if(m_TCPClientWS.Connect(m_sURL, 80))
 				{
-					// Do all the connection stuff in a thread.
-					m_bThreadRunning = false;
-					m_bStopThread = false;
-					Thread newThread = new Thread(new ThreadStart(ReceivingThread));
-					newThread.Start();
-					
 					m_eConStatus = ConnectionState.CONNECTED;
 					m_eTCPStatus = TCPStatus.CONNECTED;
 					m_lNextHeartbeat = System.DateTime.Now.Ticks;
 					m_lLimitTimeout  = System.DateTime.Now.Ticks + m_lTimeout;
+
+					// Do all the connection stuff in a thread, once the new connection's state is set,
+					// so that it does not start from an old timeout and connect again.
+					m_bThreadRunning = false;
+					m_bStopThread = false;
+					Thread newThread = new Thread(new ThreadStart(ReceivingThread));
+					newThread.Start();
 				}
 				else
 				{
