@@ -50,6 +50,14 @@ public class TouchTests
         return h;
     }
 
+    // Sends the gestures and returns the scene once the camera has settled.
+    static List<string[]> After(Harness h, params string[] gestures)
+    {
+        foreach (string g in gestures) h.Send(g);
+        h.Send("wait 1.5");
+        return h.Scene();
+    }
+
     // Longer menu lists than the sample data's: six more events, 80 more replay races of as many classes.
     static void MenuLists(Harness h)
     {
@@ -117,17 +125,11 @@ public class TouchTests
     {
         using var h = Follow();
         var before = Orbit(h.Scene());
-        h.Send("swipe 900 300 1100 400");
-        h.Send("wait 1.5");
-        var after = Orbit(h.Scene());
+        var after = Orbit(After(h, "swipe 900 300 1100 400"));
         Assert.Equal(before.Rotation + 40, after.Rotation, 0.5);
         Assert.Equal(before.Tilt - 20, after.Tilt, 0.5);
-        h.Send("swipe 900 200 900 800");
-        h.Send("wait 1.5");
-        Assert.Equal(10, Orbit(h.Scene()).Tilt, 0.5);
-        h.Send("swipe 900 800 900 200");
-        h.Send("wait 1.5");
-        Assert.Equal(89, Orbit(h.Scene()).Tilt, 0.5);
+        Assert.Equal(10, Orbit(After(h, "swipe 900 200 900 800")).Tilt, 0.5);
+        Assert.Equal(89, Orbit(After(h, "swipe 900 800 900 200")).Tilt, 0.5);
     }
 
     [Fact]
@@ -135,20 +137,11 @@ public class TouchTests
     {
         using var h = Follow();
         double zoom = Orbit(h.Scene()).Zoom;
-        h.Send("pinch 1000 500 100 300");
-        h.Send("wait 1.5");
-        Assert.InRange(Orbit(h.Scene()).Zoom, 10.5, zoom - 10);
-        h.Send("pinch 1000 500 50 1000");
-        h.Send("wait 1.5");
-        Assert.Equal(10, Orbit(h.Scene()).Zoom, 0.5);
-        h.Send("pinch 1000 500 1000 10");
-        h.Send("pinch 1000 500 1000 10");
-        h.Send("wait 1.5");
-        double farthest = Orbit(h.Scene()).Zoom;
+        Assert.InRange(Orbit(After(h, "pinch 1000 500 100 300")).Zoom, 10.5, zoom - 10);
+        Assert.Equal(10, Orbit(After(h, "pinch 1000 500 50 1000")).Zoom, 0.5);
+        double farthest = Orbit(After(h, "pinch 1000 500 1000 10", "pinch 1000 500 1000 10")).Zoom;
         Assert.True(farthest > zoom * 2, "zoomed out to " + farthest);
-        h.Send("pinch 1000 500 1000 10");
-        h.Send("wait 1.5");
-        Assert.Equal(farthest, Orbit(h.Scene()).Zoom, 0.5);
+        Assert.Equal(farthest, Orbit(After(h, "pinch 1000 500 1000 10")).Zoom, 0.5);
     }
 
     [Fact]
@@ -156,9 +149,7 @@ public class TouchTests
     {
         using var h = Follow();
         var before = Orbit(h.Scene());
-        h.Send("swipe2 1000 400 1000 600");
-        h.Send("wait 1.5");
-        var s = h.Scene();
+        var s = After(h, "swipe2 1000 400 1000 600");
         Vector3 free = Pos(s, "Tracker/Boats/FreeTarget");
         Assert.True(Vector3.Distance(free, Pos(s, "Tracker/Boats/AUT7")) > 5, "free target at " + free);
         var after = Orbit(s, free);
@@ -205,10 +196,7 @@ public class TouchTests
         h.Send("swipe 900 900 1200 960");
         Tap(h, "Gui_Btn_Help_W");
         h.WaitFor("Help", 5);
-        h.Send("swipe 900 300 1100 500");
-        h.Send("pinch 1000 500 100 800");
-        h.Send("wait 1.5");
-        var after = Orbit(h.Scene());
+        var after = Orbit(After(h, "swipe 900 300 1100 500", "pinch 1000 500 100 800"));
         Assert.Equal(before.Tilt, after.Tilt, 0.5);
         Assert.Equal(before.Rotation, after.Rotation, 0.5);
         Assert.Equal(before.Zoom, after.Zoom, 0.5);
