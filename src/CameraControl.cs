@@ -228,13 +228,13 @@ public class CameraControl : MonoBehaviour
 	}
 	
 	/// <summary>
-	/// The camera's viewing direction and its right-hand side, both flat on the water plane and normalized.
+	/// The camera's viewing direction and its left-hand side, both flat on the water plane and normalized.
 	/// </summary>
 	public static void GetMotionAxis(out Vector3 forward, out Vector3 side)
 	{
 		Vector3 dirVector = m_v3CameraTarget - m_v3CameraPosition;
 		forward = new Vector3(dirVector.x, 0f, dirVector.z).normalized;
-		side = new Vector3(forward.z, 0f, -forward.x);
+		side = new Vector3(-forward.z, 0f, forward.x);
 	}
 
 	public static void ClearAllData()

@@ -155,6 +155,9 @@ public class TouchTests
         var after = Orbit(s, free);
         Assert.Equal(before.Tilt, after.Tilt, 0.5);
         Assert.Equal(before.Zoom, after.Zoom, 0.5);
+        int x = int.Parse(ScreenPoint(s, "Tracker/Boats/AUT7").Split(' ')[0]);
+        string moved = ScreenPoint(After(h, "swipe2 800 500 1000 500"), "Tracker/Boats/AUT7");
+        Assert.True(int.Parse(moved.Split(' ')[0]) > x + 50, $"boat drawn at x {x} went to {moved}");
     }
 
     [Fact]
