@@ -9,7 +9,7 @@ using System.Xml.Serialization;
 public class BoatFile
 {
 	// used to block multiple loads
-	private bool m_bIsLoading = false;
+	public bool m_bIsLoading = false;
 	private bool m_bIsLoaded = false;
 
     private List<UnityEngine.Object> m_loObjects;

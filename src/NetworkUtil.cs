@@ -536,7 +536,7 @@ using SimpleJSON;
             result = true;
             foreach (BoatFileRequest fileRequest in m_lWWWBoatFiles)
             {
-                result = result && fileRequest.m_File.Parse(fileRequest.m_WWWFileRequest);
+                result = fileRequest.m_File.Parse(fileRequest.m_WWWFileRequest) && result;
             }
         
             m_lWWWBoatFiles.Clear();
@@ -790,6 +790,11 @@ using SimpleJSON;
                 m_WWWEventLabels.Dispose();
                 m_WWWEventLabels = null;
             }
+            if (m_WWWReplayFile != null)
+            {
+                m_WWWReplayFile.Dispose();
+                m_WWWReplayFile = null;
+            }
 
             if (m_lWWWBoatFiles.Count > 0)
             {
@@ -797,6 +802,8 @@ using SimpleJSON;
                 {
                     boatFileRequest.m_WWWFileRequest.Dispose();
                     boatFileRequest.m_WWWFileRequest = null;
+                    // free up to redownload
+                    boatFileRequest.m_File.m_bIsLoading = false;
                 }
                 m_lWWWBoatFiles.Clear();
             }

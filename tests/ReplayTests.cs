@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -275,6 +276,34 @@ public class ReplayTests
     }
 
     [Fact]
+    public void BackDuringABoatDownloadLeavesNeitherReplayNorBoatFileBehind()
+    {
+        string boat = null;
+        using var h = new Harness(x =>
+        {
+            boat = x.Res("android/dinghy.unity3d");
+            File.Move(boat, boat + "~");
+            Process.Start("mkfifo", boat).WaitForExit();
+        });
+        h.Click("Alpine Lake Regatta");
+        h.Click("replay");
+        h.WaitFor(x => HasPart(x, "Loading boats"), 10, "boat download");
+        Tap(h, "back");
+        h.WaitFor("Filter by:", 5);
+        File.WriteAllBytes(boat, File.ReadAllBytes(boat + "~"));
+        File.Move(boat + "~", boat, true);
+        h.WaitFor("live");
+        var clock = Stopwatch.StartNew();
+        Tap(h, "live");
+        var s = h.WaitFor("replay", 30);
+        Assert.True(clock.Elapsed.TotalSeconds > 4 && Has(s, "Race 2"), "racing before five increments of the live race");
+        Assert.NotNull(Obj(h.Scene(), "Tracker/Boats/AUT7/Geom/Boat"));
+        Tap(h, "back");
+        OpenRace(h);
+        Assert.NotNull(Obj(h.Scene(), "Tracker/Boats/AUT7/Geom/Boat"));
+    }
+
+    [Fact]
     public void LoadingErrorsOfferRetryAndBack()
     {
         string race = null, boat = null;
@@ -296,6 +325,7 @@ public class ReplayTests
         File.Move(race + ".off", race);
         Tap(h, "retry");
         h.WaitFor("Gui_Btn_Help_W");
+        Assert.Contains(h.Scene(), e => e[0].StartsWith("Tracker/CourseBoats/BUOY1/Geom/"));
         Tap(h, "back");
         h.WaitFor("Filter by:", 5);
     }
