@@ -40,13 +40,6 @@ public class RaceListTests
         h.Send("wait 0.3");
     }
 
-    // Clicks the lower edge of a drawn text: the calendar's month arrows lie partly under the date button.
-    static void ClickLow(Harness h, string text)
-    {
-        float[] r = Rect(h.WaitFor(text).Last(e => e[1] == text));
-        ClickAt(h, r[0] + r[2] / 2, r[1] + r[3] - 5);
-    }
-
     // A new channel version, written beside the folder and moved in (the server polls the folder).
     internal static void Push(Harness h, string channel, int n, string json, string app = "SAXT_PROD")
     {
@@ -115,18 +108,18 @@ public class RaceListTests
         int[] all = Comps.Select(c => (int)c["rid"]).OrderBy(r => r).ToArray();
         h.Click("All");
         Assert.Equal(new[] { "All", "Dinghy", "Keelboat" }, h.WaitFor("Keelboat").Where(e => e[0] == "SelectionGrid").Select(e => e[1]));
-        h.Click("Keelboat");
-        Assert.Equal(new[] { 104, 105, 106 }, Rids(h.WaitFor(s => Rids(s).Length == 3)).OrderBy(r => r));
+        h.Click("Dinghy");
+        Assert.Equal(new[] { 101, 102, 103 }, Rids(h.WaitFor(s => Rids(s).Length == 3)).OrderBy(r => r));
         ClickAt(h, 1205, 170);
         Assert.Equal(all, Rids(h.WaitFor(s => Rids(s).Length == all.Length)).OrderBy(r => r));
         ClickAt(h, 1380, 170);
         h.WaitFor("December 2026");
-        ClickLow(h, ">");
+        h.Click(">");
         h.WaitFor("January 2027");
         h.Click("16");
         Assert.Empty(Rids(h.WaitFor("No competitions available!")));
         ClickAt(h, 1380, 170);
-        ClickLow(h, "<");
+        h.Click("<");
         h.WaitFor("December 2026");
         h.Click("16");
         Assert.Equal(new[] { 103, 104 }, Rids(h.WaitFor(s => Rids(s).Length == 2)).OrderBy(r => r));

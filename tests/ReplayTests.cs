@@ -122,7 +122,7 @@ public class ReplayTests
     [Fact]
     public void WeatherAndSoundFollowTheRace()
     {
-        // Without the flag the first short horn is the start horn (played sounds stay "playing" in the stand-in).
+        // Without the flag the first short horn is the start horn.
         using var h = Open(EditRace(j => { foreach (var k in j["keys"].AsArray()) k["flag"] = 0; }));
         var scene = h.Scene();
         Assert.Contains("audio stopped", Obj(scene, "Horns/Horn_Short"));

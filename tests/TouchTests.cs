@@ -173,8 +173,8 @@ public class TouchTests
         Flick(h, h.Screen().First(e => e[2].StartsWith("240,600,"))[1], 700, 800);
         Assert.True(Has(h.Screen(), "Filter by:"));
         h.Click("All");
-        h.WaitFor("Class 31", 5);
-        Flick(h, "Class 31", 1065, 600);
+        h.WaitFor("Class 16", 5);
+        Flick(h, "Class 16", 1065, 600);
         Assert.Contains(h.Screen(), e => e[1] == "All" && e[2] == "965,140,200,60");
     }
 

@@ -7,6 +7,8 @@ public static class Scene
     public static void Build()
     {
         GUISkin menu = Skin(30, "Header Event Medium", "Location Event Medium");
+        // ComboBox and DatePicker place their list a row of this style below the button's top: a row as tall as the button.
+        menu.customStyles[24].fontSize = 50;
 
         GameObject main = Obj("Main Camera", null);
         main.AddComponent<Camera>();
@@ -26,7 +28,7 @@ public static class Scene
         Obj("Sun", null).AddComponent<Light>();
         Obj("Rain Camera", null).AddComponent<Camera>();
         GameObject rain = Obj("RainDrops", null);
-        rain.AddComponent<AudioSource>();
+        rain.AddComponent<AudioSource>().loop = true;
         Mesh(rain);
         for (int i = 1; i <= 3; i++)
         {
@@ -67,14 +69,15 @@ public static class Scene
 
         GameObject sound = Obj("Sound", null);
         sound.AddComponent<Sound_Ambient>();
-        foreach (string name in new[] { "SeaGull", "Waves", "WindSound", "Click" })
+        foreach (string name in new[] { "SeaGull", "Waves", "WindSound" })
         {
-            Obj(name, sound).AddComponent<AudioSource>();
+            Obj(name, sound).AddComponent<AudioSource>().loop = true;
         }
+        Sound(Obj("Click", sound), 0.2f);
         GameObject horns = Obj("Horns", null);
         horns.AddComponent<HornSignals>();
-        Obj("Horn_Short", horns).AddComponent<AudioSource>();
-        Obj("Horn_Long", horns).AddComponent<AudioSource>();
+        Sound(Obj("Horn_Short", horns), 2f);
+        Sound(Obj("Horn_Long", horns), 4f);
 
         GameObject data = Obj("Data", null);
         data.AddComponent<NodeConfig>();
@@ -106,6 +109,12 @@ public static class Scene
         Renderer r = go.AddComponent<Renderer>();
         r.material = new Material(go.name);
         return r;
+    }
+
+    // A one-shot sound: a blank placeholder clip of the given length in seconds.
+    static void Sound(GameObject go, float length)
+    {
+        go.AddComponent<AudioSource>().clip = new AudioClip { length = length };
     }
 
     // A blank skin with n custom styles; the first names go to styles 6, 7, ... (MainGUI measures text by those names).

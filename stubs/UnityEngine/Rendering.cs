@@ -188,13 +188,24 @@ namespace UnityEngine
         }
     }
 
+    // A sound's length in seconds (the player's scene gives its one-shot sources a blank placeholder clip).
+    public class AudioClip : Object
+    {
+        public float length { get; set; }
+    }
+
     public class AudioSource : Behaviour
     {
-        public bool isPlaying { get; private set; }
+        bool m_bPlaying;
+        float m_fEnd;
+        public AudioClip clip { get; set; }
+        public bool loop { get; set; }
+        // A source without loop stops once its clip's length has passed in the frame loop's time.
+        public bool isPlaying { get { return m_bPlaying && (loop || clip != null && Time.time < m_fEnd); } }
         public bool mute { get; set; }
         public float volume { get; set; } = 1f;
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
+        public void Play() { m_bPlaying = true; m_fEnd = Time.time + (clip != null ? clip.length : 0f); }
+        public void Stop() { m_bPlaying = false; }
     }
 
     public class AnimationState { }
