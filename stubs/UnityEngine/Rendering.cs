@@ -201,7 +201,7 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public bool loop { get; set; }
         // A source without loop stops once its clip's length has passed in the frame loop's time.
-        public bool isPlaying { get { return m_bPlaying && (loop || clip != null && Time.time < m_fEnd); } }
+        public bool isPlaying { get { return m_bPlaying && (loop || Time.time < m_fEnd); } }
         public bool mute { get; set; }
         public float volume { get; set; } = 1f;
         public void Play() { m_bPlaying = true; m_fEnd = Time.time + (clip != null ? clip.length : 0f); }

@@ -65,13 +65,13 @@ namespace UnityEngine
         }
 
         public string text { get { using (var r = new StreamReader(new MemoryStream(bytes), Encoding.UTF8, true)) return r.ReadToEnd(); } }
-        // A failed download or bytes that are neither PNG nor JPEG give Unity's question-mark texture.
+        // A failed download (no bytes) or bytes that are neither PNG nor JPEG give Unity's question-mark texture.
         public Texture2D texture
         {
             get
             {
                 byte[] b = bytes;
-                bool image = string.IsNullOrEmpty(error) && b.Length > 3 && (b[0] == 0x89 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G' || b[0] == 0xFF && b[1] == 0xD8);
+                bool image = b.Length > 3 && (b[0] == 0x89 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G' || b[0] == 0xFF && b[1] == 0xD8);
                 return new Texture2D { name = image ? Path.GetFileNameWithoutExtension(new Uri(url).AbsolutePath) : "?" };
             }
         }
