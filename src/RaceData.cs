@@ -1391,14 +1391,14 @@ public class RaceData : MonoBehaviour
             {
               for (int i = 0; i < m_lCourses[m_iCurrentCourse].lMarks.Count; ++i)
               {
-                if (t.sName.CompareTo(m_lCourses[m_iCurrentCourse].lMarks[i].sTracker_1) == 0)
+                if (t.sID.CompareTo(m_lCourses[m_iCurrentCourse].lMarks[i].sTracker_1) == 0)
                 {
                   Renderer rd = t.goObject.GetComponentInChildren(typeof(Renderer)) as Renderer;
                   rd.enabled = true;
 
                   break;
                 }
-                else if (t.sName.CompareTo(m_lCourses[m_iCurrentCourse].lMarks[i].sTracker_2) == 0)
+                else if (t.sID.CompareTo(m_lCourses[m_iCurrentCourse].lMarks[i].sTracker_2) == 0)
                 {
                   Renderer rd = t.goObject.GetComponentInChildren(typeof(Renderer)) as Renderer;
                   rd.enabled = true;
