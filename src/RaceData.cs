@@ -1479,7 +1479,7 @@ public class RaceData : MonoBehaviour
                                m_lTrackers[t].m_GUIEntry.m_iCurrentRank <= iTo; } break;
           case 2: { bInRange = m_lTrackers[t].m_GUIEntry.m_iCurrentRank >= iFrom &&
                                m_lTrackers[t].m_GUIEntry.m_iCurrentRank <= iTo; } break;
-          case 4: { bInRange = m_lTrackers[t].labelScript.Enable; } break;
+          case 4: { bInRange = m_lTrackers[t].labelScript != null && m_lTrackers[t].labelScript.Enable; } break;
         }
 
         // Path start

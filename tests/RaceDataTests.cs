@@ -16,6 +16,7 @@ public class RaceDataTests : IDisposable
     {
         RaceData.ClearAllData();
         CompetitorList.ClearAllData();
+        Timeline.ClearAllData();
     }
 
     static object Field(object owner, string name) => (owner as Type ?? owner.GetType()).GetField(name, Any).GetValue(owner is Type ? null : owner);
@@ -111,6 +112,17 @@ public class RaceDataTests : IDisposable
         Assert.Equal(new[] { " 1", "  ", " 3", " " }, pos);
         Assert.Equal(" +12m", dtl2[2]);
         Assert.Equal(new[] { "ITA", null, "AUT", "GER" }, tex.Select(t => t?.name));
+    }
+
+    [Fact]
+    public void ComparePathsSkipABoatWithoutLabel()
+    {
+        RaceData.AddTracker("A", RaceData.TrackerType.Competitor, "AUT", "NameA");
+        Frame(0, 2, 0, 1, 0);
+        Frame(1, 2, 0, 1, 0);
+        RaceData.SetCurrentTime(1);
+        Timeline.m_iFollowType = 4;
+        new GameObject("Data").AddComponent<RaceData>().RenderPaths(30);
     }
 
     [Fact]
