@@ -384,8 +384,10 @@ public class RaceData : MonoBehaviour
           ++m_iCurrentCourse;
         }
 
-        // The forward loop overshoots by one course, so this steps back, never below 0.
-        m_iCurrentCourse = Math.Max(0, m_iCurrentCourse - 1);
+        // Steps back only where the forward loop overshot by one course, never below 0, so a t
+        // past the last course's start keeps the last course.
+        if (t < m_lCourses[m_iCurrentCourse].fTime)
+          m_iCurrentCourse = Math.Max(0, m_iCurrentCourse - 1);
       }
     }
   }

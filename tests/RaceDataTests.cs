@@ -65,7 +65,7 @@ public class RaceDataTests : IDisposable
             courses.Add(c);
             RaceData.SetMark(name, 0, "", "", 0);
         }
-        Assert.Equal(new[] { "B", "A", "B" }, new[] { 150f, 50f, 150f }.Select(t => { RaceData.SetCurrentTime(t); return MarkName(); }));
+        Assert.Equal(new[] { "B", "A", "B", "C" }, new[] { 150f, 50f, 150f, 250f }.Select(t => { RaceData.SetCurrentTime(t); return MarkName(); }));
     }
 
     [Fact]
