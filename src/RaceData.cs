@@ -926,6 +926,9 @@ public class RaceData : MonoBehaviour
     dtl.Clear();
     dtm.Clear();
 
+    // Unranked entries appended so far; they stay behind the ranked ones
+    int iUnranked = 0;
+
     // Get data
     for (int t = 0; t < m_lTrackers.Count; ++t)
     {
@@ -941,14 +944,15 @@ public class RaceData : MonoBehaviour
 
         if (iRank > 0 && iRank < 255)
         {
-          while (ranking.Count < iRank)
+          while (ranking.Count - iUnranked < iRank)
           {
-            ranking.Add("n.a.");
-            pos.Add("  ");
-            tex.Add(null);
-            names.Add("n.a.");
-            dtl.Add("  ");
-            dtm.Add("  ");
+            int iPad = ranking.Count - iUnranked;
+            ranking.Insert(iPad, "n.a.");
+            pos.Insert(iPad, "  ");
+            tex.Insert(iPad, null);
+            names.Insert(iPad, "n.a.");
+            dtl.Insert(iPad, "  ");
+            dtm.Insert(iPad, "  ");
           }
 
           ranking[iRank - 1] = m_lTrackers[t].sID;
@@ -966,6 +970,7 @@ public class RaceData : MonoBehaviour
           names.Add(m_lTrackers[t].sName);
           dtl.Add(" ");
           dtm.Add(" ");
+          ++iUnranked;
         }
       }
     }

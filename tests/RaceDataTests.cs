@@ -98,20 +98,21 @@ public class RaceDataTests : IDisposable
     [Fact]
     public void RankingPadsGapsAndAppendsUnranked()
     {
-        foreach (var (id, nation) in new[] { ("A", "AUT"), ("B", "GER"), ("C", "ITA") })
+        foreach (var (id, nation) in new[] { ("A", "AUT"), ("B", "GER"), ("C", "ITA"), ("D", "FRA") })
             RaceData.AddTracker(id, RaceData.TrackerType.Competitor, nation, "Name" + id);
         Frame(0, 2, 0, 1, 0);
-        foreach (var (id, rank, dtl) in new[] { ("A", 3, 12f), ("B", 0, 0f), ("C", 1, 0f) })
+        // B, unranked, comes before C and D in the tracker list.
+        foreach (var (id, rank, dtl) in new[] { ("A", 3, 12f), ("B", 0, 0f), ("C", 1, 0f), ("D", 4, 20f) })
             RaceData.SetTrackerData(id, 0, 47f, 9f, 0, 5, 1, dtl, 30, rank, "", 0, 0);
         RaceData.SetCurrentTime(0);
         List<string> ranking = new(), pos = new(), names = new(), dtl2 = new(), dtm = new();
         List<Texture> tex = new();
         RaceData.GetRanking(ref ranking, ref pos, ref tex, ref names, ref dtl2, ref dtm, "Flags/");
-        Assert.Equal(new[] { "C", "n.a.", "A", "B" }, ranking);
-        Assert.Equal(new[] { "NameC", "n.a.", "NameA", "NameB" }, names);
-        Assert.Equal(new[] { " 1", "  ", " 3", " " }, pos);
+        Assert.Equal(new[] { "C", "n.a.", "A", "D", "B" }, ranking);
+        Assert.Equal(new[] { "NameC", "n.a.", "NameA", "NameD", "NameB" }, names);
+        Assert.Equal(new[] { " 1", "  ", " 3", " 4", " " }, pos);
         Assert.Equal(" +12m", dtl2[2]);
-        Assert.Equal(new[] { "ITA", null, "AUT", "GER" }, tex.Select(t => t?.name));
+        Assert.Equal(new[] { "ITA", null, "AUT", "FRA", "GER" }, tex.Select(t => t?.name));
     }
 
     [Fact]
