@@ -26,6 +26,7 @@ public class BoatBehaviour : MonoBehaviour {
 		
 		animation.Play("Move_To_Left");
 		animation.PlayQueued("Left_Idle");
+		m_bLastState = true;
 		
 	}
 	

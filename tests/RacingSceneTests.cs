@@ -1,12 +1,35 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using UnityEngine;
 using Xunit;
 using static ReplayTests;
 
 /// <summary>The racing scene's objects: course marks and the behaviours on boats, wind and water.</summary>
-public class RacingSceneTests
+public class RacingSceneTests : IDisposable
 {
+    readonly List<GameObject> m_Objects = new List<GameObject>();
+
+    // A scene object for this test, under the parent if one is given.
+    GameObject Make(string name, GameObject parent = null)
+    {
+        GameObject go = new GameObject(name);
+        if (parent != null) go.transform.parent = parent.transform;
+        m_Objects.Add(go);
+        return go;
+    }
+
+    public void Dispose()
+    {
+        foreach (GameObject go in m_Objects) UnityEngine.Object.Destroy(go);
+        Engine.Frame(0f);
+        Script_Flowing_Wind.m_v3WindDirIN = Vector3.zero;
+        CameraControl.m_goTarget = null;
+        Timeline.ClearAllData();
+    }
+
     [Fact]
     public void CourseMarksShowByTrackerId()
     {
@@ -22,5 +45,17 @@ public class RacingSceneTests
         var scene = h.Scene();
         Assert.StartsWith("renderer on", Obj(scene, "Tracker/CourseBoats/BUOY2/Geom/Buoy")[3]);
         Assert.StartsWith("renderer off", Obj(scene, "Tracker/CourseBoats/JURY1/Geom/Rib")[3]);
+    }
+
+    [Fact]
+    public void BoatTakesTheRightSetWhenTheWindComesFromTheRight()
+    {
+        GameObject geom = Make("Geom");
+        GameObject boat = Make("Boat", geom);
+        Animation animation = boat.AddComponent<Animation>();
+        boat.AddComponent<BoatBehaviour>();
+        Script_Flowing_Wind.m_v3WindDirIN = geom.transform.right;
+        Engine.Frame(0.03f);
+        Assert.Equal("Right_Idle", animation.currentClip);
     }
 }
