@@ -26,7 +26,8 @@ public class Script_Flowing_Wind : MonoBehaviour {
 
   //Use this for initialization
   void Start () {
-    m_Material = GameObject.Find("WindPlane").renderer.material;	
+    GameObject goWindPlane = GameObject.Find("WindPlane");
+    if (goWindPlane != null) m_Material = goWindPlane.renderer.material;
 
     // Get the arrows from Children
     foreach (Transform Child in transform) {

@@ -20,7 +20,8 @@ public class Waterscript : MonoBehaviour
     void Start()
     {
         //Find skybox camera
-        Camera camSkybox = GameObject.Find("Skybox Camera").camera;
+        GameObject goSkybox = GameObject.Find("Skybox Camera");
+        Camera camSkybox = goSkybox != null ? goSkybox.camera : null;
 
         Transform tTiles = transform.Find("Water_Object");        
         foreach (Transform tChild in tTiles)

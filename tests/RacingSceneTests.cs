@@ -58,4 +58,35 @@ public class RacingSceneTests : IDisposable
         Engine.Frame(0.03f);
         Assert.Equal("Right_Idle", animation.currentClip);
     }
+
+    [Fact]
+    public void WindArrowsMoveWhenTheWindPlaneComesAfterStart()
+    {
+        GameObject arrows = Make("WindArrows");
+        Renderer arrow = Make("Arrow_Wind", arrows).AddComponent<Renderer>();
+        arrow.material = new Material("Arrow_Wind");
+        arrows.AddComponent<Script_Flowing_Wind>();
+        Engine.Frame(0.03f);
+        Make("WindPlane").AddComponent<Renderer>().material = new Material("WindPlane");
+        Make("Kompass");
+        Make("Main Camera").AddComponent<Camera>().transform.position = new Vector3(0, 100, 0);
+        CameraControl.m_goTarget = Make("Target");
+        Timeline.m_bShowWind = true;
+        Engine.Frame(0.03f);
+        Engine.Frame(0.03f);
+        // The arrow is scaled to the camera's distance of 100 from the target.
+        Assert.Equal(0.125f, arrow.transform.localScale.x, 0.001f);
+    }
+
+    [Fact]
+    public void WaterTakesTheWeatherWithoutSkyboxCamera()
+    {
+        GameObject water = Make("WATER");
+        Renderer tile = Make("Tile", Make("Water_Object", water)).AddComponent<Renderer>();
+        tile.material = new Material("Tile");
+        Make("Sun").AddComponent<Light>();
+        water.AddComponent<Waterscript>();
+        Engine.Frame(0.03f);
+        Assert.Equal("Water4_Clouds", tile.sharedMaterial.name);
+    }
 }
