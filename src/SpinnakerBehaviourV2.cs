@@ -60,7 +60,6 @@ public class SpinnakerBehaviourV2 : MonoBehaviour {
 				m_fSideCheck = 0f;
 			}
 		} else if(!m_bSpinnakerDown) {
-			m_fSpinnakerDelay += Time.deltaTime;
 			if(m_fSpinnakerDelay > 3f) {
 				m_fSpinnakerDelay = 0f;
 				animation.CrossFade("Down", 0.6f);
