@@ -267,10 +267,8 @@ public class Timeline : MonoBehaviour {
 					// current leg covered, e.g. 300 left of 1000 gives 0.7 of a step, clamped at 0
 					// when the boat is farther than the leg length.
 					float dist = fStepSize * Mathf.Max(0, 1.0f - fMarkDist2/fDistToNext);
-					// Drawn in screen space rather than group space, so the 50/60 offsets of the
-					// enclosing group are added by hand; moving the group means changing these
-					// numbers too.
-					GUI.Box(new Rect(52 + fProgress, 67, dist, 16), string.Empty, m_GUISkin_Menu.customStyles[15]);	
+					// Drawn in the group's space, right after the filled steps of the bar.
+					GUI.Box(new Rect(2 + fProgress, 7, dist, 16), string.Empty, m_GUISkin_Menu.customStyles[15]);	
 				}
 				
 							
