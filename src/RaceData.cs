@@ -270,7 +270,12 @@ public class RaceData : MonoBehaviour
     m_fStartOffset = 0f;
     m_fReferenceTime = -1f;
 
-    // Clear all data vectors
+    // Release the label render textures, then clear all data vectors
+    foreach (Tracker t in m_lTrackers)
+    {
+      if (t.tLabelTexture != null)
+        t.tLabelTexture.Release();
+    }
     m_lFrames.Clear();
     m_lTrackers.Clear();
     m_lCourses.Clear();
@@ -459,10 +464,9 @@ public class RaceData : MonoBehaviour
         if (sName.Length > 0)
           m_lTrackers[i].sName = sName;
 
-        //Apply values to GUI
-        t.m_GUIEntry.m_sName = sName;
-        t.m_GUIEntry.m_sNation = sNation;
-        t.m_GUIEntry.m_eType = sType;
+        //Apply values to the listed GUI entry; its nation and flag follow in Update
+        m_lTrackers[i].m_GUIEntry.m_sName = m_lTrackers[i].sName;
+        m_lTrackers[i].m_GUIEntry.m_eType = sType;
 
         // Found tracker
         bFound = true;
@@ -2000,7 +2004,7 @@ public class RaceData : MonoBehaviour
             else
             {
               // Use total distance for same court distance line
-              bool bSmall = fDist * 0.5f > fToMark2;
+              bool bSmall = fDist * 0.5f < fToMark1;
               m_goDistance.renderer.enabled = RenderCompareToMark(v3TrackerPos2, iNextMark2 - 1, iNextMark2, (bSmall) ? -1f : fDist) &&
                                               RenderCompareToMark(v3TrackerPos1, iNextMark1, iNextMark1 - 1, (!bSmall) ? -1f : fDist);
             }
