@@ -142,6 +142,10 @@ public class Import_2
                         return false;
                     }
 				}
+				else
+				{
+					iIDX++;
+				}
 			}
 			else
 			{

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 public class Import2Tests
@@ -60,6 +61,7 @@ public class Import2Tests
         List<byte> s = new List<byte>();
         Msg(s, 0x00, BE(t0, 8));
         Msg(s, 0x01, BE(470000000, 4), BE(130000000, 4));
+        s.Add(0); // a padding byte between two messages
         Msg(s, 0x0A, Text("SADNG1M01"));
         Msg(s, 0x79, BE(2, 2), Boat(11, "AUT", "AUT1", "Anna", 1), Boat(22, "XXX", "MK1", "Pin", 3));
         Msg(s, 0x71, Mark("Start", 0, "MK1", 12, 270), Mark("Finish", 1, "MK1", -1, -1));
@@ -71,7 +73,11 @@ public class Import2Tests
 
         RaceData.ClearAllData();
         byte[] data = s.ToArray();
-        Assert.True(new Import_2().GetData(ref data));
+        Import_2 parser = new Import_2();
+        Task<bool> read = Task.Run(() => parser.GetData(ref data));
+        if (!read.Wait(5000))
+            parser.Stop(); // ends a read loop that hangs
+        Assert.True(read.IsCompletedSuccessfully && read.Result);
 
         Assert.Equal("SADNG1M01", Field(typeof(RaceData), "m_sRSC"));
 
