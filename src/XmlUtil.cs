@@ -34,9 +34,9 @@ public class XmlUtil
 
 		List<SailingEvent> eventList = new List<SailingEvent>();
 
-		// Only the first child of the document is scanned, so the root element must come first,
-		// with no XML declaration before it.
-		XmlNode xmlN = xmlDoc.FirstChild;
+		// Only the root element of the document is scanned; an XML declaration or comment before it
+		// is passed over.
+		XmlNode xmlN = xmlDoc.DocumentElement;
 		foreach(XmlNode event_node in xmlN.ChildNodes)
 		{
 			//start point event xml
@@ -112,7 +112,7 @@ public class XmlUtil
 
 		List<BoatDefinition> boatList = new List<BoatDefinition>();
 		
-		XmlNode xmlN = xmlDoc.FirstChild;
+		XmlNode xmlN = xmlDoc.DocumentElement;
 		foreach(XmlNode boat_node in xmlN.ChildNodes)
 		{								
 			if(boat_node.Name.Equals("boat"))
@@ -220,8 +220,8 @@ public class XmlUtil
 			throw e;
 		}
 		
-		// The same first-child rule as the event list applies here.
-		XmlNode xmlN = xmlDoc.FirstChild;
+		// The same root-element rule as the event list applies here.
+		XmlNode xmlN = xmlDoc.DocumentElement;
 		foreach(XmlNode event_nodes in xmlN.ChildNodes)
 		{			
 			// landscape 

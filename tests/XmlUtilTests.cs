@@ -3,11 +3,14 @@ using Xunit;
 
 public class XmlUtilTests
 {
+    // Server files may begin with the standard XML declaration.
+    const string Declaration = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n";
+
     [Fact]
     public void EventListSkipsIncompleteEvents()
     {
         List<SailingEvent> events = XmlUtil.ParseEventListXml(
-            "<events>" +
+            Declaration + "<events>" +
             "<event id=\"12\" name=\"Alpine Lake Regatta\" code=\"ALR26\" location=\"Lakeside\" start=\"2026-12-14\" end=\"2026-12-20\" file=\"events/alr26.xml\" country=\"aut\"/>" +
             "<event id=\"13\" name=\"Six attributes\" location=\"Portside\" start=\"2026-11-02\" end=\"2026-11-08\" file=\"events/hc26.xml\"/>" +
             "<event id=\"14\" name=\"No country\" code=\"CS26\" location=\"Seaview\" start=\"2026-10-05\" end=\"2026-10-11\" file=\"events/cs26.xml\"/>" +
@@ -23,7 +26,7 @@ public class XmlUtilTests
     public void BoatListKeepsTheObjectListOfBoatFilesAndDropsBoatsWithoutFiles()
     {
         List<BoatDefinition> boats = XmlUtil.ParseBoatListXml(
-            "<boats><boat id=\"dinghy\"><files>" +
+            Declaration + "<boats><boat id=\"dinghy\"><files>" +
             "<file name=\"dinghy.unity3d\" version=\"3\" type=\"boat\" height=\"6\" length=\"4\"><object name=\"Boat\"/><object name=\"Sailor\"/></file>" +
             "<file name=\"dinghy_layout.unity3d\" version=\"1\" type=\"layout\"><object name=\"Layout\"/></file>" +
             "</files></boat>" +
@@ -40,7 +43,7 @@ public class XmlUtilTests
     public void EventConfigGivesLandscapeLabelAndClasses()
     {
         SailingEvent e = XmlUtil.ParseEventConfigXml(new SailingEvent(12, "A", "C", "L", "aut", "2026-12-14", "2026-12-20", "f.xml"),
-            "<event><landscape file=\"lake.unity3d\" version=\"2\"/><label file=\"labels.unity3d\" version=\"1\"/><boatlist>" +
+            Declaration + "<event><landscape file=\"lake.unity3d\" version=\"2\"/><label file=\"labels.unity3d\" version=\"1\"/><boatlist>" +
             "<description rsc=\"dng1\" name=\"Dinghy\" boatid=\"dinghy\" type=\"Competitor\"/>" +
             "<description rsc=\"SACB_B\" name=\"Buoy\" boatid=\"buoy\" type=\"Buoy\"/>" +
             "<description name=\"no rsc\" boatid=\"rib\" type=\"Jury\"/>" +
