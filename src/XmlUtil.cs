@@ -133,13 +133,15 @@ public class XmlUtil
 					{
 						//files
 						XmlNode files_node = boat_node.FirstChild;
-						// The files are read from the boat's first child node, whatever its name.
+						// The files are read from the boat's first child node, whatever its name. A boat
+						// without child nodes has no files and is left out.
+						if(files_node == null) continue;
 						foreach(XmlNode bf_node in files_node.ChildNodes)
 						{
 							XmlAttributeCollection attrCollection = bf_node.Attributes;
 							// File nodes need at least three attributes; text or comment nodes
 							// have none and are skipped.
-							if(attrCollection.Count > 2)
+							if(attrCollection != null && attrCollection.Count > 2)
 							{
 								string name = null;
 								string version = null;
@@ -178,7 +180,7 @@ public class XmlUtil
 									{
 										foreach (XmlNode obj_nodes in bf_node.ChildNodes)
 										{
-											if(obj_nodes.Attributes["name"] != null)
+											if(obj_nodes.Attributes != null && obj_nodes.Attributes["name"] != null)
 											{
 												bf.ObjectList.Add(obj_nodes.Attributes["name"].Value);
 											}

@@ -26,8 +26,8 @@ public class XmlUtilTests
     public void BoatListKeepsTheObjectListOfBoatFilesAndDropsBoatsWithoutFiles()
     {
         List<BoatDefinition> boats = XmlUtil.ParseBoatListXml(
-            Declaration + "<boats><boat id=\"dinghy\"><files>" +
-            "<file name=\"dinghy.unity3d\" version=\"3\" type=\"boat\" height=\"6\" length=\"4\"><object name=\"Boat\"/><object name=\"Sailor\"/></file>" +
+            Declaration + "<boats><boat id=\"empty\"/><boat id=\"dinghy\"><files><!-- hull and crew -->" +
+            "<file name=\"dinghy.unity3d\" version=\"3\" type=\"boat\" height=\"6\" length=\"4\"><object name=\"Boat\"/><!-- crew --><object name=\"Sailor\"/></file>" +
             "<file name=\"dinghy_layout.unity3d\" version=\"1\" type=\"layout\"><object name=\"Layout\"/></file>" +
             "</files></boat>" +
             "<boat id=\"nofile\"><files><file name=\"x.unity3d\" type=\"boat\"/></files></boat></boats>");
