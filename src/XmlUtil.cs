@@ -168,11 +168,10 @@ public class XmlUtil
 								if(name != null && version != null)
 								{
 									BoatFile bf = new BoatFile(name,version,BoatFile.GetTypeFromString(type),id);
-									// float.Parse uses the current culture and throws on bad
-									// input, so "1.5" can fail where the decimal separator is a
-									// comma.
-									if(height != null) bf.Height = float.Parse(height);
-									if(length != null) bf.Length = float.Parse(length);
+									// The server writes dot decimals whatever the device's culture;
+									// float.Parse throws on bad input.
+									if(height != null) bf.Height = float.Parse(height, System.Globalization.CultureInfo.InvariantCulture);
+									if(length != null) bf.Length = float.Parse(length, System.Globalization.CultureInfo.InvariantCulture);
 
 									// Boat files carry the object list, taken from the name
 									// attribute of each child node.

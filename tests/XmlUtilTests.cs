@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using Xunit;
 
 public class XmlUtilTests
@@ -25,17 +26,20 @@ public class XmlUtilTests
     [Fact]
     public void BoatListKeepsTheObjectListOfBoatFilesAndDropsBoatsWithoutFiles()
     {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a device whose decimal separator is a comma
         List<BoatDefinition> boats = XmlUtil.ParseBoatListXml(
             Declaration + "<boats><boat id=\"empty\"/><boat id=\"dinghy\"><files><!-- hull and crew -->" +
-            "<file name=\"dinghy.unity3d\" version=\"3\" type=\"boat\" height=\"6\" length=\"4\"><object name=\"Boat\"/><!-- crew --><object name=\"Sailor\"/></file>" +
+            "<file name=\"dinghy.unity3d\" version=\"3\" type=\"boat\" height=\"6.5\" length=\"4\"><object name=\"Boat\"/><!-- crew --><object name=\"Sailor\"/></file>" +
             "<file name=\"dinghy_layout.unity3d\" version=\"1\" type=\"layout\"><object name=\"Layout\"/></file>" +
             "</files></boat>" +
             "<boat id=\"nofile\"><files><file name=\"x.unity3d\" type=\"boat\"/></files></boat></boats>");
+        CultureInfo.CurrentCulture = culture;
         BoatDefinition boat = Assert.Single(boats);
         Assert.Equal("dinghy", boat.ID);
         Assert.Equal(new[] { "Boat", "Sailor" }, boat.Files[0].ObjectList);
         Assert.Equal(BoatFile.BoatFileType.Boat, boat.Files[0].FileType);
-        Assert.Equal(6f, boat.Files[0].Height);
+        Assert.Equal(6.5f, boat.Files[0].Height);
         Assert.Empty(boat.Files[1].ObjectList);
     }
 
