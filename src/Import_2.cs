@@ -742,7 +742,7 @@ public class Import_2
 
                 // 255 never becomes the next mark from an unset state. Otherwise the next mark
                 // only increases.
-                if ((m_iNextMark == 0 && m_iNextMarkTemp != 255) || m_iNextMarkTemp > m_iNextMark)
+                if ((m_iNextMark == 0 && m_iNextMarkTemp != 255) || (m_iNextMark != 0 && m_iNextMarkTemp > m_iNextMark))
                 {
                     m_iNextMark = m_iNextMarkTemp;
                 }

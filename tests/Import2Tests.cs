@@ -65,10 +65,11 @@ public class Import2Tests
         Msg(s, 0x0A, Text("SADNG1M01"));
         Msg(s, 0x79, BE(2, 2), Boat(11, "AUT", "AUT1", "Anna", 1), Boat(22, "XXX", "MK1", "Pin", 3));
         Msg(s, 0x71, Mark("Start", 0, "MK1", 12, 270), Mark("Finish", 1, "MK1", -1, -1));
-        // Frame: race time 30 s, no start time, running, 500 m to mark, cloudy, humidity 60, 21 degrees, flag P, next mark 1.
-        Msg(s, 0x7A, B(0), BE(30, 3), BE(0, 3), BE(0, 3), B(2), BE(500, 2), B(186), BE(60, 2), BE(21, 2), B(0, 0, 41, 0), BE(1, 2));
+        // Frame: race time 30 s, no start time, running, 500 m to mark, cloudy, humidity 60, 21 degrees, flag P, next mark 255 (not known yet).
+        Msg(s, 0x7A, B(0), BE(30, 3), BE(0, 3), BE(0, 3), B(2), BE(500, 2), B(186), BE(60, 2), BE(21, 2), B(0, 0, 41, 0), BE(255, 2));
         Msg(s, 0x7C, BE(1, 2), Tracker(11, 470010000, 130010000, 55, 1));
         Msg(s, 0x00, BE(t0 + 1000, 8));
+        Msg(s, 0x7A, B(0), BE(31, 3), BE(0, 3), BE(0, 3), B(2), BE(500, 2), B(186), BE(60, 2), BE(21, 2), B(0, 0, 41, 0), BE(1, 2));
         Msg(s, 0x7C, BE(1, 2), Tracker(11, 470020000, 130020000, 60, 1));
 
         RaceData.ClearAllData();
@@ -93,10 +94,12 @@ public class Import2Tests
         string weather = null;
         Assert.True(RaceData.GetCurrentFrame(ref time, ref raceTime, ref status, ref distance, ref nextMark, ref windDir, ref windSpeed,
             ref temperature, ref humidity, ref weather, ref refLat, ref refLon));
-        Assert.Equal(new object[] { 30f, 2, 500f, 1, 270f, 12f, 21, 60, "Cloudy", 47f, 13f },
+        Assert.Equal(new object[] { 30f, 2, 500f, 0, 270f, 12f, 21, 60, "Cloudy", 47f, 13f },
             new object[] { raceTime, status, distance, nextMark, windDir, windSpeed, temperature, humidity, weather, refLat, refLon });
         Assert.Equal(WeatherType.Cloudy, GlobalData.m_eCurrentWeather);
-        Assert.Equal(RaceData.RaceFlag.P, Field(((IList)Field(typeof(RaceData), "m_lFrames"))[0], "eFlag"));
+        IList frames = (IList)Field(typeof(RaceData), "m_lFrames");
+        Assert.Equal(RaceData.RaceFlag.P, Field(frames[0], "eFlag"));
+        Assert.Equal(new object[] { 0, 1 }, new[] { Field(frames[0], "iNextMark"), Field(frames[1], "iNextMark") });
 
         IList trackers = (IList)Field(typeof(RaceData), "m_lTrackers");
         Assert.Equal(new object[] { "AUT1", "AUT", "Anna", RaceData.TrackerType.Competitor, "MK1", RaceData.TrackerType.Buoy },
