@@ -670,8 +670,9 @@ public class Import_2
     }
     
     /// <summary>
-    /// Boat positions. At most one frame per stream second is written to RaceData, and later
-    /// tracker messages in the same second are skipped.
+    /// Boat positions. At most one frame per stream second is written to RaceData: AddFrame drops a
+    /// second frame for the same second, so later tracker messages in that second write their boats
+    /// into its frame.
     /// </summary>
     private bool Parse_Trackers(ref byte[] data, ref int idx)
     {
