@@ -307,7 +307,7 @@ using SimpleJSON;
                 // LABEL
                 DownloadLabels(m_pCurrentEvent.LabelFile.FileName, int.Parse(m_pCurrentEvent.LabelFile.Version));
             }
-            catch (XmlException ex)
+            catch (Exception ex)
             {
                 Messenger<string>.Broadcast("event config error", "Error while parsing event config!");
                 DebugUtil.LogError("error while parsing event xml file: " + ex.Message);
