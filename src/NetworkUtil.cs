@@ -560,6 +560,11 @@ using SimpleJSON;
         
         DebugUtil.Log("load replay from " + fileUrl);
 
+        if (m_WWWReplayFile != null)
+        {
+            m_WWWReplayFile.Dispose();
+            m_WWWReplayFile = null;
+        }
         m_WWWReplayFile = new WWW(fileUrl);
 
         return true;
