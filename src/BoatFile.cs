@@ -91,6 +91,8 @@ public class BoatFile
 					m_loObjects.Add(o);
 				}
 			}
+			// The loaded objects stay; the bundle is released so that it can be loaded again.
+			wwwBoat.assetBundle.Unload(false);
 
 			// All-or-nothing: if any named object is missing, the partial list is discarded and
 			// the file stays unloaded.
