@@ -142,6 +142,10 @@ public class Import_2
                         return false;
                     }
 				}
+				else
+				{
+					iIDX++;
+				}
 			}
 			else
 			{
@@ -666,8 +670,9 @@ public class Import_2
     }
     
     /// <summary>
-    /// Boat positions. At most one frame per stream second is written to RaceData, and later
-    /// tracker messages in the same second are skipped.
+    /// Boat positions. At most one frame per stream second is written to RaceData: AddFrame drops a
+    /// second frame for the same second, so later tracker messages in that second write their boats
+    /// into its frame.
     /// </summary>
     private bool Parse_Trackers(ref byte[] data, ref int idx)
     {
@@ -738,7 +743,7 @@ public class Import_2
 
                 // 255 never becomes the next mark from an unset state. Otherwise the next mark
                 // only increases.
-                if ((m_iNextMark == 0 && m_iNextMarkTemp != 255) || m_iNextMarkTemp > m_iNextMark)
+                if ((m_iNextMark == 0 && m_iNextMarkTemp != 255) || (m_iNextMark != 0 && m_iNextMarkTemp > m_iNextMark))
                 {
                     m_iNextMark = m_iNextMarkTemp;
                 }

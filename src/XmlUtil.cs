@@ -34,9 +34,9 @@ public class XmlUtil
 
 		List<SailingEvent> eventList = new List<SailingEvent>();
 
-		// Only the first child of the document is scanned, so the root element must come first,
-		// with no XML declaration before it.
-		XmlNode xmlN = xmlDoc.FirstChild;
+		// Only the root element of the document is scanned; an XML declaration or comment before it
+		// is passed over.
+		XmlNode xmlN = xmlDoc.DocumentElement;
 		foreach(XmlNode event_node in xmlN.ChildNodes)
 		{
 			//start point event xml
@@ -112,7 +112,7 @@ public class XmlUtil
 
 		List<BoatDefinition> boatList = new List<BoatDefinition>();
 		
-		XmlNode xmlN = xmlDoc.FirstChild;
+		XmlNode xmlN = xmlDoc.DocumentElement;
 		foreach(XmlNode boat_node in xmlN.ChildNodes)
 		{								
 			if(boat_node.Name.Equals("boat"))
@@ -133,13 +133,15 @@ public class XmlUtil
 					{
 						//files
 						XmlNode files_node = boat_node.FirstChild;
-						// The files are read from the boat's first child node, whatever its name.
+						// The files are read from the boat's first child node, whatever its name. A boat
+						// without child nodes has no files and is left out.
+						if(files_node == null) continue;
 						foreach(XmlNode bf_node in files_node.ChildNodes)
 						{
 							XmlAttributeCollection attrCollection = bf_node.Attributes;
 							// File nodes need at least three attributes; text or comment nodes
 							// have none and are skipped.
-							if(attrCollection.Count > 2)
+							if(attrCollection != null && attrCollection.Count > 2)
 							{
 								string name = null;
 								string version = null;
@@ -166,11 +168,10 @@ public class XmlUtil
 								if(name != null && version != null)
 								{
 									BoatFile bf = new BoatFile(name,version,BoatFile.GetTypeFromString(type),id);
-									// float.Parse uses the current culture and throws on bad
-									// input, so "1.5" can fail where the decimal separator is a
-									// comma.
-									if(height != null) bf.Height = float.Parse(height);
-									if(length != null) bf.Length = float.Parse(length);
+									// The server writes dot decimals whatever the device's culture;
+									// float.Parse throws on bad input.
+									if(height != null) bf.Height = float.Parse(height, System.Globalization.CultureInfo.InvariantCulture);
+									if(length != null) bf.Length = float.Parse(length, System.Globalization.CultureInfo.InvariantCulture);
 
 									// Boat files carry the object list, taken from the name
 									// attribute of each child node.
@@ -178,7 +179,7 @@ public class XmlUtil
 									{
 										foreach (XmlNode obj_nodes in bf_node.ChildNodes)
 										{
-											if(obj_nodes.Attributes["name"] != null)
+											if(obj_nodes.Attributes != null && obj_nodes.Attributes["name"] != null)
 											{
 												bf.ObjectList.Add(obj_nodes.Attributes["name"].Value);
 											}
@@ -220,8 +221,8 @@ public class XmlUtil
 			throw e;
 		}
 		
-		// The same first-child rule as the event list applies here.
-		XmlNode xmlN = xmlDoc.FirstChild;
+		// The same root-element rule as the event list applies here.
+		XmlNode xmlN = xmlDoc.DocumentElement;
 		foreach(XmlNode event_nodes in xmlN.ChildNodes)
 		{			
 			// landscape 
