@@ -215,11 +215,15 @@ public class MainGUI : MonoBehaviour
                 m_cbClass.listContent = m_gcClass;
 
                 // Uses m_FilteredRaceList, which is only assigned in ShowRaceSelectionStage;
-                // before the first filter pass it is still null when an event already has races.
-                m_iRaceScrollEndIndex = m_FilteredRaceList.Count;
-                // Each race row is 75 units tall; 20 filtered races give a 1500-unit scroll
-                // height.
-                m_iRaceScrollViewHeight = m_FilteredRaceList.Count * 75;
+                // before the first filter pass it is still null when an event already has races,
+                // and the scroll values wait for that pass.
+                if (m_FilteredRaceList != null)
+                {
+                    m_iRaceScrollEndIndex = m_FilteredRaceList.Count;
+                    // Each race row is 75 units tall; 20 filtered races give a 1500-unit scroll
+                    // height.
+                    m_iRaceScrollViewHeight = m_FilteredRaceList.Count * 75;
+                }
             }
         }
 

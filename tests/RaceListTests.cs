@@ -188,6 +188,17 @@ public class RaceListTests
     }
 
     [Fact]
+    public void BackKeyLeavesAnEventWhoseRacesCameButNotItsConfig()
+    {
+        using Harness h = new Harness(x => File.Delete(x.Res("events/alr26.xml")));
+        h.Click("Alpine Lake Regatta");
+        h.WaitFor("Error while downloading event config!");
+        h.WaitFor(s => h.Log.Any(l => l.Contains("OnChannelDataChange")), 30, "the races");
+        h.Send("key Escape");
+        h.WaitFor("recent events", 10);
+    }
+
+    [Fact]
     public void BackReturnsToTheEventListAndAnotherEventShowsItsRaces()
     {
         using Harness h = Open();
