@@ -456,9 +456,9 @@ public class MainGUI : MonoBehaviour
                                         
                 }
             }
-            // Disables the stage back button from the next frame on while the connection is lost.
-            // Nothing in this class sets m_bGuiEnabled back to true.
-            m_bGuiEnabled = false;
+            // Disables the stage back button from the next frame on while the connection is lost,
+            // and enables it again in the pass that finds the connection back.
+            m_bGuiEnabled = !m_bSocketIOConnectionLost;
         }
         else
         {

@@ -47,7 +47,7 @@ public class SlipTests
     [Fact]
     public void FailedReconnectShowsTheErrorAgainAndReconnectOnceBackRestores()
     {
-        using var h = new Harness();
+        using var h = new Harness(x => File.Delete(x.Res("events/alr26.xml")));
         h.WaitFor("recent events");
         h.StopServer();
         h.Click("reconnect", 60);
@@ -55,5 +55,10 @@ public class SlipTests
         h.StartServer();
         h.Click("reconnect");
         h.WaitFor(s => Has(s, "recent events") && !Has(s, "Lost connection to sailing server!") && !Has(s, "reconnect"), 30, "connection back");
+        // An event that stays on its error still lets the user go back.
+        h.Click("Alpine Lake Regatta");
+        h.WaitFor("Error while downloading event config!");
+        h.Click("back");
+        h.WaitFor("recent events", 10);
     }
 }
