@@ -193,10 +193,13 @@ public class DatePicker
              
             // The grid starts below the 70 header plus the 40 weekday row.
             calendarRect.y += 110f; 
-            Int32 iSelectedItemIndex = GUI.SelectionGrid(calendarRect, this.m_iSelectedItemIndex, this.m_lDaysGUIContent.ToArray(), 7, this.m_gsListStyle); 
+            // The grid marks the selected day only in the month that holds it, so in another month
+            // the cell at the same position can be picked.
+            Int32 iShownItemIndex = (this.m_iSelectedItemIndex > -1 && this.m_dtSelectedDate.Month == this.m_dtCurrentDate.Month && this.m_dtSelectedDate.Year == this.m_dtCurrentDate.Year) ? this.m_iSelectedItemIndex : -1; 
+            Int32 iSelectedItemIndex = GUI.SelectionGrid(calendarRect, iShownItemIndex, this.m_lDaysGUIContent.ToArray(), 7, this.m_gsListStyle); 
             // SelectionGrid returns the same index when nothing was clicked, so only a changed
             // index counts as a pick.
-            if(iSelectedItemIndex != this.m_iSelectedItemIndex) //Check for changes. 
+            if(iSelectedItemIndex != iShownItemIndex) //Check for changes. 
             { 
                 // Picks are accepted only inside the displayed month and year. Leading cells from
                 // the previous month are ignored.

@@ -123,6 +123,12 @@ public class RaceListTests
         h.WaitFor("December 2026");
         h.Click("16");
         Assert.Equal(new[] { 103, 104 }, Rids(h.WaitFor(s => Rids(s).Length == 2)).OrderBy(r => r));
+        // January 13th sits at the grid position of December 16th.
+        ClickAt(h, 1380, 170);
+        h.Click(">");
+        h.WaitFor("January 2027");
+        h.Click("13");
+        Assert.Empty(Rids(h.WaitFor("No competitions available!")));
         ClickAt(h, 1520, 170);
         Assert.Equal(all, Rids(h.WaitFor(s => Rids(s).Length == all.Length)).OrderBy(r => r));
     }
