@@ -313,10 +313,8 @@ public class MainGUI : MonoBehaviour
                     case GUIStage.RaceSelectionStage:
                         if (!m_RaceListRect.Contains(Vector2.Scale(v2TouchPos, m_v2GUIScaleInverse)))
                         {
-                            // The view height used here (750/950) differs from the 675/875 used
-                            // for the race list everywhere else, so the scroll limit is 75 units
-                            // larger on this path only.
-                            m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2RaceScrollPosition.y, Time.deltaTime, m_iRaceScrollViewHeight - (m_bUse16_10 ? 750 : 950));
+                            // The same view height (675/875) as the race list's scroll view.
+                            m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2RaceScrollPosition.y, Time.deltaTime, m_iRaceScrollViewHeight - (m_bUse16_10 ? 675 : 875));
                         }
                         break;
                 }
