@@ -215,11 +215,15 @@ public class MainGUI : MonoBehaviour
                 m_cbClass.listContent = m_gcClass;
 
                 // Uses m_FilteredRaceList, which is only assigned in ShowRaceSelectionStage;
-                // before the first filter pass it is still null when an event already has races.
-                m_iRaceScrollEndIndex = m_FilteredRaceList.Count;
-                // Each race row is 75 units tall; 20 filtered races give a 1500-unit scroll
-                // height.
-                m_iRaceScrollViewHeight = m_FilteredRaceList.Count * 75;
+                // before the first filter pass it is still null when an event already has races,
+                // and the scroll values wait for that pass.
+                if (m_FilteredRaceList != null)
+                {
+                    m_iRaceScrollEndIndex = m_FilteredRaceList.Count;
+                    // Each race row is 75 units tall; 20 filtered races give a 1500-unit scroll
+                    // height.
+                    m_iRaceScrollViewHeight = m_FilteredRaceList.Count * 75;
+                }
             }
         }
 
@@ -309,10 +313,8 @@ public class MainGUI : MonoBehaviour
                     case GUIStage.RaceSelectionStage:
                         if (!m_RaceListRect.Contains(Vector2.Scale(v2TouchPos, m_v2GUIScaleInverse)))
                         {
-                            // The view height used here (750/950) differs from the 675/875 used
-                            // for the race list everywhere else, so the scroll limit is 75 units
-                            // larger on this path only.
-                            m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2RaceScrollPosition.y, Time.deltaTime, m_iRaceScrollViewHeight - (m_bUse16_10 ? 750 : 950));
+                            // The same view height (675/875) as the race list's scroll view.
+                            m_TouchControl.MoveList(ref m_fTouchDeltaY, ref m_v2RaceScrollPosition.y, Time.deltaTime, m_iRaceScrollViewHeight - (m_bUse16_10 ? 675 : 875));
                         }
                         break;
                 }
@@ -452,9 +454,9 @@ public class MainGUI : MonoBehaviour
                                         
                 }
             }
-            // Disables the stage back button from the next frame on while the connection is lost.
-            // Nothing in this class sets m_bGuiEnabled back to true.
-            m_bGuiEnabled = false;
+            // Disables the stage back button from the next frame on while the connection is lost,
+            // and enables it again in the pass that finds the connection back.
+            m_bGuiEnabled = !m_bSocketIOConnectionLost;
         }
         else
         {
