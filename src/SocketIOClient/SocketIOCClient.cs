@@ -57,6 +57,7 @@ namespace SocketIOClient
 		private long			m_lLimitTimeout;
 		private bool			m_bThreadRunning	= false;
 		private bool			m_bStopThread		= false;
+		private Thread			m_ReceivingThread;
 		private Dictionary<int, IOAcknowledge> m_DicAcknowledgements;
 
 		/// <summary>Instantiates the client.</summary>
@@ -159,8 +160,8 @@ namespace SocketIOClient
 					// so that it does not start from an old timeout and connect again.
 					m_bThreadRunning = false;
 					m_bStopThread = false;
-					Thread newThread = new Thread(new ThreadStart(ReceivingThread));
-					newThread.Start();
+					m_ReceivingThread = new Thread(new ThreadStart(ReceivingThread));
+					m_ReceivingThread.Start();
 				}
 				else
 				{
@@ -193,8 +194,8 @@ namespace SocketIOClient
 			if(m_eTCPStatus == TCPStatus.CONNECTED)
 			{
 				m_bStopThread = true;
-				while(m_bThreadRunning)
-				{ // Waiting for thread to close.
+				while(m_bThreadRunning && Thread.CurrentThread != m_ReceivingThread)
+				{ // Waiting for thread to close, unless it is the receiving thread itself (the server's disconnect packet); it ends after this message.
 					Thread.Sleep(0x01); 
 				}
 

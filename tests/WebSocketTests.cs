@@ -1,0 +1,64 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using SocketIOClient;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The live connection's lower layers: websocket frames, the TCP client and the socket.io client, each against a loopback peer.</summary>
+public class WebSocketTests
+{
+    // One unmasked frame with FIN set, as a server sends it.
+    static byte[] Frame(string text)
+    {
+        byte[] p = Encoding.UTF8.GetBytes(text);
+        byte[] f = new byte[p.Length + 2];
+        f[0] = 0x81;
+        f[1] = (byte)p.Length;
+        p.CopyTo(f, 2);
+        return f;
+    }
+
+    // Reads a request of the socket.io client, up to its empty line.
+    static void ReadHead(Stream s)
+    {
+        string head = string.Empty;
+        while (!head.EndsWith("\n\n"))
+            head += (char)s.ReadByte();
+    }
+
+    static void Write(Stream s, string text) => s.Write(Encoding.ASCII.GetBytes(text));
+
+    [Fact]
+    public void TheServersDisconnectPacketClosesTheConnection()
+    {
+        NodeJSClient.GetInstance("SAXT_PROD");
+        GameObject go = new GameObject("Node");
+        go.AddComponent<NodeCommunicator>();    // the client's Disconnect marks its channels not ready
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 80);
+        listener.Start();
+        try
+        {
+            new SocketIOCClient().StartConnection("127.0.0.1");
+            using TcpClient server = listener.AcceptTcpClient();
+            NetworkStream s = server.GetStream();
+            s.ReadTimeout = 10000;
+            ReadHead(s);
+            Write(s, "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n13\r\nabc:60:60:websocket\r\n0\r\n\r\n");
+            ReadHead(s);
+            Write(s, "HTTP/1.1 101 Switching Protocols\r\n\r\n");
+            s.Write(Frame("1::"));
+            s.Write(Frame("0::"));
+            // Heartbeats may come first; then the client closes its side (a read past the timeout throws).
+            byte[] b = new byte[256];
+            while (s.Read(b) > 0) { }
+        }
+        finally
+        {
+            listener.Stop();
+            Object.Destroy(go);
+            Engine.Frame(0f);
+        }
+    }
+}
