@@ -274,7 +274,8 @@ namespace SocketIOClient
 		{
 			m_bThreadRunning = true;
 			
-			// Within the thread always cycle, only option to stop the thread is to set the m_bStopThread to true
+			// Within the thread always cycle, only option to stop the thread is to set the m_bStopThread to true,
+			// or a reconnect, which starts a receiving thread of its own
 			while(false == m_bStopThread)
 			{
 				bool bRC = false;
@@ -285,6 +286,7 @@ namespace SocketIOClient
 				{
 					Thread newThread = new Thread(new ThreadStart(Connect));
 					newThread.Start();
+					break;
 				}
 
 				// Depending on connection status do different things
