@@ -373,7 +373,8 @@ public class NodeCommunicator : MonoBehaviour {
                             m_iScheduleUpdateTargetSync = targetSync;
                             m_bDownloadScheduleUpdateData = true;
                         }
-                        else if (!m_bUpdateRunning) {
+                        else {
+                            // Taken also while an update download runs; Update then queues the target.
                             m_CurrentChannel = channel;
                             m_iUpdateTargetSync = targetSync;
                             m_bDownloadUpdateData = true;

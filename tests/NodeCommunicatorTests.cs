@@ -105,7 +105,9 @@ public class NodeCommunicatorTests : IDisposable
         Assert.Equal(new[] { 0 }, cache.Keys);
         c.m_iCurrentVersion = 1; // version 1 counts as applied but is not cached
         Thread.Sleep(3000);
-        Push(c, 3);
+        Push(c, 2);
+        Engine.Frame(0.03f);
+        Push(c, 3); // arrives while version 2 downloads
         Run(() => cache.Count == 4, "versions 0 to 3 cached");
         Assert.Equal(new[] { 0, 1, 2, 3 }, cache.Keys);
     }
