@@ -24,7 +24,7 @@ public class NodeCommunicator : MonoBehaviour {
 
     private NodeChannel m_CurrentChannel;
     private NodeChannel m_CurrentScheduleChannel;
-    private NodeChannel.ChannelEventType m_CurrentChannelEvent;
+    private List<KeyValuePair<NodeChannel, NodeChannel.ChannelEventType>> m_lChannelsToInit;
     private int m_iUpdateTargetSync;
     private int m_iScheduleUpdateTargetSync;
 
@@ -49,6 +49,7 @@ public class NodeCommunicator : MonoBehaviour {
         m_Communicator = this;
         m_dicInitChannels = new Dictionary<string, HashSet<NodeChannel>>();
         m_dicEstablishedChannels = new Dictionary<string, Dictionary<string, NodeChannel>>();
+        m_lChannelsToInit = new List<KeyValuePair<NodeChannel, NodeChannel.ChannelEventType>>();
         m_bConnectionEstablished = false;
         m_bDownloadInitData = false;
         m_bDownloadUpdateData = false;
@@ -63,10 +64,16 @@ public class NodeCommunicator : MonoBehaviour {
 
     void Update() {
 
-        // Init downloads start on the frame after InitChannel sets the flag; DownloadInitData
-        // clears the flag first, so each request starts one coroutine.
+        // Init downloads start on the frames after InitChannel queues them, one a frame in the order
+        // asked; DownloadInitData clears the flag once the queue is empty, so each request starts one
+        // coroutine.
         if (m_bDownloadInitData) {
-            m_CurrentInitCoroutine = StartCoroutine(DownloadInitData(m_CurrentChannel, m_CurrentChannelEvent));
+            KeyValuePair<NodeChannel, NodeChannel.ChannelEventType> init;
+            lock (m_lChannelsToInit) {
+                init = m_lChannelsToInit[0];
+                m_lChannelsToInit.RemoveAt(0);
+            }
+            m_CurrentInitCoroutine = StartCoroutine(DownloadInitData(init.Key, init.Value));
         }
 
         if (m_bDownloadUpdateData && !m_bDownloadInitData && !m_bDownloadError) {
@@ -267,19 +274,26 @@ public class NodeCommunicator : MonoBehaviour {
     }
 
 
+    /// <summary>
+    /// Requests are queued, so that neither a second request nor a live update push before the next
+    /// frame replaces one that has not started; acknowledgements and pushes call this from the socket
+    /// thread.
+    /// </summary>
     public void InitChannel(NodeChannel channel, NodeChannel.ChannelEventType type) {
-        m_CurrentChannel = channel;
-        m_CurrentChannelEvent = type;
-        m_bDownloadInitData = true;
+        lock (m_lChannelsToInit) {
+            m_lChannelsToInit.Add(new KeyValuePair<NodeChannel, NodeChannel.ChannelEventType>(channel, type));
+            m_bDownloadInitData = true;
+        }
     }
 
 
     /// <summary>
-    /// A failed download sets the flag again, so the init request is retried on a later frame with
-    /// no limit.
+    /// A failed download queues the request again, so it is retried on a later frame with no limit.
     /// </summary>
     private IEnumerator DownloadInitData(NodeChannel channel, NodeChannel.ChannelEventType type) {
-        m_bDownloadInitData = false;
+        lock (m_lChannelsToInit) {
+            m_bDownloadInitData = m_lChannelsToInit.Count > 0;
+        }
 
         if (channel != null) {
 
@@ -291,7 +305,7 @@ public class NodeCommunicator : MonoBehaviour {
 
             if (!string.IsNullOrEmpty(initData.error)) {
                 DebugUtil.Log("error while downloading init / rejoin data for channel " + channel.m_sAppName + "|" + channel.m_sChannelName + ": " + initData.error);
-                m_bDownloadInitData = true;
+                InitChannel(channel, type);
             }
             else {
                 JSONNode jsonData = JSON.Parse(initData.text);
@@ -354,7 +368,8 @@ public class NodeCommunicator : MonoBehaviour {
                 //update saved channel
                 NodeChannel channel = m_dicEstablishedChannels[channelData[0]][channelData[1]];
                 DebugUtil.Log("saved channel: " + channel.m_sAppName + " " + channel.m_sChannelName);
-                DebugUtil.Log("current channel: " + m_CurrentChannel.m_sAppName + " " + m_CurrentChannel.m_sChannelName);
+                // The current channel is the live update channel; it stays null until a race push is taken.
+                DebugUtil.Log("current channel: " + (m_CurrentChannel != null ? m_CurrentChannel.m_sAppName + " " + m_CurrentChannel.m_sChannelName : "none"));
                 // Only the race channel for the current competition is downloaded incrementally;
                 // other race channels only record the version, and their data is not fetched.
                 if ((GlobalData.m_Race != null && channel.m_sChannelName.Equals(GlobalData.m_Race.CompetitionProperties.Code + "_json")) || channel.m_Type == NodeChannel.ChannelType.Course || channel.m_Type == NodeChannel.ChannelType.Event) {

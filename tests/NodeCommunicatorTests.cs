@@ -56,16 +56,36 @@ public class NodeCommunicatorTests : IDisposable
     // What the server's joinWithSync acknowledgement does, then frames until the init data is in.
     void Ack(NodeChannel c, Ev type, int sync)
     {
-        c.GetAcknowledgement(type).ack("{\"ACK\":[{\"cachePath\":\"http://static.sailing-data.example/nodejs/cache\",\"currentSync\":" + sync + "}]}");
+        AckOnly(c, type, sync);
         Run(Idle, "init of " + c.m_sChannelName);
     }
 
-    NodeChannel Join(string app, string name, Type type, int sync)
+    static void AckOnly(NodeChannel c, Ev type, int sync) => c.GetAcknowledgement(type).ack("{\"ACK\":[{\"cachePath\":\"http://static.sailing-data.example/nodejs/cache\",\"currentSync\":" + sync + "}]}");
+
+    static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++)
+            Engine.Frame(0.03f);
+    }
+
+    NodeChannel Register(string app, string name, Type type)
     {
         NodeChannel c = new NodeChannel(app, name, string.Empty, type);
         if (!m_Node.m_dicEstablishedChannels.ContainsKey(app))
             m_Node.m_dicEstablishedChannels[app] = new Dictionary<string, NodeChannel>();
         m_Node.m_dicEstablishedChannels[app][name] = c;
+        return c;
+    }
+
+    static void LiveRace()
+    {
+        GlobalData.m_Race = (Race)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Race));
+        GlobalData.m_Race.CompetitionProperties = new Race.RaceCompetitionProperties("SADNG1M02", "", "Race 2", "Men", "", "");
+    }
+
+    NodeChannel Join(string app, string name, Type type, int sync)
+    {
+        NodeChannel c = Register(app, name, type);
         Ack(c, Ev.Join, sync);
         return c;
     }
@@ -98,8 +118,7 @@ public class NodeCommunicatorTests : IDisposable
     [Fact]
     public void AGapInCachedRaceVersionsIsFetchedAgain()
     {
-        GlobalData.m_Race = (Race)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Race));
-        GlobalData.m_Race.CompetitionProperties = new Race.RaceCompetitionProperties("SADNG1M02", "", "Race 2", "Men", "", "");
+        LiveRace();
         NodeChannel c = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0);
         var cache = (SortedDictionary<int, string>)Field("m_dicCachedLiveMessages");
         Assert.Equal(new[] { 0 }, cache.Keys);
@@ -110,6 +129,27 @@ public class NodeCommunicatorTests : IDisposable
         Push(c, 3); // arrives while version 2 downloads
         Run(() => cache.Count == 4, "versions 0 to 3 cached");
         Assert.Equal(new[] { 0, 1, 2, 3 }, cache.Keys);
+    }
+
+    [Fact]
+    public void EventChannelsJoinedDuringLiveUpdatesAreInitialisedAndUpdated()
+    {
+        LiveRace();
+        NodeChannel race = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0);
+        var cache = (SortedDictionary<int, string>)Field("m_dicCachedLiveMessages");
+        Thread.Sleep(3000);
+        Push(race, 3);
+        Run(() => cache.Count == 4, "versions 0 to 3 cached");
+        // Two acknowledgements with a race push between them, all before the next frame.
+        NodeChannel a = Register("SAXT_PROD", "12schedule_json", Type.Event), b = Register("SAXT_PROD", "13schedule_json", Type.Event);
+        AckOnly(a, Ev.Join, 0);
+        Push(race, 3);
+        AckOnly(b, Ev.Join, 0);
+        Run(() => a.m_JSONData != null && b.m_JSONData != null, "init of both event channels");
+        Frames(10); // live updates go on
+        RaceListTests.Push(h, "13schedule_json", 1, Update("competitions.202.status", "live"));
+        Push(b, 1);
+        Run(() => b.m_JSONData["competitions"][1]["status"].Value == "live", "update of event 13");
     }
 
     [Fact]
