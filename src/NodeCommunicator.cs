@@ -324,8 +324,9 @@ public class NodeCommunicator : MonoBehaviour {
                     }
                     else if (channel.m_Type == NodeChannel.ChannelType.Race) {
                         // The full snapshot of a race channel is queued as a live message under
-                        // its uid, so it is parsed before later increments.
-                        m_dicCachedLiveMessages.Add(channel.m_iCurrentVersion, (string)jsonData["content"]["full"]["data"]);
+                        // its uid, so it is parsed before later increments; it replaces a message of
+                        // the same uid still cached from before a reset.
+                        m_dicCachedLiveMessages[channel.m_iCurrentVersion] = (string)jsonData["content"]["full"]["data"];
                     }
                     else if (channel.m_Type == NodeChannel.ChannelType.Course) {
                         channel.m_JSONData = jsonData["content"]["full"];

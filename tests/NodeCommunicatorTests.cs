@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using System.Threading;
 using SimpleJSON;
 using UnityEngine;
@@ -129,6 +130,21 @@ public class NodeCommunicatorTests : IDisposable
         Push(c, 3); // arrives while version 2 downloads
         Run(() => cache.Count == 4, "versions 0 to 3 cached");
         Assert.Equal(new[] { 0, 1, 2, 3 }, cache.Keys);
+    }
+
+    [Fact]
+    public void ARaceChannelResetIsInitialisedAgain()
+    {
+        // A race of one second: every init answers version 0.
+        string f = Path.Combine(h.Data, "races/SADNG1M02.json");
+        JsonNode d = JsonNode.Parse(File.ReadAllText(f));
+        d["keys"] = new JsonArray(d["keys"][0].DeepClone());
+        File.WriteAllText(f, d.ToJsonString());
+        LiveRace();
+        NodeChannel race = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0);
+        Push(race, 0); // reset while the snapshot of version 0 is cached
+        Run(Idle, "init after the reset");
+        Assert.Equal(new[] { 0 }, ((SortedDictionary<int, string>)Field("m_dicCachedLiveMessages")).Keys);
     }
 
     [Fact]
