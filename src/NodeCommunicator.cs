@@ -509,10 +509,10 @@ public class NodeCommunicator : MonoBehaviour {
         }
         yield return null;
         // These flags restart the live update cycle, even though this coroutine only handles
-        // schedule channels.
+        // schedule channels; the handle of a live download that still runs is left to it, so that
+        // no second one starts beside it.
         m_bDownloadUpdateData = true;
         m_bUpdateRunning = false;
-        m_CurrentUpdateCoroutine = null;
     }
 
 

@@ -3,8 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 using SimpleJSON;
 using UnityEngine;
@@ -36,6 +40,60 @@ public class NodeCommunicatorTests : IDisposable
         GlobalData.m_Race = null;
         EventData.m_CurrentChannel = null;
         h.Dispose();
+    }
+
+    // A channel cache whose answers wait until the test gives them, as a slow server's do.
+    sealed class HeldCache : IDisposable
+    {
+        readonly TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly List<(int sync, Socket socket)> m_Waiting = new List<(int, Socket)>();
+        public int Requests;
+
+        public HeldCache()
+        {
+            m_Listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        Socket s = m_Listener.AcceptSocket();
+                        string head = string.Empty;
+                        while (!head.EndsWith("\r\n\r\n"))
+                            head += (char)new NetworkStream(s).ReadByte();
+                        lock (m_Waiting)
+                        {
+                            m_Waiting.Add((int.Parse(Regex.Match(head, @"sync=(\d+)").Groups[1].Value), s));
+                            Requests++;
+                        }
+                    }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public string Url => "http://127.0.0.1:" + ((IPEndPoint)m_Listener.LocalEndpoint).Port + "/cache";
+
+        // Answers the request that came last with the body for its version.
+        public void AnswerNewest(Func<int, string> body)
+        {
+            lock (m_Waiting)
+            {
+                var (sync, s) = m_Waiting[m_Waiting.Count - 1];
+                m_Waiting.RemoveAt(m_Waiting.Count - 1);
+                string b = body(sync);
+                s.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + b.Length + "\r\nConnection: close\r\n\r\n" + b));
+                s.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            m_Listener.Stop();
+            lock (m_Waiting)
+                m_Waiting.ForEach(w => w.socket.Close());
+        }
     }
 
     static object Field(string name, object owner = null) => typeof(NodeCommunicator).GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(owner);
@@ -166,6 +224,23 @@ public class NodeCommunicatorTests : IDisposable
         RaceListTests.Push(h, "13schedule_json", 1, Update("competitions.202.status", "live"));
         Push(b, 1);
         Run(() => b.m_JSONData["competitions"][1]["status"].Value == "live", "update of event 13");
+    }
+
+    [Fact]
+    public void AScheduleUpdateStartsNoSecondLiveDownload()
+    {
+        using HeldCache held = new HeldCache();
+        LiveRace();
+        NodeChannel race = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0), ev = Join("SAXT_PROD", "12schedule_json", Type.Event, 0);
+        race.m_sCachePath = held.Url;
+        Push(race, 3);
+        Run(() => held.Requests == 1, "download of version 1");
+        RaceListTests.Push(h, "12schedule_json", 1, "[]");
+        Push(ev, 1);
+        Run(() => ev.m_iCurrentVersion == 1, "schedule update");
+        Frames(10);
+        Thread.Sleep(300);
+        Assert.Equal(1, held.Requests);
     }
 
     [Fact]
