@@ -107,8 +107,9 @@ public class NodeCommunicator : MonoBehaviour {
             m_bDownloadError = false;
         }
 
-        // Schedule updates run beside live updates and are not serialised against each other.
-        if (m_bDownloadScheduleUpdateData) {
+        // Schedule updates run beside live updates; a channel's next one waits until its running one
+        // has ended, so that its versions are fetched and applied in turn.
+        if (m_bDownloadScheduleUpdateData && !m_CurrentScheduleChannel.m_bUpdatesRunning) {
             StartCoroutine(DownloadScheduleUpdateData(m_CurrentScheduleChannel, m_iScheduleUpdateTargetSync, m_sAppName));
         }
     }
@@ -477,6 +478,7 @@ public class NodeCommunicator : MonoBehaviour {
 
         if (channel != null) {
 
+            channel.m_bUpdatesRunning = true;
             int lastDownloadedVersion = channel.m_iCurrentVersion;
 
             // Every version is fetched in turn up to the target. A failed download rolls back and
@@ -506,6 +508,7 @@ public class NodeCommunicator : MonoBehaviour {
                     }
                 }
             }
+            channel.m_bUpdatesRunning = false;
         }
         yield return null;
         // These flags restart the live update cycle, even though this coroutine only handles

@@ -47,7 +47,6 @@ public class NodeCommunicatorTests : IDisposable
     {
         readonly TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
         readonly List<(int sync, Socket socket)> m_Waiting = new List<(int, Socket)>();
-        public int Requests;
 
         public HeldCache()
         {
@@ -63,15 +62,14 @@ public class NodeCommunicatorTests : IDisposable
                         while (!head.EndsWith("\r\n\r\n"))
                             head += (char)new NetworkStream(s).ReadByte();
                         lock (m_Waiting)
-                        {
                             m_Waiting.Add((int.Parse(Regex.Match(head, @"sync=(\d+)").Groups[1].Value), s));
-                            Requests++;
-                        }
                     }
                 }
                 catch (SocketException) { }
             }) { IsBackground = true }.Start();
         }
+
+        public int Waiting { get { lock (m_Waiting) return m_Waiting.Count; } }
 
         public string Url => "http://127.0.0.1:" + ((IPEndPoint)m_Listener.LocalEndpoint).Port + "/cache";
 
@@ -121,9 +119,9 @@ public class NodeCommunicatorTests : IDisposable
 
     static void AckOnly(NodeChannel c, Ev type, int sync) => c.GetAcknowledgement(type).ack("{\"ACK\":[{\"cachePath\":\"http://static.sailing-data.example/nodejs/cache\",\"currentSync\":" + sync + "}]}");
 
-    static void Frames(int n)
+    static void Frames(int n, int sleep = 0)
     {
-        for (int i = 0; i < n; i++)
+        for (int i = 0; i < n; i++, Thread.Sleep(sleep))
             Engine.Frame(0.03f);
     }
 
@@ -234,13 +232,34 @@ public class NodeCommunicatorTests : IDisposable
         NodeChannel race = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0), ev = Join("SAXT_PROD", "12schedule_json", Type.Event, 0);
         race.m_sCachePath = held.Url;
         Push(race, 3);
-        Run(() => held.Requests == 1, "download of version 1");
+        Run(() => held.Waiting == 1, "download of version 1");
         RaceListTests.Push(h, "12schedule_json", 1, "[]");
         Push(ev, 1);
         Run(() => ev.m_iCurrentVersion == 1, "schedule update");
-        Frames(10);
-        Thread.Sleep(300);
-        Assert.Equal(1, held.Requests);
+        Frames(10, 30);
+        Assert.Equal(1, held.Waiting);
+    }
+
+    [Fact]
+    public void AnEventChannelsUpdatesAreAppliedInTurnWhenAnswersComeLate()
+    {
+        using HeldCache held = new HeldCache();
+        NodeChannel ev = Join("SAXT_PROD", "12schedule_json", Type.Event, 0);
+        ev.m_sCachePath = held.Url;
+        Push(ev, 1);
+        Run(() => held.Waiting == 1, "download of version 1");
+        Push(ev, 2); // while version 1 downloads
+        // The waiting requests are answered newest first, each once a second download had time to ask.
+        for (int i = 0; i < 2; i++)
+        {
+            Frames(10, 30);
+            Run(() => held.Waiting > 0, "a download");
+            string before = ev.m_JSONData["competitions"][0]["status"].Value;
+            held.AnswerNewest(sync => Update("competitions.101.status", sync == 1 ? "live" : "finished"));
+            Run(() => ev.m_JSONData["competitions"][0]["status"].Value != before, "the answer applied");
+        }
+        Assert.Equal(2, ev.m_iCurrentVersion);
+        Assert.Equal("finished", ev.m_JSONData["competitions"][0]["status"].Value);
     }
 
     [Fact]
