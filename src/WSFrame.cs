@@ -115,6 +115,9 @@ public class WSFrame
 					m_bHeaderOK = true; // Finish header, because we got the mask
 				}
 			}
+
+			if (m_bHeaderOK && m_uiPayloadSize == 0)
+				return true; // No payload (e.g. an empty ping or close) -> the frame ends with its header
 		}
 		else // HEADER: OK
 		{

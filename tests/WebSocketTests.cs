@@ -31,6 +31,15 @@ public class WebSocketTests
     static void Write(Stream s, string text) => s.Write(Encoding.ASCII.GetBytes(text));
 
     [Fact]
+    public void AnEmptyFrameEndsWithItsHeader()
+    {
+        WSFrame frame = new WSFrame();
+        Assert.False(frame.AddByte(0x89)); // a final ping
+        Assert.True(frame.AddByte(0x00));  // without payload
+        Assert.Empty(frame.GetPayload());
+    }
+
+    [Fact]
     public void TheServersDisconnectPacketClosesTheConnection()
     {
         NodeJSClient.GetInstance("SAXT_PROD");
