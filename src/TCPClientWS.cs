@@ -192,6 +192,7 @@ public class TCPClientWS
 					{
 						m_sLastError = "Cannot send message";
 						DebugUtil.LogError(m_sLastError);
+						m_sSendList.RemoveAt(0); // The connection is gone: the message is dropped, not retried endlessly nor sent first on the next connection
 					}
 				}
 			}

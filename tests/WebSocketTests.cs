@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using SocketIOClient;
 using UnityEngine;
 using Xunit;
@@ -37,6 +38,38 @@ public class WebSocketTests
         Assert.False(frame.AddByte(0x89)); // a final ping
         Assert.True(frame.AddByte(0x00));  // without payload
         Assert.Empty(frame.GetPayload());
+    }
+
+    [Fact]
+    public void AMessageThatCannotBeSentIsNotSentOnTheNextConnection()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        TCPClientWS ws = new TCPClientWS();
+        try
+        {
+            Assert.True(ws.Connect("127.0.0.1", port));
+            using (Socket dropped = listener.AcceptSocket())
+                dropped.LingerState = new LingerOption(true, 0);    // the server resets the connection
+            Thread.Sleep(100);
+            ws.SetMessage("lost\n");
+            for (int i = 0; i < 100 && ws.IsConnected(); i++)
+                Thread.Sleep(50);
+            ws.Disconnect();
+            Assert.True(ws.Connect("127.0.0.1", port));
+            using Socket server = listener.AcceptSocket();
+            server.ReceiveTimeout = 5000;
+            ws.SetMessage("new\n");
+            byte[] b = new byte[4];
+            Assert.Equal(4, server.Receive(b));
+            Assert.Equal("new\n", Encoding.ASCII.GetString(b));
+        }
+        finally
+        {
+            ws.Disconnect();
+            listener.Stop();
+        }
     }
 
     [Fact]
