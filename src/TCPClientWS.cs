@@ -158,9 +158,9 @@ public class TCPClientWS
 								{
 									foreach(WSFrame wsf in currWSFrames)	// Read all the data, which messaged belongs to
 									{
-										currWSMessage.m_sText += System.Text.Encoding.ASCII.GetString(wsf.GetPayload());
+										currWSMessage.m_sText += System.Text.Encoding.UTF8.GetString(wsf.GetPayload());	// websocket text is UTF-8
 									}
-									currWSMessage.m_sText += System.Text.Encoding.ASCII.GetString(currWSFrame.GetPayload());
+									currWSMessage.m_sText += System.Text.Encoding.UTF8.GetString(currWSFrame.GetPayload());
 									currWSFrame = new WSFrame();
 									currWSFrames.Clear();
 
@@ -222,8 +222,8 @@ public class TCPClientWS
 	{
 		if(msg.Length > 0)
 		{
-			int msgLen			= msg.Length;
-			byte[] msgBytes		= System.Text.Encoding.ASCII.GetBytes(msg);
+			int msgLen			= System.Text.Encoding.UTF8.GetByteCount(msg);	// websocket text is UTF-8; the length counts its bytes
+			byte[] msgBytes		= System.Text.Encoding.UTF8.GetBytes(msg);
 			int chunkSize		= 1 + (((msgLen < 126)?(1):((msgLen < 32768)?(3):(9)))) + (m_bMaskSend?4:0) + msgLen;
 			byte[] chunk		= new byte[chunkSize];
 

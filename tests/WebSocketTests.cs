@@ -41,6 +41,38 @@ public class WebSocketTests
     }
 
     [Fact]
+    public void TextFramesCarryUTF8BothWays()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        TCPClientWS ws = new TCPClientWS();
+        try
+        {
+            Assert.True(ws.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+            using Socket server = listener.AcceptSocket();
+            server.ReceiveTimeout = 5000;
+            string text = "5:::{\"name\":\"channelUpdate\",\"args\":[\"Zürich\"]}", msg = null;
+            server.Send(Frame(text));
+            for (int i = 0; i < 100 && !ws.GetMessage(out msg); i++)
+                Thread.Sleep(50);
+            Assert.Equal(text, msg);
+
+            ws.SetEncodedMessage("3:::Genève");
+            byte[] head = new byte[6], p = new byte[64];
+            Assert.Equal(6, server.Receive(head));  // final text frame, masked, length, mask
+            int n = server.Receive(p, head[1] & 0x7F, SocketFlags.None);
+            for (int i = 0; i < n; i++)
+                p[i] ^= head[2 + i % 4];
+            Assert.Equal("3:::Genève", Encoding.UTF8.GetString(p, 0, n));
+        }
+        finally
+        {
+            ws.Disconnect();
+            listener.Stop();
+        }
+    }
+
+    [Fact]
     public void AMessageThatCannotBeSentIsNotSentOnTheNextConnection()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
