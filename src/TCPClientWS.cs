@@ -14,6 +14,7 @@ public class TCPClientWS
 	private bool				m_bStopThread			= false;
 	private bool				m_bWasPreviouslyConnected = false;
 
+	// Both lists are shared by the receiving thread and the callers' threads, so each use locks the list.
 	private	List<WSMessage>		m_sMessageList			= new List<WSMessage>();
 	private List<byte[]>		m_sSendList				= new List<byte[]>();
 
@@ -145,7 +146,7 @@ public class TCPClientWS
 							if(currWSMessage.m_sText.EndsWith("\n\r\n"))
 							{
 								currWSMessage.m_sText.Remove(currWSMessage.m_sText.Length - 3);
-								m_sMessageList.Add(currWSMessage);
+								lock(m_sMessageList) m_sMessageList.Add(currWSMessage);
 								currWSMessage = new WSMessage();
 								currWSMessage.m_uiID = msgID++;
 							}
@@ -164,7 +165,7 @@ public class TCPClientWS
 									currWSFrame = new WSFrame();
 									currWSFrames.Clear();
 
-									m_sMessageList.Add(currWSMessage); // add current Message
+									lock(m_sMessageList) m_sMessageList.Add(currWSMessage); // add current Message
 									currWSMessage = new WSMessage();
 									currWSMessage.m_uiID = msgID++;
 								}
@@ -185,14 +186,16 @@ public class TCPClientWS
 				{
 					try
 					{
-						stream.Write(m_sSendList[0], 0, m_sSendList[0].Length); // Sending the current message
-						m_sSendList.RemoveAt(0); // After Sending - remove it from the list
+						byte[] chunk;
+						lock(m_sSendList) chunk = m_sSendList[0];
+						stream.Write(chunk, 0, chunk.Length); // Sending the current message
+						lock(m_sSendList) m_sSendList.RemoveAt(0); // After Sending - remove it from the list
 					}
 					catch(Exception)
 					{
 						m_sLastError = "Cannot send message";
 						DebugUtil.LogError(m_sLastError);
-						m_sSendList.RemoveAt(0); // The connection is gone: the message is dropped, not retried endlessly nor sent first on the next connection
+						lock(m_sSendList) m_sSendList.RemoveAt(0); // The connection is gone: the message is dropped, not retried endlessly nor sent first on the next connection
 					}
 				}
 			}
@@ -208,11 +211,14 @@ public class TCPClientWS
 	public bool GetMessage(out string msg)
 	{
 		msg = string.Empty;
-		if(m_sMessageList.Count > 0)
+		lock(m_sMessageList)
 		{
-			msg = m_sMessageList[0].m_sText;
-			m_sMessageList.RemoveAt(0);
-			return true;
+			if(m_sMessageList.Count > 0)
+			{
+				msg = m_sMessageList[0].m_sText;
+				m_sMessageList.RemoveAt(0);
+				return true;
+			}
 		}
 		return false;
 	}
@@ -297,7 +303,7 @@ public class TCPClientWS
 				++curr;
 			}
 
-			m_sSendList.Add(chunk); // Add encoded message to sendlist, has to be sended in thread in order to ensure correct order
+			lock(m_sSendList) m_sSendList.Add(chunk); // Add encoded message to sendlist, has to be sended in thread in order to ensure correct order
 			return true;
 		}
 		return false;
@@ -305,7 +311,7 @@ public class TCPClientWS
 
     public bool SetMessage(string msg)
     {
-        m_sSendList.Add(System.Text.Encoding.ASCII.GetBytes(msg));
+        lock(m_sSendList) m_sSendList.Add(System.Text.Encoding.ASCII.GetBytes(msg));
         return true;
     }
 
