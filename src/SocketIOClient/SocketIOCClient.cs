@@ -403,20 +403,23 @@ namespace SocketIOClient
 								else if(msgCode == '6') // Acknowledge
 								{
 									int ackID = msg.AckId;
-									if(m_DicAcknowledgements.ContainsKey(ackID))
+									lock(m_DicAcknowledgements) // SynthesizeAck adds to it on the callers' threads
 									{
-										IOAcknowledge ack = m_DicAcknowledgements[ackID];
-										AcknowledgeMessage amsg = (AcknowledgeMessage)msg;
-										if(OnAcknowledge != null)
+										if(m_DicAcknowledgements.ContainsKey(ackID))
 										{
-											AcknowledgementEventArgs e = new AcknowledgementEventArgs();
-											e.Acknowledgment = ack;
-											e.Message = amsg;
-											OnAcknowledge(this, e);
+											IOAcknowledge ack = m_DicAcknowledgements[ackID];
+											AcknowledgeMessage amsg = (AcknowledgeMessage)msg;
+											if(OnAcknowledge != null)
+											{
+												AcknowledgementEventArgs e = new AcknowledgementEventArgs();
+												e.Acknowledgment = ack;
+												e.Message = amsg;
+												OnAcknowledge(this, e);
+											}
 										}
+										else
+											DebugUtil.Log("Received unknown acknowledge package");
 									}
-									else
-										DebugUtil.Log("Received unknown acknowledge package");
 								}
 								else
 								{
@@ -469,9 +472,12 @@ namespace SocketIOClient
 		{
 			if(ack != null)
 			{
-				int nextID = this.m_iMsgOUTCounter++;
-				m_DicAcknowledgements.Add(nextID, ack);
-				msg.AckId = nextID;
+				lock(m_DicAcknowledgements) // the receiving thread reads it
+				{
+					int nextID = this.m_iMsgOUTCounter++;
+					m_DicAcknowledgements.Add(nextID, ack);
+					msg.AckId = nextID;
+				}
 			}
 			return msg;
 		}
