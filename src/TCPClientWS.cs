@@ -46,6 +46,7 @@ public class TCPClientWS
 			// Init Client
 			try
 			{
+				Disconnect(); // A previous client is closed and its thread stopped first
 				m_Client = new TcpClient( IP, Port );
 			}
 			catch(Exception)
@@ -145,10 +146,10 @@ public class TCPClientWS
 							currWSMessage.m_sText += (char)btBuffer[0];
 							if(currWSMessage.m_sText.EndsWith("\n\r\n"))
 							{
-								currWSMessage.m_sText.Remove(currWSMessage.m_sText.Length - 3);
+								currWSMessage.m_sText = currWSMessage.m_sText.Remove(currWSMessage.m_sText.Length - 3);
 								lock(m_sMessageList) m_sMessageList.Add(currWSMessage);
 								currWSMessage = new WSMessage();
-								currWSMessage.m_uiID = msgID++;
+								currWSMessage.m_uiID = ++msgID;
 							}
 						}
 						else
@@ -167,7 +168,7 @@ public class TCPClientWS
 
 									lock(m_sMessageList) m_sMessageList.Add(currWSMessage); // add current Message
 									currWSMessage = new WSMessage();
-									currWSMessage.m_uiID = msgID++;
+									currWSMessage.m_uiID = ++msgID;
 								}
 								else
 								{
