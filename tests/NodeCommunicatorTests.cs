@@ -291,16 +291,21 @@ public class NodeCommunicatorTests : IDisposable
         Callback<string> onError = e => errors.Add(e);
         Messenger<string>.AddListener("socketio error", onError);
         NodeServer live = new NodeServer("node1.feedhost.example", 1, "node1", "active"), dead = new NodeServer("dead.feedhost.example", 1, "dead", "active");
-        NodeConfig.m_lNodeServers = new List<NodeServer> { live, dead };
+        NodeConfig.m_lNodeServers = new List<NodeServer> { new NodeServer("gone.feedhost.example", 1, "gone", "active") };
         NodeConfig.m_NodeServer = null;
-        NodeConfig.m_Random = new System.Random(Enumerable.Range(0, 100).First(s => new System.Random(s).Next(2) == 1));
+        int deadFirst = Enumerable.Range(0, 100).First(s => new System.Random(s).Next(2) == 1);
+        NodeConfig.m_Random = new System.Random(deadFirst);
         NodeJSClient client = NodeJSClient.GetInstance("SAXT_PROD");
         try
         {
+            client.Connect(); // a name that does not resolve
+            Run(() => errors.Count > 0, "resolve error");
+            NodeConfig.m_lNodeServers = new List<NodeServer> { live, dead };
+            NodeConfig.m_Random = new System.Random(deadFirst);
             client.Connect();
             Assert.Same(dead, NodeConfig.m_NodeServer);
-            Run(() => errors.Count > 0, "connect error");
-            Assert.Equal("Error while connecting to sailing server!", errors[0]);
+            Run(() => errors.Count > 1, "connect error");
+            Assert.All(errors, e => Assert.Equal("Error while connecting to sailing server!", e));
             client.Connect();
             Assert.Same(live, NodeConfig.m_NodeServer);
             Run(() => client.m_State == NodeJSClient.NodeStates.Ready, "connected");

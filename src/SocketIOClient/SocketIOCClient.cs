@@ -134,13 +134,21 @@ namespace SocketIOClient
 			if(!Regex.IsMatch(m_sURL, @"\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}"))
 			{
 				// seems not to be an IP
-				System.Net.IPAddress[] addrIPs = System.Net.Dns.GetHostAddresses(m_sURL);
+				System.Net.IPAddress[] addrIPs = new System.Net.IPAddress[0];
+				try { addrIPs = System.Net.Dns.GetHostAddresses(m_sURL); }
+				catch(Exception) {} // a name that does not resolve throws; it is handled as no address
 				if(addrIPs.Length > 0)
 					m_sURL = addrIPs[0].ToString();
 				else
 				{
 					m_sLastError = "Cannot resolve Hostname " + m_sURL + " to IP.";
 					DebugUtil.Log(m_sLastError);
+					// The failure is reported as a failed connect is, and a later StartConnection is not refused.
+					m_eTCPStatus = TCPStatus.DISCONNECTED;
+					if (m_TCPClientWS.WasPreviouslyConnected())
+						Messenger<string>.Broadcast("socketio connection lost", "Lost connection to sailing server!");
+					else
+						Messenger<string>.Broadcast("socketio error", "Error while connecting to sailing server!");
 					return; // cannot resolve hostname to IP
 				}
 			}
@@ -317,8 +325,8 @@ namespace SocketIOClient
 					// We have a websocket message, what we're doing with it will depend on our state
 					if(m_eConStatus == ConnectionState.KEY_REQUEST && bRC)
 					{	// Check if the current message is a key
-						while(!m_TCPClientWS.GetMessage(out strData))
-							Thread.Sleep(1); // receive response-message
+						while(!m_TCPClientWS.GetMessage(out strData) && !m_bStopThread)
+							Thread.Sleep(1); // receive response-message, unless the thread is asked to stop
 						
 						wsExtractKey(strData);
 						bRC = false;
