@@ -482,7 +482,7 @@ public class NodeCommunicator : MonoBehaviour {
             int lastDownloadedVersion = channel.m_iCurrentVersion;
 
             // Every version is fetched in turn up to the target. A failed download rolls back and
-            // retries at once, with no pause.
+            // is retried after about 10 seconds of frame time, the pause of a failed live update.
             while (channel.m_iCurrentVersion > -1 && channel.m_iCurrentVersion < targetSync) {
 
                 channel.m_iCurrentVersion++;
@@ -499,6 +499,9 @@ public class NodeCommunicator : MonoBehaviour {
                         channel.m_iCurrentVersion = lastDownloadedVersion;
                         m_CurrentScheduleChannel = channel;
                         DebugUtil.Log("error while downloading update data for channel " + channel.m_sAppName + "|" + channel.m_sChannelName + ": " + updateData.error);
+                        for (float pause = 10f; pause > 0f; pause -= Time.deltaTime) {
+                            yield return null;
+                        }
                     }
                     else {
                         lastDownloadedVersion = channel.m_iCurrentVersion;
