@@ -10,8 +10,7 @@ public class LiveRaceTests
 {
     static readonly string[] Boats = { "AUT7", "GER12", "ITA3", "FRA21" };
 
-    // Opens the event and taps the live race (rid 102); fast: the race runs 10 times faster (start after 6 s).
-    // The client takes a push only while no update download runs, so the race lasts long enough for a later push.
+    // Opens the event and taps the live race (rid 102); fast: the race runs 20 times faster (start after 3 s).
     static Harness Open(bool fast = false)
     {
         var h = new Harness(fast ? Fast : null);
@@ -24,8 +23,8 @@ public class LiveRaceTests
     {
         var f = Path.Combine(h.Data, "races/SADNG1M02.json");
         var d = JsonNode.Parse(File.ReadAllText(f));
-        foreach (var k in d["keys"].AsArray()) k["t"] = (int)k["t"] / 10;
-        d["start"] = "11:00:06";
+        foreach (var k in d["keys"].AsArray()) k["t"] = (int)k["t"] / 20;
+        d["start"] = "11:00:03";
         File.WriteAllText(f, d.ToJsonString());
     }
 
