@@ -107,7 +107,7 @@ public class WebSocketTests
     [Fact]
     public void TheServersDisconnectPacketClosesTheConnection()
     {
-        NodeJSClient.GetInstance("SAXT_PROD");
+        NodeJSClient.GetInstance("SAXT_PROD");  // the one node client keeps the first app name it is asked for
         GameObject go = new GameObject("Node");
         go.AddComponent<NodeCommunicator>();    // the client's Disconnect marks its channels not ready
         TcpListener listener = new TcpListener(IPAddress.Loopback, 80);
