@@ -14,6 +14,7 @@ public class TCPClientWS
 	private bool				m_bStopThread			= false;
 	private bool				m_bWasPreviouslyConnected = false;
 
+	// Both lists are shared by the receiving thread and the callers' threads, so each use locks the list.
 	private	List<WSMessage>		m_sMessageList			= new List<WSMessage>();
 	private List<byte[]>		m_sSendList				= new List<byte[]>();
 
@@ -45,6 +46,7 @@ public class TCPClientWS
 			// Init Client
 			try
 			{
+				Disconnect(); // A previous client is closed and its thread stopped first
 				m_Client = new TcpClient( IP, Port );
 			}
 			catch(Exception)
@@ -144,10 +146,10 @@ public class TCPClientWS
 							currWSMessage.m_sText += (char)btBuffer[0];
 							if(currWSMessage.m_sText.EndsWith("\n\r\n"))
 							{
-								currWSMessage.m_sText.Remove(currWSMessage.m_sText.Length - 3);
-								m_sMessageList.Add(currWSMessage);
+								currWSMessage.m_sText = currWSMessage.m_sText.Remove(currWSMessage.m_sText.Length - 3);
+								lock(m_sMessageList) m_sMessageList.Add(currWSMessage);
 								currWSMessage = new WSMessage();
-								currWSMessage.m_uiID = msgID++;
+								currWSMessage.m_uiID = ++msgID;
 							}
 						}
 						else
@@ -158,15 +160,15 @@ public class TCPClientWS
 								{
 									foreach(WSFrame wsf in currWSFrames)	// Read all the data, which messaged belongs to
 									{
-										currWSMessage.m_sText += System.Text.Encoding.ASCII.GetString(wsf.GetPayload());
+										currWSMessage.m_sText += System.Text.Encoding.UTF8.GetString(wsf.GetPayload());	// websocket text is UTF-8
 									}
-									currWSMessage.m_sText += System.Text.Encoding.ASCII.GetString(currWSFrame.GetPayload());
+									currWSMessage.m_sText += System.Text.Encoding.UTF8.GetString(currWSFrame.GetPayload());
 									currWSFrame = new WSFrame();
 									currWSFrames.Clear();
 
-									m_sMessageList.Add(currWSMessage); // add current Message
+									lock(m_sMessageList) m_sMessageList.Add(currWSMessage); // add current Message
 									currWSMessage = new WSMessage();
-									currWSMessage.m_uiID = msgID++;
+									currWSMessage.m_uiID = ++msgID;
 								}
 								else
 								{
@@ -185,13 +187,16 @@ public class TCPClientWS
 				{
 					try
 					{
-						stream.Write(m_sSendList[0], 0, m_sSendList[0].Length); // Sending the current message
-						m_sSendList.RemoveAt(0); // After Sending - remove it from the list
+						byte[] chunk;
+						lock(m_sSendList) chunk = m_sSendList[0];
+						stream.Write(chunk, 0, chunk.Length); // Sending the current message
+						lock(m_sSendList) m_sSendList.RemoveAt(0); // After Sending - remove it from the list
 					}
 					catch(Exception)
 					{
 						m_sLastError = "Cannot send message";
 						DebugUtil.LogError(m_sLastError);
+						lock(m_sSendList) m_sSendList.RemoveAt(0); // The connection is gone: the message is dropped, not retried endlessly nor sent first on the next connection
 					}
 				}
 			}
@@ -207,11 +212,14 @@ public class TCPClientWS
 	public bool GetMessage(out string msg)
 	{
 		msg = string.Empty;
-		if(m_sMessageList.Count > 0)
+		lock(m_sMessageList)
 		{
-			msg = m_sMessageList[0].m_sText;
-			m_sMessageList.RemoveAt(0);
-			return true;
+			if(m_sMessageList.Count > 0)
+			{
+				msg = m_sMessageList[0].m_sText;
+				m_sMessageList.RemoveAt(0);
+				return true;
+			}
 		}
 		return false;
 	}
@@ -221,8 +229,8 @@ public class TCPClientWS
 	{
 		if(msg.Length > 0)
 		{
-			int msgLen			= msg.Length;
-			byte[] msgBytes		= System.Text.Encoding.ASCII.GetBytes(msg);
+			int msgLen			= System.Text.Encoding.UTF8.GetByteCount(msg);	// websocket text is UTF-8; the length counts its bytes
+			byte[] msgBytes		= System.Text.Encoding.UTF8.GetBytes(msg);
 			int chunkSize		= 1 + (((msgLen < 126)?(1):((msgLen < 32768)?(3):(9)))) + (m_bMaskSend?4:0) + msgLen;
 			byte[] chunk		= new byte[chunkSize];
 
@@ -296,7 +304,7 @@ public class TCPClientWS
 				++curr;
 			}
 
-			m_sSendList.Add(chunk); // Add encoded message to sendlist, has to be sended in thread in order to ensure correct order
+			lock(m_sSendList) m_sSendList.Add(chunk); // Add encoded message to sendlist, has to be sended in thread in order to ensure correct order
 			return true;
 		}
 		return false;
@@ -304,7 +312,7 @@ public class TCPClientWS
 
     public bool SetMessage(string msg)
     {
-        m_sSendList.Add(System.Text.Encoding.ASCII.GetBytes(msg));
+        lock(m_sSendList) m_sSendList.Add(System.Text.Encoding.ASCII.GetBytes(msg));
         return true;
     }
 

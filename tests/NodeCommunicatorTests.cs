@@ -3,7 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 using SimpleJSON;
 using UnityEngine;
@@ -37,6 +42,58 @@ public class NodeCommunicatorTests : IDisposable
         h.Dispose();
     }
 
+    // A channel cache whose answers wait until the test gives them, as a slow server's do.
+    sealed class HeldCache : IDisposable
+    {
+        readonly TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly List<(int sync, Socket socket)> m_Waiting = new List<(int, Socket)>();
+
+        public HeldCache()
+        {
+            m_Listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        Socket s = m_Listener.AcceptSocket();
+                        string head = string.Empty;
+                        while (!head.EndsWith("\r\n\r\n"))
+                            head += (char)new NetworkStream(s).ReadByte();
+                        lock (m_Waiting)
+                            m_Waiting.Add((int.Parse(Regex.Match(head, @"sync=(\d+)").Groups[1].Value), s));
+                    }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public int Waiting { get { lock (m_Waiting) return m_Waiting.Count; } }
+
+        public string Url => "http://127.0.0.1:" + ((IPEndPoint)m_Listener.LocalEndpoint).Port + "/cache";
+
+        // Answers the request that came last with the body for its version.
+        public void AnswerNewest(Func<int, string> body)
+        {
+            lock (m_Waiting)
+            {
+                var (sync, s) = m_Waiting[m_Waiting.Count - 1];
+                m_Waiting.RemoveAt(m_Waiting.Count - 1);
+                string b = body(sync);
+                s.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + b.Length + "\r\nConnection: close\r\n\r\n" + b));
+                s.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            m_Listener.Stop();
+            lock (m_Waiting)
+                m_Waiting.ForEach(w => w.socket.Close());
+        }
+    }
+
     static object Field(string name, object owner = null) => typeof(NodeCommunicator).GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(owner);
 
     static void Run(Func<bool> done, string what)
@@ -56,16 +113,36 @@ public class NodeCommunicatorTests : IDisposable
     // What the server's joinWithSync acknowledgement does, then frames until the init data is in.
     void Ack(NodeChannel c, Ev type, int sync)
     {
-        c.GetAcknowledgement(type).ack("{\"ACK\":[{\"cachePath\":\"http://static.sailing-data.example/nodejs/cache\",\"currentSync\":" + sync + "}]}");
+        AckOnly(c, type, sync);
         Run(Idle, "init of " + c.m_sChannelName);
     }
 
-    NodeChannel Join(string app, string name, Type type, int sync)
+    static void AckOnly(NodeChannel c, Ev type, int sync) => c.GetAcknowledgement(type).ack("{\"ACK\":[{\"cachePath\":\"http://static.sailing-data.example/nodejs/cache\",\"currentSync\":" + sync + "}]}");
+
+    static void Frames(int n, int sleep = 0)
+    {
+        for (int i = 0; i < n; i++, Thread.Sleep(sleep))
+            Engine.Frame(0.03f);
+    }
+
+    NodeChannel Register(string app, string name, Type type)
     {
         NodeChannel c = new NodeChannel(app, name, string.Empty, type);
         if (!m_Node.m_dicEstablishedChannels.ContainsKey(app))
             m_Node.m_dicEstablishedChannels[app] = new Dictionary<string, NodeChannel>();
         m_Node.m_dicEstablishedChannels[app][name] = c;
+        return c;
+    }
+
+    static void LiveRace()
+    {
+        GlobalData.m_Race = (Race)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Race));
+        GlobalData.m_Race.CompetitionProperties = new Race.RaceCompetitionProperties("SADNG1M02", "", "Race 2", "Men", "", "");
+    }
+
+    NodeChannel Join(string app, string name, Type type, int sync)
+    {
+        NodeChannel c = Register(app, name, type);
         Ack(c, Ev.Join, sync);
         return c;
     }
@@ -98,16 +175,91 @@ public class NodeCommunicatorTests : IDisposable
     [Fact]
     public void AGapInCachedRaceVersionsIsFetchedAgain()
     {
-        GlobalData.m_Race = (Race)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Race));
-        GlobalData.m_Race.CompetitionProperties = new Race.RaceCompetitionProperties("SADNG1M02", "", "Race 2", "Men", "", "");
+        LiveRace();
         NodeChannel c = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0);
         var cache = (SortedDictionary<int, string>)Field("m_dicCachedLiveMessages");
         Assert.Equal(new[] { 0 }, cache.Keys);
         c.m_iCurrentVersion = 1; // version 1 counts as applied but is not cached
         Thread.Sleep(3000);
-        Push(c, 3);
+        Push(c, 2);
+        Engine.Frame(0.03f);
+        Push(c, 3); // arrives while version 2 downloads
         Run(() => cache.Count == 4, "versions 0 to 3 cached");
         Assert.Equal(new[] { 0, 1, 2, 3 }, cache.Keys);
+    }
+
+    [Fact]
+    public void ARaceChannelResetIsInitialisedAgain()
+    {
+        // A race of one second: every init answers version 0.
+        string f = Path.Combine(h.Data, "races/SADNG1M02.json");
+        JsonNode d = JsonNode.Parse(File.ReadAllText(f));
+        d["keys"] = new JsonArray(d["keys"][0].DeepClone());
+        File.WriteAllText(f, d.ToJsonString());
+        LiveRace();
+        NodeChannel race = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0);
+        Push(race, 0); // reset while the snapshot of version 0 is cached
+        Run(Idle, "init after the reset");
+        Assert.Equal(new[] { 0 }, ((SortedDictionary<int, string>)Field("m_dicCachedLiveMessages")).Keys);
+    }
+
+    [Fact]
+    public void EventChannelsJoinedDuringLiveUpdatesAreInitialisedAndUpdated()
+    {
+        LiveRace();
+        NodeChannel race = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0);
+        var cache = (SortedDictionary<int, string>)Field("m_dicCachedLiveMessages");
+        Thread.Sleep(3000);
+        Push(race, 3);
+        Run(() => cache.Count == 4, "versions 0 to 3 cached");
+        // Two acknowledgements with a race push between them, all before the next frame.
+        NodeChannel a = Register("SAXT_PROD", "12schedule_json", Type.Event), b = Register("SAXT_PROD", "13schedule_json", Type.Event);
+        AckOnly(a, Ev.Join, 0);
+        Push(race, 3);
+        AckOnly(b, Ev.Join, 0);
+        Run(() => a.m_JSONData != null && b.m_JSONData != null, "init of both event channels");
+        Frames(10); // live updates go on
+        RaceListTests.Push(h, "13schedule_json", 1, Update("competitions.202.status", "live"));
+        Push(b, 1);
+        Run(() => b.m_JSONData["competitions"][1]["status"].Value == "live", "update of event 13");
+    }
+
+    [Fact]
+    public void AScheduleUpdateStartsNoSecondLiveDownload()
+    {
+        using HeldCache held = new HeldCache();
+        LiveRace();
+        NodeChannel race = Join("SAILING_PROD", "SADNG1M02_json", Type.Race, 0), ev = Join("SAXT_PROD", "12schedule_json", Type.Event, 0);
+        race.m_sCachePath = held.Url;
+        Push(race, 3);
+        Run(() => held.Waiting == 1, "download of version 1");
+        RaceListTests.Push(h, "12schedule_json", 1, "[]");
+        Push(ev, 1);
+        Run(() => ev.m_iCurrentVersion == 1, "schedule update");
+        Frames(10, 30);
+        Assert.Equal(1, held.Waiting);
+    }
+
+    [Fact]
+    public void AnEventChannelsUpdatesAreAppliedInTurnWhenAnswersComeLate()
+    {
+        using HeldCache held = new HeldCache();
+        NodeChannel ev = Join("SAXT_PROD", "12schedule_json", Type.Event, 0);
+        ev.m_sCachePath = held.Url;
+        Push(ev, 1);
+        Run(() => held.Waiting == 1, "download of version 1");
+        Push(ev, 2); // while version 1 downloads
+        // The waiting requests are answered newest first, each once a second download had time to ask.
+        for (int i = 0; i < 2; i++)
+        {
+            Frames(10, 30);
+            Run(() => held.Waiting > 0, "a download");
+            string before = ev.m_JSONData["competitions"][0]["status"].Value;
+            held.AnswerNewest(sync => Update("competitions.101.status", sync == 1 ? "live" : "finished"));
+            Run(() => ev.m_JSONData["competitions"][0]["status"].Value != before, "the answer applied");
+        }
+        Assert.Equal(2, ev.m_iCurrentVersion);
+        Assert.Equal("finished", ev.m_JSONData["competitions"][0]["status"].Value);
     }
 
     [Fact]
@@ -139,16 +291,21 @@ public class NodeCommunicatorTests : IDisposable
         Callback<string> onError = e => errors.Add(e);
         Messenger<string>.AddListener("socketio error", onError);
         NodeServer live = new NodeServer("node1.feedhost.example", 1, "node1", "active"), dead = new NodeServer("dead.feedhost.example", 1, "dead", "active");
-        NodeConfig.m_lNodeServers = new List<NodeServer> { live, dead };
+        NodeConfig.m_lNodeServers = new List<NodeServer> { new NodeServer("gone.feedhost.example", 1, "gone", "active") };
         NodeConfig.m_NodeServer = null;
-        NodeConfig.m_Random = new System.Random(Enumerable.Range(0, 100).First(s => new System.Random(s).Next(2) == 1));
+        int deadFirst = Enumerable.Range(0, 100).First(s => new System.Random(s).Next(2) == 1);
+        NodeConfig.m_Random = new System.Random(deadFirst);
         NodeJSClient client = NodeJSClient.GetInstance("SAXT_PROD");
         try
         {
+            client.Connect(); // a name that does not resolve
+            Run(() => errors.Count > 0, "resolve error");
+            NodeConfig.m_lNodeServers = new List<NodeServer> { live, dead };
+            NodeConfig.m_Random = new System.Random(deadFirst);
             client.Connect();
             Assert.Same(dead, NodeConfig.m_NodeServer);
-            Run(() => errors.Count > 0, "connect error");
-            Assert.Equal("Error while connecting to sailing server!", errors[0]);
+            Run(() => errors.Count > 1, "connect error");
+            Assert.All(errors, e => Assert.Equal("Error while connecting to sailing server!", e));
             client.Connect();
             Assert.Same(live, NodeConfig.m_NodeServer);
             Run(() => client.m_State == NodeJSClient.NodeStates.Ready, "connected");

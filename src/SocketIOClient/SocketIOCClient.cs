@@ -57,6 +57,7 @@ namespace SocketIOClient
 		private long			m_lLimitTimeout;
 		private bool			m_bThreadRunning	= false;
 		private bool			m_bStopThread		= false;
+		private Thread			m_ReceivingThread;
 		private Dictionary<int, IOAcknowledge> m_DicAcknowledgements;
 
 		/// <summary>Instantiates the client.</summary>
@@ -133,13 +134,21 @@ namespace SocketIOClient
 			if(!Regex.IsMatch(m_sURL, @"\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}"))
 			{
 				// seems not to be an IP
-				System.Net.IPAddress[] addrIPs = System.Net.Dns.GetHostAddresses(m_sURL);
+				System.Net.IPAddress[] addrIPs = new System.Net.IPAddress[0];
+				try { addrIPs = System.Net.Dns.GetHostAddresses(m_sURL); }
+				catch(Exception) {} // a name that does not resolve throws; it is handled as no address
 				if(addrIPs.Length > 0)
 					m_sURL = addrIPs[0].ToString();
 				else
 				{
 					m_sLastError = "Cannot resolve Hostname " + m_sURL + " to IP.";
 					DebugUtil.Log(m_sLastError);
+					// The failure is reported as a failed connect is, and a later StartConnection is not refused.
+					m_eTCPStatus = TCPStatus.DISCONNECTED;
+					if (m_TCPClientWS.WasPreviouslyConnected())
+						Messenger<string>.Broadcast("socketio connection lost", "Lost connection to sailing server!");
+					else
+						Messenger<string>.Broadcast("socketio error", "Error while connecting to sailing server!");
 					return; // cannot resolve hostname to IP
 				}
 			}
@@ -159,8 +168,8 @@ namespace SocketIOClient
 					// so that it does not start from an old timeout and connect again.
 					m_bThreadRunning = false;
 					m_bStopThread = false;
-					Thread newThread = new Thread(new ThreadStart(ReceivingThread));
-					newThread.Start();
+					m_ReceivingThread = new Thread(new ThreadStart(ReceivingThread));
+					m_ReceivingThread.Start();
 				}
 				else
 				{
@@ -193,8 +202,8 @@ namespace SocketIOClient
 			if(m_eTCPStatus == TCPStatus.CONNECTED)
 			{
 				m_bStopThread = true;
-				while(m_bThreadRunning)
-				{ // Waiting for thread to close.
+				while(m_bThreadRunning && Thread.CurrentThread != m_ReceivingThread)
+				{ // Waiting for thread to close, unless it is the receiving thread itself (the server's disconnect packet); it ends after this message.
 					Thread.Sleep(0x01); 
 				}
 
@@ -273,7 +282,8 @@ namespace SocketIOClient
 		{
 			m_bThreadRunning = true;
 			
-			// Within the thread always cycle, only option to stop the thread is to set the m_bStopThread to true
+			// Within the thread always cycle, only option to stop the thread is to set the m_bStopThread to true,
+			// or a reconnect, which starts a receiving thread of its own
 			while(false == m_bStopThread)
 			{
 				bool bRC = false;
@@ -284,6 +294,7 @@ namespace SocketIOClient
 				{
 					Thread newThread = new Thread(new ThreadStart(Connect));
 					newThread.Start();
+					break;
 				}
 
 				// Depending on connection status do different things
@@ -314,8 +325,8 @@ namespace SocketIOClient
 					// We have a websocket message, what we're doing with it will depend on our state
 					if(m_eConStatus == ConnectionState.KEY_REQUEST && bRC)
 					{	// Check if the current message is a key
-						while(!m_TCPClientWS.GetMessage(out strData))
-							Thread.Sleep(1); // receive response-message
+						while(!m_TCPClientWS.GetMessage(out strData) && !m_bStopThread)
+							Thread.Sleep(1); // receive response-message, unless the thread is asked to stop
 						
 						wsExtractKey(strData);
 						bRC = false;
@@ -400,20 +411,23 @@ namespace SocketIOClient
 								else if(msgCode == '6') // Acknowledge
 								{
 									int ackID = msg.AckId;
-									if(m_DicAcknowledgements.ContainsKey(ackID))
+									lock(m_DicAcknowledgements) // SynthesizeAck adds to it on the callers' threads
 									{
-										IOAcknowledge ack = m_DicAcknowledgements[ackID];
-										AcknowledgeMessage amsg = (AcknowledgeMessage)msg;
-										if(OnAcknowledge != null)
+										if(m_DicAcknowledgements.ContainsKey(ackID))
 										{
-											AcknowledgementEventArgs e = new AcknowledgementEventArgs();
-											e.Acknowledgment = ack;
-											e.Message = amsg;
-											OnAcknowledge(this, e);
+											IOAcknowledge ack = m_DicAcknowledgements[ackID];
+											AcknowledgeMessage amsg = (AcknowledgeMessage)msg;
+											if(OnAcknowledge != null)
+											{
+												AcknowledgementEventArgs e = new AcknowledgementEventArgs();
+												e.Acknowledgment = ack;
+												e.Message = amsg;
+												OnAcknowledge(this, e);
+											}
 										}
+										else
+											DebugUtil.Log("Received unknown acknowledge package");
 									}
-									else
-										DebugUtil.Log("Received unknown acknowledge package");
 								}
 								else
 								{
@@ -466,9 +480,12 @@ namespace SocketIOClient
 		{
 			if(ack != null)
 			{
-				int nextID = this.m_iMsgOUTCounter++;
-				m_DicAcknowledgements.Add(nextID, ack);
-				msg.AckId = nextID;
+				lock(m_DicAcknowledgements) // the receiving thread reads it
+				{
+					int nextID = this.m_iMsgOUTCounter++;
+					m_DicAcknowledgements.Add(nextID, ack);
+					msg.AckId = nextID;
+				}
 			}
 			return msg;
 		}
