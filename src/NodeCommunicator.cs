@@ -17,7 +17,6 @@ public class NodeCommunicator : MonoBehaviour {
     private bool m_bDownloadInitData = false;
     private bool m_bDownloadUpdateData = false;
     private bool m_bDownloadScheduleUpdateData = false;
-    private bool m_bUpdateRunning = false;
 
     public Dictionary<string, HashSet<NodeChannel>> m_dicInitChannels;
     public Dictionary<string, Dictionary<string, NodeChannel>> m_dicEstablishedChannels;
@@ -53,7 +52,6 @@ public class NodeCommunicator : MonoBehaviour {
         m_bConnectionEstablished = false;
         m_bDownloadInitData = false;
         m_bDownloadUpdateData = false;
-        m_bUpdateRunning = false;
         m_iLiveDataCounter = 0;
         m_dicCachedLiveMessages = new SortedDictionary<int, string>();
         m_lVersionsToDownload = new List<int>();
@@ -421,7 +419,6 @@ public class NodeCommunicator : MonoBehaviour {
     private IEnumerator DownloadUpdateData(NodeChannel channel, int targetSync, string appName) {
 
         m_bDownloadUpdateData = false;
-        m_bUpdateRunning = true;
 
         if (channel != null) {
 
@@ -467,7 +464,6 @@ public class NodeCommunicator : MonoBehaviour {
 
         yield return null;
         m_bDownloadUpdateData = true;
-        m_bUpdateRunning = false;
         m_CurrentUpdateCoroutine = null;
     }
 
@@ -514,11 +510,10 @@ public class NodeCommunicator : MonoBehaviour {
             channel.m_bUpdatesRunning = false;
         }
         yield return null;
-        // These flags restart the live update cycle, even though this coroutine only handles
+        // This flag restarts the live update cycle, even though this coroutine only handles
         // schedule channels; the handle of a live download that still runs is left to it, so that
         // no second one starts beside it.
         m_bDownloadUpdateData = true;
-        m_bUpdateRunning = false;
     }
 
 
@@ -549,7 +544,6 @@ public class NodeCommunicator : MonoBehaviour {
                         channel.m_iCurrentVersion = versionWithMissingMessage;
                         m_CurrentChannel = channel;
                         DebugUtil.Log("Message of version " + versionWithMissingMessage + " missing. New download is being tried");
-                        m_bUpdateRunning = false;
                         m_bDownloadUpdateData = true;
                     }
                     

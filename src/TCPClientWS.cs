@@ -188,15 +188,14 @@ public class TCPClientWS
 					try
 					{
 						byte[] chunk;
-						lock(m_sSendList) chunk = m_sSendList[0];
+						// Taken from the list before sending, so a message whose write fails is dropped, not retried endlessly nor sent first on the next connection
+						lock(m_sSendList) { chunk = m_sSendList[0]; m_sSendList.RemoveAt(0); }
 						stream.Write(chunk, 0, chunk.Length); // Sending the current message
-						lock(m_sSendList) m_sSendList.RemoveAt(0); // After Sending - remove it from the list
 					}
 					catch(Exception)
 					{
 						m_sLastError = "Cannot send message";
 						DebugUtil.LogError(m_sLastError);
-						lock(m_sSendList) m_sSendList.RemoveAt(0); // The connection is gone: the message is dropped, not retried endlessly nor sent first on the next connection
 					}
 				}
 			}

@@ -143,13 +143,7 @@ namespace SocketIOClient
 				{
 					m_sLastError = "Cannot resolve Hostname " + m_sURL + " to IP.";
 					DebugUtil.Log(m_sLastError);
-					// The failure is reported as a failed connect is, and a later StartConnection is not refused.
-					m_eTCPStatus = TCPStatus.DISCONNECTED;
-					if (m_TCPClientWS.WasPreviouslyConnected())
-						Messenger<string>.Broadcast("socketio connection lost", "Lost connection to sailing server!");
-					else
-						Messenger<string>.Broadcast("socketio error", "Error while connecting to sailing server!");
-					return; // cannot resolve hostname to IP
+					// The connects below then fail and report it, so a later StartConnection is not refused.
 				}
 			}
 
