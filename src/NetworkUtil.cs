@@ -42,7 +42,7 @@ using SimpleJSON;
     private static string m_sSailingOS = "android/";
 
     private static SailingEvent m_pCurrentEvent;
-    private static byte[] m_bBinaryReplay;
+    private static byte[] m_byBinaryReplay;
 
     private Thread prepareThread;
 
@@ -576,7 +576,7 @@ using SimpleJSON;
         {
             DebugUtil.Log("replay loaded");
 
-            m_bBinaryReplay = m_WWWReplayFile.bytes;
+            m_byBinaryReplay = m_WWWReplayFile.bytes;
 
             prepareThread = new Thread(PrepareRaceData);
             prepareThread.Start();
@@ -603,7 +603,7 @@ using SimpleJSON;
     {
         m_ReplayParser.ClearAllData();
 
-        if (!m_ReplayParser.GetData(ref m_bBinaryReplay))
+        if (!m_ReplayParser.GetData(ref m_byBinaryReplay))
         {
             Messenger<string>.Broadcast("replay error", "Error while parsing replay!");
         }
