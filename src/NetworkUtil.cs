@@ -161,12 +161,12 @@ using SimpleJSON;
         {
             DebugUtil.Log("server config succesfully downloaded");
 
-            SimpleJSON.JSONNode mSailingConfig = SimpleJSON.JSON.Parse(m_WWWNodeConfig.text);
+            SimpleJSON.JSONNode mNodeConfig = SimpleJSON.JSON.Parse(m_WWWNodeConfig.text);
 
-            int iKeySailing, iKeyNodes;
-            if (mSailingConfig != null && mSailingConfig.HasKey("SERVER", out iKeySailing) && mSailingConfig["SERVER"].HasKey("Slaves", out iKeyNodes))
+            int iKeyServer, iKeyNodes;
+            if (mNodeConfig != null && mNodeConfig.HasKey("SERVER", out iKeyServer) && mNodeConfig["SERVER"].HasKey("Slaves", out iKeyNodes))
             {
-                SimpleJSON.JSONArray mNodes = mSailingConfig[iKeySailing][iKeyNodes].AsArray;
+                SimpleJSON.JSONArray mNodes = mNodeConfig[iKeyServer][iKeyNodes].AsArray;
                 for (int iNode = 0; iNode < mNodes.Count; iNode++)
                 {
                     int iDomain, iName, iStatus, iWeight;
