@@ -533,11 +533,11 @@ public class Import_2
             byte w = data[tempIDX++];
             // Humidity is read before temperature. SetWeather takes temperature first, so the
             // arguments are swapped on purpose.
-            int hum_idx = (int)GetNumberInvByte(ref data, ref tempIDX, 2);
-            int temp_idx = (int)GetNumberInvByte(ref data, ref tempIDX, 2);
+            int iHumidity = (int)GetNumberInvByte(ref data, ref tempIDX, 2);
+            int iTemperature = (int)GetNumberInvByte(ref data, ref tempIDX, 2);
 			
 			// weather
-            SetWeather(w, temp_idx, hum_idx);
+            SetWeather(w, iTemperature, iHumidity);
 			
 			// flags
 			byte iFlagsCount = data[tempIDX++];
