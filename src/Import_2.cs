@@ -787,15 +787,15 @@ public class Import_2
                     tempIDX += 6;
 
                     // convert
-                    int id_temp = 0;
-                    string id = GetHashID(hash, ref id_temp);
+                    int iCompetitorStatus = 0;
+                    string id = GetHashID(hash, ref iCompetitorStatus);
 
                     // Trackers with no known name from Competitor Info are ignored.
                     if (id.Length > 0)
                     {
                         // The position is passed as an offset: reference location minus the boat
                         // position.
-                        RaceData.SetTrackerData(id, id_temp, m_v2ReferenceLocation.x - lat, m_v2ReferenceLocation.y - lon, cog, sog, markID, fPackageAge, fMarkDirection, iMarkDistance, string.Empty, m_v2ReferenceLocation.x, m_v2ReferenceLocation.y);
+                        RaceData.SetTrackerData(id, iCompetitorStatus, m_v2ReferenceLocation.x - lat, m_v2ReferenceLocation.y - lon, cog, sog, markID, fPackageAge, fMarkDirection, iMarkDistance, string.Empty, m_v2ReferenceLocation.x, m_v2ReferenceLocation.y);
                     }
                 }
 
