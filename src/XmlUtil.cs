@@ -123,10 +123,10 @@ public class XmlUtil
 				{
 					BoatDefinition boat = null;	
 
-					string val1 = boat_node.Attributes["id"] != null ? boat_node.Attributes["id"].Value : null;
+					string boatId = boat_node.Attributes["id"] != null ? boat_node.Attributes["id"].Value : null;
 					if(boat_node.Attributes["id"] != null )
 					{
-						boat = new BoatDefinition(val1);
+						boat = new BoatDefinition(boatId);
 					}	
 
 					if(boat != null)
