@@ -51,13 +51,13 @@ public class BoatClass
 		return (RaceData.TrackerType.Undefined);
 	}
 	
-	public bool LoadFiles(string m_sBaseUrl)
+	public bool LoadFiles(string sBaseUrl)
 	{	
 		foreach( BoatDefinition bd in GlobalData.m_lBoatDefs )
 		{
 			if( bd.ID == BoatID )
 			{
-				return bd.LoadGeometry(m_sBaseUrl);
+				return bd.LoadGeometry(sBaseUrl);
 			}
 		}
 		

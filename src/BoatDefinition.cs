@@ -18,13 +18,13 @@ public class BoatDefinition
     public string ID {get;set;}
     public List<BoatFile> Files {get;set;}
 	
-	public bool LoadGeometry( string m_sBaseUrl )
+	public bool LoadGeometry( string sBaseUrl )
 	{
 		foreach( BoatFile bf in Files )
 		{
 			if( bf.FileType == BoatFile.BoatFileType.Boat )
 			{
-				return bf.Load(m_sBaseUrl);
+				return bf.Load(sBaseUrl);
 			}
 		}
 		
@@ -34,7 +34,7 @@ public class BoatDefinition
 	/// <summary>
 	/// Always returns false.
 	/// </summary>
-	public bool LoadLayout( string m_sBaseUrl )
+	public bool LoadLayout( string sBaseUrl )
 	{		
 		return false;
 	}

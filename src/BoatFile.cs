@@ -61,12 +61,12 @@ public class BoatFile
 	/// must parse as an int or int.Parse throws, and repeat calls while a load is pending return
 	/// true without queueing again.
 	/// </summary>
-	public bool Load( string m_sBaseUrl )
+	public bool Load( string sBaseUrl )
 	{		
 		if( m_bIsLoading ) return true;	
 		m_bIsLoading = true;
 		
-		string basename = m_sBaseUrl + FileName;
+		string basename = sBaseUrl + FileName;
 
 		NetworkUtil.BoatFileRequest boatRequest = new NetworkUtil.BoatFileRequest();
         
