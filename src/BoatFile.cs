@@ -139,9 +139,9 @@ public class BoatFile
             for (int i = 0; i < m_loObjects.Count; i++)
             {
 				// instantiate prefabs after successful load
-                GameObject tmp = UnityEngine.Object.Instantiate(m_loObjects[i]) as GameObject;
-                tmp.transform.parent = parent.transform;  
-                tmp.name = ObjectList[i];
+                GameObject part = UnityEngine.Object.Instantiate(m_loObjects[i]) as GameObject;
+                part.transform.parent = parent.transform;  
+                part.name = ObjectList[i];
             }
 			
 			return true;
