@@ -524,7 +524,7 @@ public class Import_2
             m_dtEstStartTime = GetNumberInvByte(ref data, ref tempIDX, 3) / 256;
 			
 			// status
-			m_iRaceStatus = (int)data[tempIDX++];
+			m_iRaceStatus = data[tempIDX++];
 			
 			// distance to next mark
             m_fDistToMark =  GetNumberInvByte(ref data, ref tempIDX, 2);
@@ -775,14 +775,14 @@ public class Import_2
                     int hash = (int)GetNumberInvByte(ref data, ref tempIDX, 4);
                     float lat = (float)GetNumberInvByte(ref data, ref tempIDX, 4) / 10000000f;
                     float lon = (float)GetNumberInvByte(ref data, ref tempIDX, 4) / 10000000f;
-                    float cog = (float)GetNumberInvByte(ref data, ref tempIDX, 2);
+                    float cog = GetNumberInvByte(ref data, ref tempIDX, 2);
                     float sog = (float)GetNumberInvByte(ref data, ref tempIDX, 2) / 10f;
-                    float heading = (float)GetNumberInvByte(ref data, ref tempIDX, 2);
-                    float rot = (float)GetNumberInvByte(ref data, ref tempIDX, 2);
+                    float heading = GetNumberInvByte(ref data, ref tempIDX, 2);
+                    float rot = GetNumberInvByte(ref data, ref tempIDX, 2);
                     byte Status = data[tempIDX++];
                     int iMarkDistance = (int)GetNumberInvByte(ref data, ref tempIDX, 2);
-	                float fMarkDirection = (float)GetNumberInvByte(ref data, ref tempIDX, 2);
-	                float fPackageAge = (float)GetNumberInvByte(ref data, ref tempIDX, 2);
+	                float fMarkDirection = GetNumberInvByte(ref data, ref tempIDX, 2);
+	                float fPackageAge = GetNumberInvByte(ref data, ref tempIDX, 2);
                     int markID = (int)GetNumberInvByte(ref data, ref tempIDX, 2);
                     tempIDX += 6;
 
