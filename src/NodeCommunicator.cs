@@ -30,7 +30,7 @@ public class NodeCommunicator : MonoBehaviour {
     private static SortedDictionary<int, string> m_dicCachedLiveMessages;
     private static Import_2 m_LiveParser = new Import_2();
 
-    private static byte[] m_bBinaryLive;
+    private static byte[] m_byBinaryLive;
 
     private static int m_iLiveDataCounter = 0;
 
@@ -145,8 +145,8 @@ public class NodeCommunicator : MonoBehaviour {
             if (m_dicCachedLiveMessages.ContainsKey(firstKey) && m_dicCachedLiveMessages.TryGetValue(firstKey, out message)) {
                 DebugUtil.Log("start parsing message " + firstKey);
                 // Cached live messages are base64 text, and the parser consumes the decoded bytes.
-                m_bBinaryLive = System.Convert.FromBase64String(message);
-                m_LiveParser.GetData(ref m_bBinaryLive);
+                m_byBinaryLive = System.Convert.FromBase64String(message);
+                m_LiveParser.GetData(ref m_byBinaryLive);
                 m_dicCachedLiveMessages.Remove(firstKey);
                 DebugUtil.Log("finished parsing message " + firstKey);
             }
