@@ -15,7 +15,7 @@ public class TCPClientWS
 	private bool				m_bWasPreviouslyConnected = false;
 
 	// Both lists are shared by the receiving thread and the callers' threads, so each use locks the list.
-	private	List<WSMessage>		m_sMessageList			= new List<WSMessage>();
+	private	List<WSMessage>		m_lMessageList			= new List<WSMessage>();
 	private List<byte[]>		m_sSendList				= new List<byte[]>();
 
 	private bool				m_bMaskSend = true;
@@ -147,7 +147,7 @@ public class TCPClientWS
 							if(currWSMessage.m_sText.EndsWith("\n\r\n"))
 							{
 								currWSMessage.m_sText = currWSMessage.m_sText.Remove(currWSMessage.m_sText.Length - 3);
-								lock(m_sMessageList) m_sMessageList.Add(currWSMessage);
+								lock(m_lMessageList) m_lMessageList.Add(currWSMessage);
 								currWSMessage = new WSMessage();
 								currWSMessage.m_uiID = ++msgID;
 							}
@@ -166,7 +166,7 @@ public class TCPClientWS
 									currWSFrame = new WSFrame();
 									currWSFrames.Clear();
 
-									lock(m_sMessageList) m_sMessageList.Add(currWSMessage); // add current Message
+									lock(m_lMessageList) m_lMessageList.Add(currWSMessage); // add current Message
 									currWSMessage = new WSMessage();
 									currWSMessage.m_uiID = ++msgID;
 								}
@@ -211,12 +211,12 @@ public class TCPClientWS
 	public bool GetMessage(out string msg)
 	{
 		msg = string.Empty;
-		lock(m_sMessageList)
+		lock(m_lMessageList)
 		{
-			if(m_sMessageList.Count > 0)
+			if(m_lMessageList.Count > 0)
 			{
-				msg = m_sMessageList[0].m_sText;
-				m_sMessageList.RemoveAt(0);
+				msg = m_lMessageList[0].m_sText;
+				m_lMessageList.RemoveAt(0);
 				return true;
 			}
 		}
