@@ -16,7 +16,7 @@ public class TCPClientWS
 
 	// Both lists are shared by the receiving thread and the callers' threads, so each use locks the list.
 	private	List<WSMessage>		m_lMessageList			= new List<WSMessage>();
-	private List<byte[]>		m_sSendList				= new List<byte[]>();
+	private List<byte[]>		m_lSendList				= new List<byte[]>();
 
 	private bool				m_bMaskSend = true;
 	private System.Random		m_Random	= new System.Random();
@@ -183,13 +183,13 @@ public class TCPClientWS
 
 			if(true == stream.CanWrite)
 			{
-				while(m_sSendList.Count > 0 && !m_bStopThread)
+				while(m_lSendList.Count > 0 && !m_bStopThread)
 				{
 					try
 					{
 						byte[] chunk;
 						// Taken from the list before sending, so a message whose write fails is dropped, not retried endlessly nor sent first on the next connection
-						lock(m_sSendList) { chunk = m_sSendList[0]; m_sSendList.RemoveAt(0); }
+						lock(m_lSendList) { chunk = m_lSendList[0]; m_lSendList.RemoveAt(0); }
 						stream.Write(chunk, 0, chunk.Length); // Sending the current message
 					}
 					catch(Exception)
@@ -303,7 +303,7 @@ public class TCPClientWS
 				++curr;
 			}
 
-			lock(m_sSendList) m_sSendList.Add(chunk); // Add encoded message to sendlist, has to be sended in thread in order to ensure correct order
+			lock(m_lSendList) m_lSendList.Add(chunk); // Add encoded message to sendlist, has to be sended in thread in order to ensure correct order
 			return true;
 		}
 		return false;
@@ -311,7 +311,7 @@ public class TCPClientWS
 
     public bool SetMessage(string msg)
     {
-        lock(m_sSendList) m_sSendList.Add(System.Text.Encoding.ASCII.GetBytes(msg));
+        lock(m_lSendList) m_lSendList.Add(System.Text.Encoding.ASCII.GetBytes(msg));
         return true;
     }
 
