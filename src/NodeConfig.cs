@@ -15,7 +15,7 @@ public class NodeConfig : MonoBehaviour {
     }
 
     /// <summary>
-    /// Picks a random server in state Ok that is not the current server. The existence check comes
+    /// Picks a random server in state Active that is not the current server. The existence check comes
     /// first, so the loop cannot spin forever when no such server exists.
     /// </summary>
     public static void SetAlternativeSlave() {
