@@ -409,13 +409,11 @@ namespace SocketIOClient
 									{
 										if(m_DicAcknowledgements.ContainsKey(ackID))
 										{
-											IOAcknowledge ack = m_DicAcknowledgements[ackID];
-											AcknowledgeMessage amsg = (AcknowledgeMessage)msg;
 											if(OnAcknowledge != null)
 											{
 												AcknowledgementEventArgs e = new AcknowledgementEventArgs();
-												e.Acknowledgment = ack;
-												e.Message = amsg;
+												e.Acknowledgment = m_DicAcknowledgements[ackID];
+												e.Message = (AcknowledgeMessage)msg;
 												OnAcknowledge(this, e);
 											}
 										}
