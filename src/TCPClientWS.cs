@@ -15,8 +15,8 @@ public class TCPClientWS
 	private bool				m_bWasPreviouslyConnected = false;
 
 	// Both lists are shared by the receiving thread and the callers' threads, so each use locks the list.
-	private	List<WSMessage>		m_sMessageList			= new List<WSMessage>();
-	private List<byte[]>		m_sSendList				= new List<byte[]>();
+	private	List<WSMessage>		m_lMessageList			= new List<WSMessage>();
+	private List<byte[]>		m_lSendList				= new List<byte[]>();
 
 	private bool				m_bMaskSend = true;
 	private System.Random		m_Random	= new System.Random();
@@ -147,7 +147,7 @@ public class TCPClientWS
 							if(currWSMessage.m_sText.EndsWith("\n\r\n"))
 							{
 								currWSMessage.m_sText = currWSMessage.m_sText.Remove(currWSMessage.m_sText.Length - 3);
-								lock(m_sMessageList) m_sMessageList.Add(currWSMessage);
+								lock(m_lMessageList) m_lMessageList.Add(currWSMessage);
 								currWSMessage = new WSMessage();
 								currWSMessage.m_uiID = ++msgID;
 							}
@@ -166,7 +166,7 @@ public class TCPClientWS
 									currWSFrame = new WSFrame();
 									currWSFrames.Clear();
 
-									lock(m_sMessageList) m_sMessageList.Add(currWSMessage); // add current Message
+									lock(m_lMessageList) m_lMessageList.Add(currWSMessage); // add current Message
 									currWSMessage = new WSMessage();
 									currWSMessage.m_uiID = ++msgID;
 								}
@@ -183,13 +183,13 @@ public class TCPClientWS
 
 			if(true == stream.CanWrite)
 			{
-				while(m_sSendList.Count > 0 && !m_bStopThread)
+				while(m_lSendList.Count > 0 && !m_bStopThread)
 				{
 					try
 					{
 						byte[] chunk;
 						// Taken from the list before sending, so a message whose write fails is dropped, not retried endlessly nor sent first on the next connection
-						lock(m_sSendList) { chunk = m_sSendList[0]; m_sSendList.RemoveAt(0); }
+						lock(m_lSendList) { chunk = m_lSendList[0]; m_lSendList.RemoveAt(0); }
 						stream.Write(chunk, 0, chunk.Length); // Sending the current message
 					}
 					catch(Exception)
@@ -211,12 +211,12 @@ public class TCPClientWS
 	public bool GetMessage(out string msg)
 	{
 		msg = string.Empty;
-		lock(m_sMessageList)
+		lock(m_lMessageList)
 		{
-			if(m_sMessageList.Count > 0)
+			if(m_lMessageList.Count > 0)
 			{
-				msg = m_sMessageList[0].m_sText;
-				m_sMessageList.RemoveAt(0);
+				msg = m_lMessageList[0].m_sText;
+				m_lMessageList.RemoveAt(0);
 				return true;
 			}
 		}
@@ -303,7 +303,7 @@ public class TCPClientWS
 				++curr;
 			}
 
-			lock(m_sSendList) m_sSendList.Add(chunk); // Add encoded message to sendlist, has to be sended in thread in order to ensure correct order
+			lock(m_lSendList) m_lSendList.Add(chunk); // Add encoded message to sendlist, has to be sended in thread in order to ensure correct order
 			return true;
 		}
 		return false;
@@ -311,7 +311,7 @@ public class TCPClientWS
 
     public bool SetMessage(string msg)
     {
-        lock(m_sSendList) m_sSendList.Add(System.Text.Encoding.ASCII.GetBytes(msg));
+        lock(m_lSendList) m_lSendList.Add(System.Text.Encoding.ASCII.GetBytes(msg));
         return true;
     }
 
