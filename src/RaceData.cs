@@ -81,7 +81,7 @@ public class RaceData : MonoBehaviour
   {
     // Basic properties
     public string			sID = string.Empty; // the tracker ID, must be a valid MAC address
-    public TrackerType		sType = TrackerType.Undefined; // indicates if the tracker is a competitor or a race management team member
+    public TrackerType		eType = TrackerType.Undefined; // indicates if the tracker is a competitor or a race management team member
     public string			sNation = string.Empty; // nation code
     public string			sName = string.Empty; // competitor name
     public bool             bShowLabel = true;
@@ -429,11 +429,11 @@ public class RaceData : MonoBehaviour
   /// non-empty. A new tracker gets one default entry per existing frame so its lists match
   /// m_lFrames.
   /// </summary>
-  static public void AddTracker(string sID, TrackerType sType, string sNation, string sName)
+  static public void AddTracker(string sID, TrackerType eType, string sNation, string sName)
   {
     Tracker t = new Tracker();
     t.sID = sID;
-    t.sType = sType;
+    t.eType = eType;
     t.sNation = sNation;
     t.sName = sName;
     // Set boat and label color
@@ -443,7 +443,7 @@ public class RaceData : MonoBehaviour
     t.m_GUIEntry.m_sID = sID;
     t.m_GUIEntry.m_sName = sName;
     t.m_GUIEntry.m_sNation = string.Empty;
-    t.m_GUIEntry.m_eType = sType;
+    t.m_GUIEntry.m_eType = eType;
     t.m_GUIEntry.m_cCurrentColor = t.coColor;
     t.m_GUIEntry.m_iCurrentRank = 0;
     t.m_GUIEntry.m_iCurrentDistToLeader = 0;
@@ -456,7 +456,7 @@ public class RaceData : MonoBehaviour
     {
       if (m_lTrackers[i].sID.CompareTo(sID) == 0)
       {
-        m_lTrackers[i].sType = sType;
+        m_lTrackers[i].eType = eType;
 
         if (sNation.Length > 0)
           m_lTrackers[i].sNation = sNation;
@@ -466,7 +466,7 @@ public class RaceData : MonoBehaviour
 
         //Apply values to the listed GUI entry; its nation and flag follow in Update
         m_lTrackers[i].m_GUIEntry.m_sName = m_lTrackers[i].sName;
-        m_lTrackers[i].m_GUIEntry.m_eType = sType;
+        m_lTrackers[i].m_GUIEntry.m_eType = eType;
 
         // Found tracker
         bFound = true;
@@ -490,7 +490,7 @@ public class RaceData : MonoBehaviour
       
       // Only competitors appear in the competitor list. Buoys and team trackers are stored but not
       // registered.
-      if (t.sType == TrackerType.Competitor)
+      if (t.eType == TrackerType.Competitor)
       {
         //Add competitor to list
         CompetitorList.RegisterTracker(t.m_GUIEntry);
@@ -717,7 +717,7 @@ public class RaceData : MonoBehaviour
     fHumidity = m_fHumidity;
   }
 
-  private bool GetTracker(string sID, ref TrackerType sType, ref string sNation, ref string sName)
+  private bool GetTracker(string sID, ref TrackerType eType, ref string sNation, ref string sName)
   {
     if (sID.Length == 0)
       return false;
@@ -726,7 +726,7 @@ public class RaceData : MonoBehaviour
     {
       if (m_lTrackers[t].sID.CompareTo(sID) == 0)
       {
-        sType = m_lTrackers[t].sType;
+        eType = m_lTrackers[t].eType;
         sNation = m_lTrackers[t].sNation;
         sName = m_lTrackers[t].sName;
 
@@ -936,7 +936,7 @@ public class RaceData : MonoBehaviour
     // Get data
     for (int t = 0; t < m_lTrackers.Count; ++t)
     {
-      if (m_lTrackers[t].sType == TrackerType.Competitor &&
+      if (m_lTrackers[t].eType == TrackerType.Competitor &&
           m_lTrackers[t].iRank.Count > m_iCurrentTimeFrame &&
           m_iCurrentTimeFrame >= 0)
       {
@@ -1147,7 +1147,7 @@ public class RaceData : MonoBehaviour
             bool bInRange = false;
 
             // Range for GUI
-            if (m_lTrackers[t].sType == TrackerType.Competitor)
+            if (m_lTrackers[t].eType == TrackerType.Competitor)
             {
               m_lTrackers[t].m_GUIEntry.m_iCurrentRank = m_lTrackers[t].iRank[m_iCurrentTimeFrame];
               m_lTrackers[t].m_GUIEntry.m_iCurrentDistToLeader = (int)m_lTrackers[t].fDistanceToLeader[m_iCurrentTimeFrame];
@@ -1305,7 +1305,7 @@ public class RaceData : MonoBehaviour
           else
           {
             // No object yet, create it
-            if (GlobalData.AddBoatObject(m_lTrackers[t].sID, ref m_lTrackers[t].goObject, m_lTrackers[t].sType))
+            if (GlobalData.AddBoatObject(m_lTrackers[t].sID, ref m_lTrackers[t].goObject, m_lTrackers[t].eType))
             {
               m_lTrackers[t].m_InterchangeData = m_lTrackers[t].goObject.GetComponent<CurrentBoatData>();
             }
@@ -1395,7 +1395,7 @@ public class RaceData : MonoBehaviour
         foreach (Tracker t in m_lTrackers)
         {
           // Only non-competitors
-          if (t.sType != TrackerType.Competitor)
+          if (t.eType != TrackerType.Competitor)
           {
             // Display labels with course mark
             if (m_lCourses.Count > 0)
@@ -1479,7 +1479,7 @@ public class RaceData : MonoBehaviour
     // Update tracker positions using the interpolation 
     for (int t = 0; t < m_lTrackers.Count; ++t)
     {
-      if (m_lTrackers[t].sType == TrackerType.Competitor && m_lTrackers[t].bShowLabel)
+      if (m_lTrackers[t].eType == TrackerType.Competitor && m_lTrackers[t].bShowLabel)
       {
         bool bInRange = false;
 
@@ -1601,7 +1601,7 @@ public class RaceData : MonoBehaviour
 
       for (int t = 0; t < m_lTrackers.Count; ++t)
       {
-        if (m_lTrackers[t].sType == TrackerType.Competitor && m_lTrackers[t].labelScript != null)
+        if (m_lTrackers[t].eType == TrackerType.Competitor && m_lTrackers[t].labelScript != null)
         {
           bool bInRange = false;
 
@@ -2422,7 +2422,7 @@ public class RaceData : MonoBehaviour
     if (m_iRenderBoatLabelID < m_lTrackers.Count)
     {
       // Check competitor
-      if (m_lTrackers[m_iRenderBoatLabelID].sType == TrackerType.Competitor && m_lTrackers[m_iRenderBoatLabelID].tLabelTexture != null)
+      if (m_lTrackers[m_iRenderBoatLabelID].eType == TrackerType.Competitor && m_lTrackers[m_iRenderBoatLabelID].tLabelTexture != null)
       {
         // Set texture
         m_camLabelTexture.targetTexture = m_lTrackers[m_iRenderBoatLabelID].tLabelTexture;
