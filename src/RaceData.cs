@@ -101,7 +101,7 @@ public class RaceData : MonoBehaviour
 
     // Reference to the boat object
     public GameObject		goObject = null; // the boat object
-    public GameObject		scrLabel = null; // the label object script
+    public GameObject		goLabel = null; // the label object
     public Script_Label		labelScript = null; // the label script
     public CurrentBoatData	m_InterchangeData = null;
 
@@ -1202,7 +1202,7 @@ public class RaceData : MonoBehaviour
               }
 
               // Show/hide labels depen on view
-              if (m_lTrackers[t].scrLabel != null)
+              if (m_lTrackers[t].goLabel != null)
               {
                 switch (Timeline.m_iFollowType)
                 {
@@ -1233,14 +1233,14 @@ public class RaceData : MonoBehaviour
 
                 if (m_lTrackers[t].labelScript.Enable)
                 {
-                  m_lTrackers[t].scrLabel.transform.localPosition = new Vector3(0f, m_lTrackers[t].fBoatHeight, 0f);
+                  m_lTrackers[t].goLabel.transform.localPosition = new Vector3(0f, m_lTrackers[t].fBoatHeight, 0f);
                 }
               }
               else // not exist, add it
               {
-                m_lTrackers[t].scrLabel = Instantiate(EventData.m_SailingEvent.m_EventLabelObject) as GameObject;
-                m_lTrackers[t].labelScript = m_lTrackers[t].scrLabel.AddComponent<Script_Label>();
-                m_lTrackers[t].scrLabel.name = "Label";
+                m_lTrackers[t].goLabel = Instantiate(EventData.m_SailingEvent.m_EventLabelObject) as GameObject;
+                m_lTrackers[t].labelScript = m_lTrackers[t].goLabel.AddComponent<Script_Label>();
+                m_lTrackers[t].goLabel.name = "Label";
 
                 string sClassName = m_sRSC.Substring(2, 4).ToUpper();
                 float boatHeight = 10f;
@@ -1255,7 +1255,7 @@ public class RaceData : MonoBehaviour
                 m_lTrackers[t].tLabelTexture = new RenderTexture(256, 256, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
 
                 // Attach to boat object
-                m_lTrackers[t].scrLabel.transform.parent = m_lTrackers[t].goObject.transform;
+                m_lTrackers[t].goLabel.transform.parent = m_lTrackers[t].goObject.transform;
               }
             }
 
@@ -2428,9 +2428,9 @@ public class RaceData : MonoBehaviour
         m_camLabelTexture.targetTexture = m_lTrackers[m_iRenderBoatLabelID].tLabelTexture;
 
         // Set material texture
-        if (m_lTrackers[m_iRenderBoatLabelID].scrLabel != null)
+        if (m_lTrackers[m_iRenderBoatLabelID].goLabel != null)
         {
-          foreach (Transform t in m_lTrackers[m_iRenderBoatLabelID].scrLabel.transform)
+          foreach (Transform t in m_lTrackers[m_iRenderBoatLabelID].goLabel.transform)
           {
             t.renderer.material.mainTexture = m_lTrackers[m_iRenderBoatLabelID].tLabelTexture;
           }
