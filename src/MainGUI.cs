@@ -1069,16 +1069,16 @@ public class MainGUI : MonoBehaviour
         }
 
         // Weather
-        if (RaceData.m_iCurrentTemperature >= 0)
+        if (RaceData.m_fCurrentTemperature >= 0)
         {
             GUI.DrawTexture(new Rect(940, 25, 32, 32), m_IconTemp, ScaleMode.ScaleToFit);
-            GUI.Label(new Rect(975, 30, 80, 30), RaceData.m_iCurrentTemperature.ToString() + "°" + "C", m_GUISkin_Menu.customStyles[7]);
+            GUI.Label(new Rect(975, 30, 80, 30), RaceData.m_fCurrentTemperature.ToString() + "°" + "C", m_GUISkin_Menu.customStyles[7]);
         }
         
-        if (RaceData.m_iCurrentHumidity >= 0)
+        if (RaceData.m_fCurrentHumidity >= 0)
         {
             GUI.DrawTexture(new Rect(1065, 25, 32, 32), m_IconHum, ScaleMode.ScaleToFit);
-            GUI.Label(new Rect(1105, 30, 80, 30), RaceData.m_iCurrentHumidity.ToString() + "%", m_GUISkin_Menu.customStyles[7]);
+            GUI.Label(new Rect(1105, 30, 80, 30), RaceData.m_fCurrentHumidity.ToString() + "%", m_GUISkin_Menu.customStyles[7]);
         }
 
         if (RaceData.m_fWindDir > -1 && RaceData.m_fWindSpeed > -1)

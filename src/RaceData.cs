@@ -173,8 +173,8 @@ public class RaceData : MonoBehaviour
 
   // Result values
   static public float m_fWindSpeed;
-  static public float m_iCurrentTemperature;
-  static public float m_iCurrentHumidity;
+  static public float m_fCurrentTemperature;
+  static public float m_fCurrentHumidity;
   static public float m_fWindDir;
 
   // Working values
@@ -1047,8 +1047,8 @@ public class RaceData : MonoBehaviour
       m_fWindSpeed = m_lFrames[m_iCurrentTimeFrame].fWindSpeed;
       m_fWindDir = m_lFrames[m_iCurrentTimeFrame].fWindDirection;
       m_sWeather = m_lFrames[m_iCurrentTimeFrame].sCurrentWeather;
-      m_iCurrentTemperature = m_lFrames[m_iCurrentTimeFrame].iCurrentTemperature;
-      m_iCurrentHumidity = m_lFrames[m_iCurrentTimeFrame].iCurrentHumidity;
+      m_fCurrentTemperature = m_lFrames[m_iCurrentTimeFrame].iCurrentTemperature;
+      m_fCurrentHumidity = m_lFrames[m_iCurrentTimeFrame].iCurrentHumidity;
       m_iRaceStatus = m_lFrames[m_iCurrentTimeFrame].iRaceStatus;
       m_eCurrentFlag = m_lFrames[m_iCurrentTimeFrame].eFlag;
 
