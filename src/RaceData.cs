@@ -353,7 +353,7 @@ public class RaceData : MonoBehaviour
 
       // Safe time frame indices
       m_iNextTimeFrame = i;
-      m_iCurrentTimeFrame = (int)Math.Max(0, i - 1);
+      m_iCurrentTimeFrame = Math.Max(0, i - 1);
 
       // Evaluate weights for interpolation
       if (m_iCurrentTimeFrame < m_iNextTimeFrame)
@@ -362,7 +362,7 @@ public class RaceData : MonoBehaviour
                             (m_lFrames[m_iNextTimeFrame].fTime - m_lFrames[m_iCurrentTimeFrame].fTime);
         // Only the next weight is clamped at 0. A t before the current frame (for example 5 s with
         // frames at 10 and 20) gives a previous weight of 1.5 and a next weight of 0.
-        m_fNextTimeWeight = Math.Max(0f, (float)1f - m_fPrevTimeWeight);
+        m_fNextTimeWeight = Math.Max(0f, 1f - m_fPrevTimeWeight);
       }
       else
       {
@@ -478,7 +478,7 @@ public class RaceData : MonoBehaviour
       // Insert frames
       for (int i = 0; i < m_lFrames.Count; ++i)
       {
-        t.iValid.Add((int)255);
+        t.iValid.Add(255);
         t.v3Position.Add(new Vector3(0, 0, 0));
         t.fSpeed.Add(0);
         t.iNextMark.Add(0);
@@ -697,7 +697,7 @@ public class RaceData : MonoBehaviour
 
       // The insert position is the mark ID clamped to 0..Count. With IDs 0, 1, 2 already present,
       // ID 5 is appended at index 3.
-      m_lCourses[m_lCourses.Count - 1].lMarks.Insert((int)Math.Max(0, Math.Min(m_lCourses[m_lCourses.Count - 1].lMarks.Count,
+      m_lCourses[m_lCourses.Count - 1].lMarks.Insert(Math.Max(0, Math.Min(m_lCourses[m_lCourses.Count - 1].lMarks.Count,
                                                                                iMarkID)), m);
     }
 
@@ -1054,8 +1054,8 @@ public class RaceData : MonoBehaviour
 
       // In ranking follow mode the visible window is twelve ranks from the followed rank.
       // Otherwise it is ranks 1 to 3.
-      int iFrom = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1);
-      int iTo = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3);
+      int iFrom = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1;
+      int iTo = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3;
 
       // Race time is interpolated between frames. Before the start (status 0) it is always shown
       // as hours:minutes:seconds. Later it drops the hours below 3600 s, so 754 s shows as 12:34.
@@ -1092,8 +1092,8 @@ public class RaceData : MonoBehaviour
         string sBoatStatus = string.Empty;
 
         // Region
-        Vector3 min = new Vector3((float)99999, 0, (float)99999);
-        Vector3 max = new Vector3((float)-99999, 0, (float)-99999);
+        Vector3 min = new Vector3(99999, 0, 99999);
+        Vector3 max = new Vector3(-99999, 0, -99999);
 
         // fMultWeight is the fraction of the way each boat moves toward its target per update. At
         // playback speed 1 it moves 0.1 of the gap, at 32 it moves 0.9. Unlisted speeds move
@@ -1314,7 +1314,7 @@ public class RaceData : MonoBehaviour
 
         // The zoom is 1.5 times the diagonal of the followed boats, capped at 2000. Example: boats
         // spanning 300 m by 400 m give 1.5 * 500 = 750.
-        float diameter = (float)(1.5f * Vector3.Distance(min, max));
+        float diameter = 1.5f * Vector3.Distance(min, max);
         diameter = Mathf.Min(diameter, 2000f);
 
         switch (Timeline.m_iFollowType)
@@ -1372,8 +1372,8 @@ public class RaceData : MonoBehaviour
           // Smooth only, when not set firstly
           if (!m_bDirectTopSet)
           {
-            v3Dest.x = (float)(v3LastPos.x * 0.8f + v3Dest.x * 0.2f);
-            v3Dest.z = (float)(v3LastPos.z * 0.8f + v3Dest.z * 0.2f);
+            v3Dest.x = v3LastPos.x * 0.8f + v3Dest.x * 0.2f;
+            v3Dest.z = v3LastPos.z * 0.8f + v3Dest.z * 0.2f;
           }
 
           m_goTop3.transform.position = v3Dest;
@@ -1473,8 +1473,8 @@ public class RaceData : MonoBehaviour
   /// </summary>
   public void RenderPaths(int pathLength)
   {
-    int iFrom = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1);
-    int iTo = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3);
+    int iFrom = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1;
+    int iTo = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3;
 
     // Update tracker positions using the interpolation 
     for (int t = 0; t < m_lTrackers.Count; ++t)
@@ -1543,7 +1543,7 @@ public class RaceData : MonoBehaviour
           for (float f = 0f; f < s; f += 0.1f)
           {
             // Linear fade out of the trail, last 20 frames
-            float fAlpha = (float)System.Math.Min((s - f) * 0.05f, 1.0f);
+            float fAlpha = System.Math.Min((s - f) * 0.05f, 1.0f);
 
             Vector3 v3Pos = new Vector3(acX.Evaluate(f), 0.05f, acZ.Evaluate(f));
 
@@ -1596,8 +1596,8 @@ public class RaceData : MonoBehaviour
   {
     if (m_lFrames.Count > 0)
     {
-      int iFrom = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1);
-      int iTo = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3);
+      int iFrom = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1;
+      int iTo = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3;
 
       for (int t = 0; t < m_lTrackers.Count; ++t)
       {
@@ -1652,7 +1652,7 @@ public class RaceData : MonoBehaviour
       }
       else
       {
-        iNextMark = (int)Math.Min(GetMarkCount() - 1, Math.Max(1, m_lFrames[m_iCurrentTimeFrame].iNextMark));
+        iNextMark = Math.Min(GetMarkCount() - 1, Math.Max(1, m_lFrames[m_iCurrentTimeFrame].iNextMark));
       }
       int iLastMark = iNextMark - 1;
 
@@ -1876,7 +1876,7 @@ public class RaceData : MonoBehaviour
     if (m_lFrames.Count > 0 && GetMarkCount() > 1)
     {
       // Pick the desired leg to draw, use latest if out of range
-      int iNextMark = (int)Math.Min(GetMarkCount() - 1, Math.Max(1, m_lFrames[m_iCurrentTimeFrame].iNextMark));
+      int iNextMark = Math.Min(GetMarkCount() - 1, Math.Max(1, m_lFrames[m_iCurrentTimeFrame].iNextMark));
       int iLastMark = iNextMark - 1;
 
       // Store last/next mark positions
@@ -2583,7 +2583,7 @@ public class RaceData : MonoBehaviour
   /// </summary>
   private void GLRenderCircle(Vector3 pC, float radius, float width, Color color)
   {
-    float step = (float)(1.57075f / 16f);
+    float step = 1.57075f / 16f;
     float rad = 0;
     float iR = radius - width * 0.5f;
     float oR = radius + width * 0.5f;
@@ -2614,7 +2614,7 @@ public class RaceData : MonoBehaviour
   /// </summary>
   private void GLRenderSpot(Vector3 pC, float radius, float width, Color color)
   {
-    float step = (float)(1.57075f / 16f);
+    float step = 1.57075f / 16f;
     float rad = 0;
     float iR = radius - width * 0.5f;
     float oR = radius + width * 0.5f;
