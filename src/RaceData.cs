@@ -2042,14 +2042,14 @@ public class RaceData : MonoBehaviour
       Vector3 toLastMark = v3LastMark_1 - v3NextMark_1;
       // Uses the angle between the leg and the line between the boats, folded to 0..90°. Example:
       // 30° with boats 100 m apart gives a cross-leg gap of sin 30° * 100 = 50 m.
-      float fDist = Vector3.Angle(toLastMark, toTracker2);
-      if (fDist > 90f)
+      float fAngle = Vector3.Angle(toLastMark, toTracker2);
+      if (fAngle > 90f)
       {
-        fDist = 180f - fDist;
+        fAngle = 180f - fAngle;
       }
 
-      // Now use the fDist as hypotenuse for the triangle
-      float fHorDistance = Mathf.Sin(fDist * Mathf.Deg2Rad) * toTracker2.magnitude;
+      // Now use fAngle with the hypotenuse of the triangle
+      float fHorDistance = Mathf.Sin(fAngle * Mathf.Deg2Rad) * toTracker2.magnitude;
       Vector3 v90R = new Vector3(toLastMark.z, toLastMark.y, -toLastMark.x);
       Vector3 v90L = new Vector3(-toLastMark.z, toLastMark.y, toLastMark.x);
 
@@ -2132,15 +2132,15 @@ public class RaceData : MonoBehaviour
 
       // Calc horizontal distance by using the triangle with 90deg angle
       Vector3 toLastMark = v3LastMark_1 - v3NextMark_1;
-      float fDist = Vector3.Angle(toLastMark, toNextMark);
+      float fAngle = Vector3.Angle(toLastMark, toNextMark);
 
-      if (fDist > 90f) // Correct angle to be <= 90deg, so the constructed triangle is 90deg
+      if (fAngle > 90f) // Correct angle to be <= 90deg, so the constructed triangle is 90deg
       {
-        fDist = 180f - fDist;
+        fAngle = 180f - fAngle;
       }
 
-      // Now use the fDist as hypotenuse for the triangle
-      float fHorDistance = Mathf.Sin(fDist * Mathf.Deg2Rad) * toNextMark.magnitude;
+      // Now use fAngle with the hypotenuse of the triangle
+      float fHorDistance = Mathf.Sin(fAngle * Mathf.Deg2Rad) * toNextMark.magnitude;
 
       // Get only one perpendicular that points away from the court
       Vector3 v90R = new Vector3(toLastMark.z, toLastMark.y, -toLastMark.x);
