@@ -2124,7 +2124,7 @@ public class RaceData : MonoBehaviour
                              ref v3NextTracker_1, ref v3NextTracker_2, ref v3LastMark_1,
                              ref v3NextMark_1, ref eType))
     {
-      Vector3 toNextMark = v3Pos - v3LastMark_1;
+      Vector3 toTracker = v3Pos - v3LastMark_1;
       Vector3 v3CenterPos = Vector3.zero;
 
       m_MaterialCourse.SetPass(0);
@@ -2132,7 +2132,7 @@ public class RaceData : MonoBehaviour
 
       // Calc horizontal distance by using the triangle with 90deg angle
       Vector3 toLastMark = v3LastMark_1 - v3NextMark_1;
-      float fAngle = Vector3.Angle(toLastMark, toNextMark);
+      float fAngle = Vector3.Angle(toLastMark, toTracker);
 
       if (fAngle > 90f) // Correct angle to be <= 90deg, so the constructed triangle is 90deg
       {
@@ -2140,7 +2140,7 @@ public class RaceData : MonoBehaviour
       }
 
       // Now use fAngle with the hypotenuse of the triangle
-      float fHorDistance = Mathf.Sin(fAngle * Mathf.Deg2Rad) * toNextMark.magnitude;
+      float fHorDistance = Mathf.Sin(fAngle * Mathf.Deg2Rad) * toTracker.magnitude;
 
       // Get only one perpendicular that points away from the court
       Vector3 v90R = new Vector3(toLastMark.z, toLastMark.y, -toLastMark.x);
