@@ -1903,8 +1903,8 @@ public class RaceData : MonoBehaviour
         if (dirSide.magnitude < 5000)
         {
           // Get the perpendicular
-          Vector3 toLastMark = new Vector3(dirSide.z, dirSide.y, -dirSide.x);
-          Vector3 toNextMark = new Vector3(-dirSide.z, dirSide.y, dirSide.x);
+          Vector3 v90R = new Vector3(dirSide.z, dirSide.y, -dirSide.x);
+          Vector3 v90L = new Vector3(-dirSide.z, dirSide.y, dirSide.x);
 
           // The leader line starts 0.3 boat lengths behind the boat, so it meets the stern rather
           // than the middle.
@@ -1917,9 +1917,9 @@ public class RaceData : MonoBehaviour
 
           // Lines perpendicular to the leg are drawn, each the length of the leg, to both sides of
           // the leader. A faded 25 % extension is added on one side.
-          GLRenderLine(v3LeaderPos + toLastMark, v3LeaderPos + 1.25f * toLastMark, fCourseWidth, GlobalData.m_coLeadLineColor, c_2);
-          GLRenderLine(v3LeaderPos, v3LeaderPos + toLastMark, fCourseWidth, GlobalData.m_coLeadLineColor, GlobalData.m_coLeadLineColor);
-          GLRenderLine(v3LeaderPos, v3LeaderPos + toNextMark, fCourseWidth, GlobalData.m_coLeadLineColor, GlobalData.m_coLeadLineColor);
+          GLRenderLine(v3LeaderPos + v90R, v3LeaderPos + 1.25f * v90R, fCourseWidth, GlobalData.m_coLeadLineColor, c_2);
+          GLRenderLine(v3LeaderPos, v3LeaderPos + v90R, fCourseWidth, GlobalData.m_coLeadLineColor, GlobalData.m_coLeadLineColor);
+          GLRenderLine(v3LeaderPos, v3LeaderPos + v90L, fCourseWidth, GlobalData.m_coLeadLineColor, GlobalData.m_coLeadLineColor);
         }
       }
     }
