@@ -232,7 +232,7 @@ public class RaceData : MonoBehaviour
   // GUI elements
   static private GameObject m_goM1; // Mark 1 label
   static private GameObject m_goM2; // Mark 2 label
-  static private GameObject m_goDistance; // Mark 2 label
+  static private GameObject m_goDistance; // Distance label
   static private float m_fCompareUpdate = 0f;
 
   // GUI Textures
