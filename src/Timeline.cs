@@ -304,26 +304,26 @@ public class Timeline : MonoBehaviour {
 					GUI.Box(new Rect(2, 7, fFrameCoeff * fTime - 2, 16), string.Empty, m_GUISkin_Menu.customStyles[15]);
 				
 					float 	fMarkDist = 0;
-					int 	iMarkAction = 0, iMarkRound = 0;
+					int 	iMarkAction = 0, iNextMark = 0;
 					
-					int 	iMarkRank = 0;
+					int 	iRaceStatus = 0;
 					
 					bool	bGotoMarker			 	= false;
 					float	fGotoTimeOffset 		= 0;
 					
 					for (int i = 0; i < RaceData.GetRaceEventCount(); ++i) {
-						if (RaceData.GetRaceEvent(i, ref fMarkTime, ref iMarkRank, ref fMarkDist, ref iMarkRound)) {
+						if (RaceData.GetRaceEvent(i, ref fMarkTime, ref iRaceStatus, ref fMarkDist, ref iNextMark)) {
 							fMarkTime -= RaceData.m_fStartOffset;
 
 							string text;
 							if (i == 0)
 								text = "S";
-							else if (iMarkRank == 2 && iMarkRound == 255)
+							else if (iRaceStatus == 2 && iNextMark == 255)
 								text = "F";
 							else
-								text = iMarkRound > 1 ? (iMarkRound - 1) + string.Empty : string.Empty;
+								text = iNextMark > 1 ? (iNextMark - 1) + string.Empty : string.Empty;
 							
-							if (iMarkRank < 3 && text.Length > 0) {
+							if (iRaceStatus < 3 && text.Length > 0) {
 								int pos = Mathf.Min(1470, Mathf.Max(0, (int)(fFrameCoeff * fMarkTime + 0.5f) - 15));
 								
 								GUI.Box(new Rect(pos, 0, 30, 30), string.Empty, m_GUISkin_Menu.customStyles[16]);
