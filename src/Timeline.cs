@@ -236,11 +236,11 @@ public class Timeline : MonoBehaviour {
 	/// </summary>
 	public void Render() {
 		if (m_bLiveMode) {
-			float fTime = 0, fDistance = 0, fTimeToNext = 0, fDistToNext = 0, fMarkDist = 0, fVMG = 0, fVMC = 0, fTargetAngle = 0;
-			int iNextMark = 0, iNextMarkRound = 0, iMarkCount = 0, iMarkRank = 0, iMarkRound = 0;
-			string sName = string.Empty;
+			float fTime = 0, fRacetime = 0, fWindDirection = 0, fDistToNext = 0, fWindSpeed = 0, fRefLat = 0, fRefLon = 0, fTargetAngle = 0;
+			int iRaceStatus = 0, iNextMarkRound = 0, iMarkCount = 0, iTemperature = 0, iHumidity = 0;
+			string sWeather = string.Empty;
 
-			RaceData.GetCurrentFrame(ref fTime, ref fDistance, ref iNextMark, ref fDistToNext, ref iNextMarkRound, ref fTimeToNext, ref fMarkDist, ref iMarkRank, ref iMarkRound, ref sName, ref fVMG, ref fVMC);
+			RaceData.GetCurrentFrame(ref fTime, ref fRacetime, ref iRaceStatus, ref fDistToNext, ref iNextMarkRound, ref fWindDirection, ref fWindSpeed, ref iTemperature, ref iHumidity, ref sWeather, ref fRefLat, ref fRefLon);
 			iMarkCount = RaceData.GetMarkCount();
 			
 			GUI.BeginGroup(new Rect(50, 90, 1500, 30));
@@ -256,11 +256,11 @@ public class Timeline : MonoBehaviour {
 			
 				float 	fMarkTime = 0;
 				float 	fMarkDist2 = 0;
-				int 	iMarkAction = 0, iMarkRound2 = 0;
+				int 	iMarkAction = 0, iNextMark2 = 0;
 				
-				int 	iMarkRank2 = 0;
+				int 	iRaceStatus2 = 0;
 				
-				bool	bCurrMark = RaceData.GetRaceEvent(iNextMarkRound - 1, ref fMarkTime, ref iMarkRank2, ref fMarkDist2, ref iMarkRound2);
+				bool	bCurrMark = RaceData.GetRaceEvent(iNextMarkRound - 1, ref fMarkTime, ref iRaceStatus2, ref fMarkDist2, ref iNextMark2);
 				
 				if (bCurrMark) {
 					// The live bar fills one step per rounded mark; this adds the fraction of the
