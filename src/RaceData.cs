@@ -81,7 +81,7 @@ public class RaceData : MonoBehaviour
   {
     // Basic properties
     public string			sID = string.Empty; // the tracker ID, must be a valid MAC address
-    public TrackerType		sType = TrackerType.Undefined; // indicates if the tracker is a competitor or a race management team member
+    public TrackerType		eType = TrackerType.Undefined; // indicates if the tracker is a competitor or a race management team member
     public string			sNation = string.Empty; // nation code
     public string			sName = string.Empty; // competitor name
     public bool             bShowLabel = true;
@@ -101,7 +101,7 @@ public class RaceData : MonoBehaviour
 
     // Reference to the boat object
     public GameObject		goObject = null; // the boat object
-    public GameObject		scrLabel = null; // the label object script
+    public GameObject		goLabel = null; // the label object
     public Script_Label		labelScript = null; // the label script
     public CurrentBoatData	m_InterchangeData = null;
 
@@ -173,8 +173,8 @@ public class RaceData : MonoBehaviour
 
   // Result values
   static public float m_fWindSpeed;
-  static public float m_iCurrentTemperature;
-  static public float m_iCurrentHumidity;
+  static public float m_fCurrentTemperature;
+  static public float m_fCurrentHumidity;
   static public float m_fWindDir;
 
   // Working values
@@ -232,7 +232,7 @@ public class RaceData : MonoBehaviour
   // GUI elements
   static private GameObject m_goM1; // Mark 1 label
   static private GameObject m_goM2; // Mark 2 label
-  static private GameObject m_goDistance; // Mark 2 label
+  static private GameObject m_goDistance; // Distance label
   static private float m_fCompareUpdate = 0f;
 
   // GUI Textures
@@ -353,7 +353,7 @@ public class RaceData : MonoBehaviour
 
       // Safe time frame indices
       m_iNextTimeFrame = i;
-      m_iCurrentTimeFrame = (int)Math.Max(0, i - 1);
+      m_iCurrentTimeFrame = Math.Max(0, i - 1);
 
       // Evaluate weights for interpolation
       if (m_iCurrentTimeFrame < m_iNextTimeFrame)
@@ -362,7 +362,7 @@ public class RaceData : MonoBehaviour
                             (m_lFrames[m_iNextTimeFrame].fTime - m_lFrames[m_iCurrentTimeFrame].fTime);
         // Only the next weight is clamped at 0. A t before the current frame (for example 5 s with
         // frames at 10 and 20) gives a previous weight of 1.5 and a next weight of 0.
-        m_fNextTimeWeight = Math.Max(0f, (float)1f - m_fPrevTimeWeight);
+        m_fNextTimeWeight = Math.Max(0f, 1f - m_fPrevTimeWeight);
       }
       else
       {
@@ -429,11 +429,11 @@ public class RaceData : MonoBehaviour
   /// non-empty. A new tracker gets one default entry per existing frame so its lists match
   /// m_lFrames.
   /// </summary>
-  static public void AddTracker(string sID, TrackerType sType, string sNation, string sName)
+  static public void AddTracker(string sID, TrackerType eType, string sNation, string sName)
   {
     Tracker t = new Tracker();
     t.sID = sID;
-    t.sType = sType;
+    t.eType = eType;
     t.sNation = sNation;
     t.sName = sName;
     // Set boat and label color
@@ -443,7 +443,7 @@ public class RaceData : MonoBehaviour
     t.m_GUIEntry.m_sID = sID;
     t.m_GUIEntry.m_sName = sName;
     t.m_GUIEntry.m_sNation = string.Empty;
-    t.m_GUIEntry.m_eType = sType;
+    t.m_GUIEntry.m_eType = eType;
     t.m_GUIEntry.m_cCurrentColor = t.coColor;
     t.m_GUIEntry.m_iCurrentRank = 0;
     t.m_GUIEntry.m_iCurrentDistToLeader = 0;
@@ -456,7 +456,7 @@ public class RaceData : MonoBehaviour
     {
       if (m_lTrackers[i].sID.CompareTo(sID) == 0)
       {
-        m_lTrackers[i].sType = sType;
+        m_lTrackers[i].eType = eType;
 
         if (sNation.Length > 0)
           m_lTrackers[i].sNation = sNation;
@@ -466,7 +466,7 @@ public class RaceData : MonoBehaviour
 
         //Apply values to the listed GUI entry; its nation and flag follow in Update
         m_lTrackers[i].m_GUIEntry.m_sName = m_lTrackers[i].sName;
-        m_lTrackers[i].m_GUIEntry.m_eType = sType;
+        m_lTrackers[i].m_GUIEntry.m_eType = eType;
 
         // Found tracker
         bFound = true;
@@ -478,7 +478,7 @@ public class RaceData : MonoBehaviour
       // Insert frames
       for (int i = 0; i < m_lFrames.Count; ++i)
       {
-        t.iValid.Add((int)255);
+        t.iValid.Add(255);
         t.v3Position.Add(new Vector3(0, 0, 0));
         t.fSpeed.Add(0);
         t.iNextMark.Add(0);
@@ -490,7 +490,7 @@ public class RaceData : MonoBehaviour
       
       // Only competitors appear in the competitor list. Buoys and team trackers are stored but not
       // registered.
-      if (t.sType == TrackerType.Competitor)
+      if (t.eType == TrackerType.Competitor)
       {
         //Add competitor to list
         CompetitorList.RegisterTracker(t.m_GUIEntry);
@@ -697,7 +697,7 @@ public class RaceData : MonoBehaviour
 
       // The insert position is the mark ID clamped to 0..Count. With IDs 0, 1, 2 already present,
       // ID 5 is appended at index 3.
-      m_lCourses[m_lCourses.Count - 1].lMarks.Insert((int)Math.Max(0, Math.Min(m_lCourses[m_lCourses.Count - 1].lMarks.Count,
+      m_lCourses[m_lCourses.Count - 1].lMarks.Insert(Math.Max(0, Math.Min(m_lCourses[m_lCourses.Count - 1].lMarks.Count,
                                                                                iMarkID)), m);
     }
 
@@ -717,7 +717,7 @@ public class RaceData : MonoBehaviour
     fHumidity = m_fHumidity;
   }
 
-  private bool GetTracker(string sID, ref TrackerType sType, ref string sNation, ref string sName)
+  private bool GetTracker(string sID, ref TrackerType eType, ref string sNation, ref string sName)
   {
     if (sID.Length == 0)
       return false;
@@ -726,7 +726,7 @@ public class RaceData : MonoBehaviour
     {
       if (m_lTrackers[t].sID.CompareTo(sID) == 0)
       {
-        sType = m_lTrackers[t].sType;
+        eType = m_lTrackers[t].eType;
         sNation = m_lTrackers[t].sNation;
         sName = m_lTrackers[t].sName;
 
@@ -936,7 +936,7 @@ public class RaceData : MonoBehaviour
     // Get data
     for (int t = 0; t < m_lTrackers.Count; ++t)
     {
-      if (m_lTrackers[t].sType == TrackerType.Competitor &&
+      if (m_lTrackers[t].eType == TrackerType.Competitor &&
           m_lTrackers[t].iRank.Count > m_iCurrentTimeFrame &&
           m_iCurrentTimeFrame >= 0)
       {
@@ -1047,15 +1047,15 @@ public class RaceData : MonoBehaviour
       m_fWindSpeed = m_lFrames[m_iCurrentTimeFrame].fWindSpeed;
       m_fWindDir = m_lFrames[m_iCurrentTimeFrame].fWindDirection;
       m_sWeather = m_lFrames[m_iCurrentTimeFrame].sCurrentWeather;
-      m_iCurrentTemperature = m_lFrames[m_iCurrentTimeFrame].iCurrentTemperature;
-      m_iCurrentHumidity = m_lFrames[m_iCurrentTimeFrame].iCurrentHumidity;
+      m_fCurrentTemperature = m_lFrames[m_iCurrentTimeFrame].iCurrentTemperature;
+      m_fCurrentHumidity = m_lFrames[m_iCurrentTimeFrame].iCurrentHumidity;
       m_iRaceStatus = m_lFrames[m_iCurrentTimeFrame].iRaceStatus;
       m_eCurrentFlag = m_lFrames[m_iCurrentTimeFrame].eFlag;
 
       // In ranking follow mode the visible window is twelve ranks from the followed rank.
       // Otherwise it is ranks 1 to 3.
-      int iFrom = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1);
-      int iTo = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3);
+      int iFrom = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1;
+      int iTo = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3;
 
       // Race time is interpolated between frames. Before the start (status 0) it is always shown
       // as hours:minutes:seconds. Later it drops the hours below 3600 s, so 754 s shows as 12:34.
@@ -1092,8 +1092,8 @@ public class RaceData : MonoBehaviour
         string sBoatStatus = string.Empty;
 
         // Region
-        Vector3 min = new Vector3((float)99999, 0, (float)99999);
-        Vector3 max = new Vector3((float)-99999, 0, (float)-99999);
+        Vector3 min = new Vector3(99999, 0, 99999);
+        Vector3 max = new Vector3(-99999, 0, -99999);
 
         // fMultWeight is the fraction of the way each boat moves toward its target per update. At
         // playback speed 1 it moves 0.1 of the gap, at 32 it moves 0.9. Unlisted speeds move
@@ -1147,7 +1147,7 @@ public class RaceData : MonoBehaviour
             bool bInRange = false;
 
             // Range for GUI
-            if (m_lTrackers[t].sType == TrackerType.Competitor)
+            if (m_lTrackers[t].eType == TrackerType.Competitor)
             {
               m_lTrackers[t].m_GUIEntry.m_iCurrentRank = m_lTrackers[t].iRank[m_iCurrentTimeFrame];
               m_lTrackers[t].m_GUIEntry.m_iCurrentDistToLeader = (int)m_lTrackers[t].fDistanceToLeader[m_iCurrentTimeFrame];
@@ -1202,7 +1202,7 @@ public class RaceData : MonoBehaviour
               }
 
               // Show/hide labels depen on view
-              if (m_lTrackers[t].scrLabel != null)
+              if (m_lTrackers[t].goLabel != null)
               {
                 switch (Timeline.m_iFollowType)
                 {
@@ -1233,14 +1233,14 @@ public class RaceData : MonoBehaviour
 
                 if (m_lTrackers[t].labelScript.Enable)
                 {
-                  m_lTrackers[t].scrLabel.transform.localPosition = new Vector3(0f, m_lTrackers[t].fBoatHeight, 0f);
+                  m_lTrackers[t].goLabel.transform.localPosition = new Vector3(0f, m_lTrackers[t].fBoatHeight, 0f);
                 }
               }
               else // not exist, add it
               {
-                m_lTrackers[t].scrLabel = Instantiate(EventData.m_SailingEvent.m_EventLabelObject) as GameObject;
-                m_lTrackers[t].labelScript = m_lTrackers[t].scrLabel.AddComponent<Script_Label>();
-                m_lTrackers[t].scrLabel.name = "Label";
+                m_lTrackers[t].goLabel = Instantiate(EventData.m_SailingEvent.m_EventLabelObject) as GameObject;
+                m_lTrackers[t].labelScript = m_lTrackers[t].goLabel.AddComponent<Script_Label>();
+                m_lTrackers[t].goLabel.name = "Label";
 
                 string sClassName = m_sRSC.Substring(2, 4).ToUpper();
                 float boatHeight = 10f;
@@ -1255,7 +1255,7 @@ public class RaceData : MonoBehaviour
                 m_lTrackers[t].tLabelTexture = new RenderTexture(256, 256, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
 
                 // Attach to boat object
-                m_lTrackers[t].scrLabel.transform.parent = m_lTrackers[t].goObject.transform;
+                m_lTrackers[t].goLabel.transform.parent = m_lTrackers[t].goObject.transform;
               }
             }
 
@@ -1305,7 +1305,7 @@ public class RaceData : MonoBehaviour
           else
           {
             // No object yet, create it
-            if (GlobalData.AddBoatObject(m_lTrackers[t].sID, ref m_lTrackers[t].goObject, m_lTrackers[t].sType))
+            if (GlobalData.AddBoatObject(m_lTrackers[t].sID, ref m_lTrackers[t].goObject, m_lTrackers[t].eType))
             {
               m_lTrackers[t].m_InterchangeData = m_lTrackers[t].goObject.GetComponent<CurrentBoatData>();
             }
@@ -1314,7 +1314,7 @@ public class RaceData : MonoBehaviour
 
         // The zoom is 1.5 times the diagonal of the followed boats, capped at 2000. Example: boats
         // spanning 300 m by 400 m give 1.5 * 500 = 750.
-        float diameter = (float)(1.5f * Vector3.Distance(min, max));
+        float diameter = 1.5f * Vector3.Distance(min, max);
         diameter = Mathf.Min(diameter, 2000f);
 
         switch (Timeline.m_iFollowType)
@@ -1372,8 +1372,8 @@ public class RaceData : MonoBehaviour
           // Smooth only, when not set firstly
           if (!m_bDirectTopSet)
           {
-            v3Dest.x = (float)(v3LastPos.x * 0.8f + v3Dest.x * 0.2f);
-            v3Dest.z = (float)(v3LastPos.z * 0.8f + v3Dest.z * 0.2f);
+            v3Dest.x = v3LastPos.x * 0.8f + v3Dest.x * 0.2f;
+            v3Dest.z = v3LastPos.z * 0.8f + v3Dest.z * 0.2f;
           }
 
           m_goTop3.transform.position = v3Dest;
@@ -1395,7 +1395,7 @@ public class RaceData : MonoBehaviour
         foreach (Tracker t in m_lTrackers)
         {
           // Only non-competitors
-          if (t.sType != TrackerType.Competitor)
+          if (t.eType != TrackerType.Competitor)
           {
             // Display labels with course mark
             if (m_lCourses.Count > 0)
@@ -1473,13 +1473,13 @@ public class RaceData : MonoBehaviour
   /// </summary>
   public void RenderPaths(int pathLength)
   {
-    int iFrom = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1);
-    int iTo = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3);
+    int iFrom = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1;
+    int iTo = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3;
 
     // Update tracker positions using the interpolation 
     for (int t = 0; t < m_lTrackers.Count; ++t)
     {
-      if (m_lTrackers[t].sType == TrackerType.Competitor && m_lTrackers[t].bShowLabel)
+      if (m_lTrackers[t].eType == TrackerType.Competitor && m_lTrackers[t].bShowLabel)
       {
         bool bInRange = false;
 
@@ -1543,7 +1543,7 @@ public class RaceData : MonoBehaviour
           for (float f = 0f; f < s; f += 0.1f)
           {
             // Linear fade out of the trail, last 20 frames
-            float fAlpha = (float)System.Math.Min((s - f) * 0.05f, 1.0f);
+            float fAlpha = System.Math.Min((s - f) * 0.05f, 1.0f);
 
             Vector3 v3Pos = new Vector3(acX.Evaluate(f), 0.05f, acZ.Evaluate(f));
 
@@ -1596,12 +1596,12 @@ public class RaceData : MonoBehaviour
   {
     if (m_lFrames.Count > 0)
     {
-      int iFrom = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1);
-      int iTo = (int)(Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3);
+      int iFrom = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank : 1;
+      int iTo = Timeline.m_iFollowType == 2 ? Timeline.m_iFollowRank + 11 : 3;
 
       for (int t = 0; t < m_lTrackers.Count; ++t)
       {
-        if (m_lTrackers[t].sType == TrackerType.Competitor && m_lTrackers[t].labelScript != null)
+        if (m_lTrackers[t].eType == TrackerType.Competitor && m_lTrackers[t].labelScript != null)
         {
           bool bInRange = false;
 
@@ -1652,7 +1652,7 @@ public class RaceData : MonoBehaviour
       }
       else
       {
-        iNextMark = (int)Math.Min(GetMarkCount() - 1, Math.Max(1, m_lFrames[m_iCurrentTimeFrame].iNextMark));
+        iNextMark = Math.Min(GetMarkCount() - 1, Math.Max(1, m_lFrames[m_iCurrentTimeFrame].iNextMark));
       }
       int iLastMark = iNextMark - 1;
 
@@ -1876,7 +1876,7 @@ public class RaceData : MonoBehaviour
     if (m_lFrames.Count > 0 && GetMarkCount() > 1)
     {
       // Pick the desired leg to draw, use latest if out of range
-      int iNextMark = (int)Math.Min(GetMarkCount() - 1, Math.Max(1, m_lFrames[m_iCurrentTimeFrame].iNextMark));
+      int iNextMark = Math.Min(GetMarkCount() - 1, Math.Max(1, m_lFrames[m_iCurrentTimeFrame].iNextMark));
       int iLastMark = iNextMark - 1;
 
       // Store last/next mark positions
@@ -1903,8 +1903,8 @@ public class RaceData : MonoBehaviour
         if (dirSide.magnitude < 5000)
         {
           // Get the perpendicular
-          Vector3 toLastMark = new Vector3(dirSide.z, dirSide.y, -dirSide.x);
-          Vector3 toNextMark = new Vector3(-dirSide.z, dirSide.y, dirSide.x);
+          Vector3 v90R = new Vector3(dirSide.z, dirSide.y, -dirSide.x);
+          Vector3 v90L = new Vector3(-dirSide.z, dirSide.y, dirSide.x);
 
           // The leader line starts 0.3 boat lengths behind the boat, so it meets the stern rather
           // than the middle.
@@ -1917,9 +1917,9 @@ public class RaceData : MonoBehaviour
 
           // Lines perpendicular to the leg are drawn, each the length of the leg, to both sides of
           // the leader. A faded 25 % extension is added on one side.
-          GLRenderLine(v3LeaderPos + toLastMark, v3LeaderPos + 1.25f * toLastMark, fCourseWidth, GlobalData.m_coLeadLineColor, c_2);
-          GLRenderLine(v3LeaderPos, v3LeaderPos + toLastMark, fCourseWidth, GlobalData.m_coLeadLineColor, GlobalData.m_coLeadLineColor);
-          GLRenderLine(v3LeaderPos, v3LeaderPos + toNextMark, fCourseWidth, GlobalData.m_coLeadLineColor, GlobalData.m_coLeadLineColor);
+          GLRenderLine(v3LeaderPos + v90R, v3LeaderPos + 1.25f * v90R, fCourseWidth, GlobalData.m_coLeadLineColor, c_2);
+          GLRenderLine(v3LeaderPos, v3LeaderPos + v90R, fCourseWidth, GlobalData.m_coLeadLineColor, GlobalData.m_coLeadLineColor);
+          GLRenderLine(v3LeaderPos, v3LeaderPos + v90L, fCourseWidth, GlobalData.m_coLeadLineColor, GlobalData.m_coLeadLineColor);
         }
       }
     }
@@ -2042,14 +2042,14 @@ public class RaceData : MonoBehaviour
       Vector3 toLastMark = v3LastMark_1 - v3NextMark_1;
       // Uses the angle between the leg and the line between the boats, folded to 0..90°. Example:
       // 30° with boats 100 m apart gives a cross-leg gap of sin 30° * 100 = 50 m.
-      float fDist = Vector3.Angle(toLastMark, toTracker2);
-      if (fDist > 90f)
+      float fAngle = Vector3.Angle(toLastMark, toTracker2);
+      if (fAngle > 90f)
       {
-        fDist = 180f - fDist;
+        fAngle = 180f - fAngle;
       }
 
-      // Now use the fDist as hypotenuse for the triangle
-      float fHorDistance = Mathf.Sin(fDist * Mathf.Deg2Rad) * toTracker2.magnitude;
+      // Now use fAngle with the hypotenuse of the triangle
+      float fHorDistance = Mathf.Sin(fAngle * Mathf.Deg2Rad) * toTracker2.magnitude;
       Vector3 v90R = new Vector3(toLastMark.z, toLastMark.y, -toLastMark.x);
       Vector3 v90L = new Vector3(-toLastMark.z, toLastMark.y, toLastMark.x);
 
@@ -2124,7 +2124,7 @@ public class RaceData : MonoBehaviour
                              ref v3NextTracker_1, ref v3NextTracker_2, ref v3LastMark_1,
                              ref v3NextMark_1, ref eType))
     {
-      Vector3 toNextMark = v3Pos - v3LastMark_1;
+      Vector3 toTracker = v3Pos - v3LastMark_1;
       Vector3 v3CenterPos = Vector3.zero;
 
       m_MaterialCourse.SetPass(0);
@@ -2132,15 +2132,15 @@ public class RaceData : MonoBehaviour
 
       // Calc horizontal distance by using the triangle with 90deg angle
       Vector3 toLastMark = v3LastMark_1 - v3NextMark_1;
-      float fDist = Vector3.Angle(toLastMark, toNextMark);
+      float fAngle = Vector3.Angle(toLastMark, toTracker);
 
-      if (fDist > 90f) // Correct angle to be <= 90deg, so the constructed triangle is 90deg
+      if (fAngle > 90f) // Correct angle to be <= 90deg, so the constructed triangle is 90deg
       {
-        fDist = 180f - fDist;
+        fAngle = 180f - fAngle;
       }
 
-      // Now use the fDist as hypotenuse for the triangle
-      float fHorDistance = Mathf.Sin(fDist * Mathf.Deg2Rad) * toNextMark.magnitude;
+      // Now use fAngle with the hypotenuse of the triangle
+      float fHorDistance = Mathf.Sin(fAngle * Mathf.Deg2Rad) * toTracker.magnitude;
 
       // Get only one perpendicular that points away from the court
       Vector3 v90R = new Vector3(toLastMark.z, toLastMark.y, -toLastMark.x);
@@ -2422,15 +2422,15 @@ public class RaceData : MonoBehaviour
     if (m_iRenderBoatLabelID < m_lTrackers.Count)
     {
       // Check competitor
-      if (m_lTrackers[m_iRenderBoatLabelID].sType == TrackerType.Competitor && m_lTrackers[m_iRenderBoatLabelID].tLabelTexture != null)
+      if (m_lTrackers[m_iRenderBoatLabelID].eType == TrackerType.Competitor && m_lTrackers[m_iRenderBoatLabelID].tLabelTexture != null)
       {
         // Set texture
         m_camLabelTexture.targetTexture = m_lTrackers[m_iRenderBoatLabelID].tLabelTexture;
 
         // Set material texture
-        if (m_lTrackers[m_iRenderBoatLabelID].scrLabel != null)
+        if (m_lTrackers[m_iRenderBoatLabelID].goLabel != null)
         {
-          foreach (Transform t in m_lTrackers[m_iRenderBoatLabelID].scrLabel.transform)
+          foreach (Transform t in m_lTrackers[m_iRenderBoatLabelID].goLabel.transform)
           {
             t.renderer.material.mainTexture = m_lTrackers[m_iRenderBoatLabelID].tLabelTexture;
           }
@@ -2583,7 +2583,7 @@ public class RaceData : MonoBehaviour
   /// </summary>
   private void GLRenderCircle(Vector3 pC, float radius, float width, Color color)
   {
-    float step = (float)(1.57075f / 16f);
+    float step = 1.57075f / 16f;
     float rad = 0;
     float iR = radius - width * 0.5f;
     float oR = radius + width * 0.5f;
@@ -2614,7 +2614,7 @@ public class RaceData : MonoBehaviour
   /// </summary>
   private void GLRenderSpot(Vector3 pC, float radius, float width, Color color)
   {
-    float step = (float)(1.57075f / 16f);
+    float step = 1.57075f / 16f;
     float rad = 0;
     float iR = radius - width * 0.5f;
     float oR = radius + width * 0.5f;
