@@ -25,7 +25,7 @@ public class BowWave : MonoBehaviour {
 	}
 	
 	private Material m_MaterialBoatWave;
-	private List<BowWaveGeom> m_v4Trail = new List<BowWaveGeom>();
+	private List<BowWaveGeom> m_lTrail = new List<BowWaveGeom>();
 	private Camera m_MainCamera;
 	private float m_fTrailUpdate = 2.0f;
 	
@@ -43,11 +43,11 @@ public class BowWave : MonoBehaviour {
 			BowWaveGeom geom = new BowWaveGeom();
 			geom.fTexCoord = 0f;
 			Vector2 v2Forward = new Vector2(0f, 0f);
-			if(m_v4Trail.Count > 0) {
-				Vector2 v2Pos = m_v4Trail[m_v4Trail.Count-1].v2Position;
+			if(m_lTrail.Count > 0) {
+				Vector2 v2Pos = m_lTrail[m_lTrail.Count-1].v2Position;
 				v2Forward.x = v2Pos.x - transform.position.x;
 				v2Forward.y = v2Pos.y - transform.position.z;
-				float fTex = m_v4Trail[m_v4Trail.Count-1].fTexCoord;
+				float fTex = m_lTrail[m_lTrail.Count-1].fTexCoord;
 				if(fTex > 1f) {
 					fTex -= 1f;
 				}
@@ -68,9 +68,9 @@ public class BowWave : MonoBehaviour {
 				geom.fAlpha = Mathf.Min(1f, v2Forward.magnitude * 0.2f / Time.deltaTime);
 				geom.fAdvance = 0f;
 			
-				m_v4Trail.Add(geom);
+				m_lTrail.Add(geom);
 			} else {
-				m_v4Trail.Clear();
+				m_lTrail.Clear();
 			}
 			
 			m_fTrailUpdate = 0.2f / Timeline.m_iPlaybackSpeed;
@@ -82,11 +82,11 @@ public class BowWave : MonoBehaviour {
         m_MaterialBoatWave.SetPass(0);
 		m_fWaveMix += 0.01f;
 		m_MaterialBoatWave.SetFloat("_WaveMix", m_fWaveMix);
-		if(m_v4Trail.Count > 0) {
+		if(m_lTrail.Count > 0) {
 			GL.Begin(GL.TRIANGLE_STRIP);
-			for(int a = 0; a < m_v4Trail.Count; a++) {
-				BowWaveGeom geom = m_v4Trail[a];
-				float fAlpha = Vector2.Distance(geom.v2Position, m_v4Trail[0].v2Position) * 0.5f;
+			for(int a = 0; a < m_lTrail.Count; a++) {
+				BowWaveGeom geom = m_lTrail[a];
+				float fAlpha = Vector2.Distance(geom.v2Position, m_lTrail[0].v2Position) * 0.5f;
 				GL.Color(new Color(1f, 1f, 1f, Mathf.Min(fAlpha, geom.fAlpha)));
 				float fPosMod = 3f * Mathf.Pow(geom.fAdvance, 0.5f);
 				Vector3 v3Vert = new Vector3(geom.v2Position.x - fPosMod * geom.v2Sideward.x, 0.02f, geom.v2Position.y - fPosMod * geom.v2Sideward.y);
@@ -114,8 +114,8 @@ public class BowWave : MonoBehaviour {
 				
 				
 			}
-			if(m_v4Trail[0].fAlpha <= 0f) {
-				m_v4Trail.RemoveAt(0);
+			if(m_lTrail[0].fAlpha <= 0f) {
+				m_lTrail.RemoveAt(0);
 			}
 			GL.End();
 			
