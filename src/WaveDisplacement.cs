@@ -83,27 +83,27 @@ public class WaveDisplacement : MonoBehaviour {
 		// spread 21 degrees one way and 13 degrees the other. The fourth wave's rotation is 0, so
 		// it always points along +z.
 		float fWindDir = Script_Flowing_Wind.m_fWindDirIN - 180.0f;
-		Vector4 fWindSpread = new Vector4(fWindDir, fWindDir-21.0f, fWindDir+13.0f, 0f);
+		Vector4 v4WindSpread = new Vector4(fWindDir, fWindDir-21.0f, fWindDir+13.0f, 0f);
 		
 		// The helper is reset to +z before each rotation so that each Y rotation is absolute
 		// rather than stacked on the last. Its forward x and z then give a unit heading.
 		m_WaveTrans.forward = Vector3.forward;
-		m_WaveTrans.Rotate(new Vector3(0, fWindSpread.x, 0));
+		m_WaveTrans.Rotate(new Vector3(0, v4WindSpread.x, 0));
 		DirectionAB.x = m_WaveTrans.forward.x;
 		DirectionAB.y = m_WaveTrans.forward.z;
 		
 		m_WaveTrans.forward = Vector3.forward;
-		m_WaveTrans.Rotate(new Vector3(0, fWindSpread.y, 0));
+		m_WaveTrans.Rotate(new Vector3(0, v4WindSpread.y, 0));
 		DirectionAB.z = m_WaveTrans.forward.x;
 		DirectionAB.w = m_WaveTrans.forward.z;
 		
 		m_WaveTrans.forward = Vector3.forward;
-		m_WaveTrans.Rotate(new Vector3(0, fWindSpread.z, 0));
+		m_WaveTrans.Rotate(new Vector3(0, v4WindSpread.z, 0));
 		DirectionCD.x = m_WaveTrans.forward.x;
 		DirectionCD.y = m_WaveTrans.forward.z;
 		
 		m_WaveTrans.forward = Vector3.forward;
-		m_WaveTrans.Rotate(new Vector3(0, fWindSpread.w, 0));
+		m_WaveTrans.Rotate(new Vector3(0, v4WindSpread.w, 0));
 		DirectionCD.z = m_WaveTrans.forward.x;
 		DirectionCD.w = m_WaveTrans.forward.z;
 		
