@@ -19,7 +19,7 @@ public class Script_Flowing_Wind : MonoBehaviour {
   /// One phase per arrow, from 0 up to the arrow count minus one; it drives both the fade and the
   /// moment the arrow respawns.
   /// </summary>
-  private List<float> m_fArrow_Move = new List<float>();
+  private List<float> m_lArrow_Move = new List<float>();
 
   public static float m_fWindDirIN = 90;
   public static Vector3 m_v3WindDirIN = new Vector3(0, 0, 0);
@@ -35,7 +35,7 @@ public class Script_Flowing_Wind : MonoBehaviour {
         m_tArrows.Add(Child);
         // Each arrow starts with its index as phase, so four arrows start at 0, 1, 2 and 3 and
         // respawn at different times.
-        m_fArrow_Move.Add(m_tArrows.Count - 1);
+        m_lArrow_Move.Add(m_tArrows.Count - 1);
       }
     }		
   }
@@ -66,19 +66,19 @@ public class Script_Flowing_Wind : MonoBehaviour {
         if(m_tArrows[i].renderer.enabled) {
           // Moves the arrow 0.1 units backward along its own forward axis each frame.
           m_tArrows[i].position = m_tArrows[i].position - 0.1f * m_tArrows[i].forward;
-          m_fArrow_Move[i] += 0.01f;
+          m_lArrow_Move[i] += 0.01f;
           // Phase grows 0.01 per frame, so with four arrows it passes 3 after 300 frames; the
           // arrow then jumps to a random spot up to 0.25 × camera distance from the target on x
           // and z, and its phase restarts at 0.
-          if(m_fArrow_Move[i] > m_tArrows.Count - 1) {                                        
+          if(m_lArrow_Move[i] > m_tArrows.Count - 1) {                                        
             m_tArrows[i].position = v3Pos + fCam2PlayerHeigth * 0.1f * new Vector3(Random.value * 5 - 2.5f, 0, Random.value * 5 - 2.5f); 
-            m_fArrow_Move[i] = 0;
+            m_lArrow_Move[i] = 0;
           }
 					
           // Alpha rises with phase up to 1, stays at 1, and falls to 0 over the last unit. With
           // four arrows, phase 0.5 gives 0.5, phase 1.5 gives 1, and phase 2.5 gives 3 − 2.5 =
           // 0.5.
-          float f = m_fArrow_Move[i] > (m_tArrows.Count - 2) ? (m_tArrows.Count - 1) - m_fArrow_Move[i] : Mathf.Min(1, m_fArrow_Move[i]);
+          float f = m_lArrow_Move[i] > (m_tArrows.Count - 2) ? (m_tArrows.Count - 1) - m_lArrow_Move[i] : Mathf.Min(1, m_lArrow_Move[i]);
           m_tArrows[i].renderer.material.SetFloat("_Alpha", f);
 					
           Vector3 vEuler = m_tArrows[i].localEulerAngles;
