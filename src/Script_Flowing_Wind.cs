@@ -14,7 +14,7 @@ public class Script_Flowing_Wind : MonoBehaviour {
   private GameObject m_goWindPlane;
   private GameObject m_goKompass;
   //! @brief Vector containing the arrows with wind direction
-  private List<Transform> m_tArrows = new List<Transform>();
+  private List<Transform> m_lArrows = new List<Transform>();
   /// <summary>
   /// One phase per arrow, from 0 up to the arrow count minus one; it drives both the fade and the
   /// moment the arrow respawns.
@@ -32,10 +32,10 @@ public class Script_Flowing_Wind : MonoBehaviour {
     // Get the arrows from Children
     foreach (Transform Child in transform) {
       if (Child.name == "Arrow_Wind") {
-        m_tArrows.Add(Child);
+        m_lArrows.Add(Child);
         // Each arrow starts with its index as phase, so four arrows start at 0, 1, 2 and 3 and
         // respawn at different times.
-        m_lArrow_Move.Add(m_tArrows.Count - 1);
+        m_lArrow_Move.Add(m_lArrows.Count - 1);
       }
     }		
   }
@@ -60,35 +60,35 @@ public class Script_Flowing_Wind : MonoBehaviour {
       float fCam2PlayerHeigth = Vector3.Distance(CameraControl.m_goTarget.transform.position, m_Camera.transform.position);
       Vector3 v3Pos = CameraControl.m_goTarget.transform.position + new Vector3(0, 0.1f, 0);
 			
-      for(int i = 0; i < m_tArrows.Count; i++) {		
-        m_tArrows[i].renderer.enabled = Timeline.m_bShowWind;
+      for(int i = 0; i < m_lArrows.Count; i++) {		
+        m_lArrows[i].renderer.enabled = Timeline.m_bShowWind;
 
-        if(m_tArrows[i].renderer.enabled) {
+        if(m_lArrows[i].renderer.enabled) {
           // Moves the arrow 0.1 units backward along its own forward axis each frame.
-          m_tArrows[i].position = m_tArrows[i].position - 0.1f * m_tArrows[i].forward;
+          m_lArrows[i].position = m_lArrows[i].position - 0.1f * m_lArrows[i].forward;
           m_lArrow_Move[i] += 0.01f;
           // Phase grows 0.01 per frame, so with four arrows it passes 3 after 300 frames; the
           // arrow then jumps to a random spot up to 0.25 × camera distance from the target on x
           // and z, and its phase restarts at 0.
-          if(m_lArrow_Move[i] > m_tArrows.Count - 1) {                                        
-            m_tArrows[i].position = v3Pos + fCam2PlayerHeigth * 0.1f * new Vector3(Random.value * 5 - 2.5f, 0, Random.value * 5 - 2.5f); 
+          if(m_lArrow_Move[i] > m_lArrows.Count - 1) {                                        
+            m_lArrows[i].position = v3Pos + fCam2PlayerHeigth * 0.1f * new Vector3(Random.value * 5 - 2.5f, 0, Random.value * 5 - 2.5f); 
             m_lArrow_Move[i] = 0;
           }
 					
           // Alpha rises with phase up to 1, stays at 1, and falls to 0 over the last unit. With
           // four arrows, phase 0.5 gives 0.5, phase 1.5 gives 1, and phase 2.5 gives 3 − 2.5 =
           // 0.5.
-          float f = m_lArrow_Move[i] > (m_tArrows.Count - 2) ? (m_tArrows.Count - 1) - m_lArrow_Move[i] : Mathf.Min(1, m_lArrow_Move[i]);
-          m_tArrows[i].renderer.material.SetFloat("_Alpha", f);
+          float f = m_lArrow_Move[i] > (m_lArrows.Count - 2) ? (m_lArrows.Count - 1) - m_lArrow_Move[i] : Mathf.Min(1, m_lArrow_Move[i]);
+          m_lArrows[i].renderer.material.SetFloat("_Alpha", f);
 					
-          Vector3 vEuler = m_tArrows[i].localEulerAngles;
+          Vector3 vEuler = m_lArrows[i].localEulerAngles;
           vEuler.y = m_fWindDirIN;
-          m_tArrows[i].localEulerAngles = vEuler;
+          m_lArrows[i].localEulerAngles = vEuler;
 
           // Camera distance, clamped to 0.1..2000, sets the size, so arrows grow as the camera
           // moves away; at distance 800 the scale is (1, 1, 8).
           float fSize = Mathf.Max(0.1f, Mathf.Min(2000, Mathf.Abs(fCam2PlayerHeigth)));
-          m_tArrows[i].localScale = new Vector3(fSize * 0.00125f, 1, fSize * 0.01f);
+          m_lArrows[i].localScale = new Vector3(fSize * 0.00125f, 1, fSize * 0.01f);
         }
       }			
     }
