@@ -57,7 +57,7 @@ public class Script_Flowing_Wind : MonoBehaviour {
 		
     if (m_Camera != null && m_goKompass != null && m_goWindPlane != null && CameraControl.m_goTarget != null)
     {
-      float fCam2PlayerHeigth = Vector3.Distance(CameraControl.m_goTarget.transform.position, m_Camera.transform.position);
+      float fCam2PlayerDistance = Vector3.Distance(CameraControl.m_goTarget.transform.position, m_Camera.transform.position);
       Vector3 v3Pos = CameraControl.m_goTarget.transform.position + new Vector3(0, 0.1f, 0);
 			
       for(int i = 0; i < m_lArrows.Count; i++) {		
@@ -71,7 +71,7 @@ public class Script_Flowing_Wind : MonoBehaviour {
           // arrow then jumps to a random spot up to 0.25 × camera distance from the target on x
           // and z, and its phase restarts at 0.
           if(m_lArrow_Move[i] > m_lArrows.Count - 1) {                                        
-            m_lArrows[i].position = v3Pos + fCam2PlayerHeigth * 0.1f * new Vector3(Random.value * 5 - 2.5f, 0, Random.value * 5 - 2.5f); 
+            m_lArrows[i].position = v3Pos + fCam2PlayerDistance * 0.1f * new Vector3(Random.value * 5 - 2.5f, 0, Random.value * 5 - 2.5f); 
             m_lArrow_Move[i] = 0;
           }
 					
@@ -87,7 +87,7 @@ public class Script_Flowing_Wind : MonoBehaviour {
 
           // Camera distance, clamped to 0.1..2000, sets the size, so arrows grow as the camera
           // moves away; at distance 800 the scale is (1, 1, 8).
-          float fSize = Mathf.Max(0.1f, Mathf.Min(2000, Mathf.Abs(fCam2PlayerHeigth)));
+          float fSize = Mathf.Max(0.1f, Mathf.Min(2000, Mathf.Abs(fCam2PlayerDistance)));
           m_lArrows[i].localScale = new Vector3(fSize * 0.00125f, 1, fSize * 0.01f);
         }
       }			
