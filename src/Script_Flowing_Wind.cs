@@ -78,8 +78,8 @@ public class Script_Flowing_Wind : MonoBehaviour {
           // Alpha rises with phase up to 1, stays at 1, and falls to 0 over the last unit. With
           // four arrows, phase 0.5 gives 0.5, phase 1.5 gives 1, and phase 2.5 gives 3 − 2.5 =
           // 0.5.
-          float f = m_lArrow_Move[i] > (m_lArrows.Count - 2) ? (m_lArrows.Count - 1) - m_lArrow_Move[i] : Mathf.Min(1, m_lArrow_Move[i]);
-          m_lArrows[i].renderer.material.SetFloat("_Alpha", f);
+          float fAlpha = m_lArrow_Move[i] > (m_lArrows.Count - 2) ? (m_lArrows.Count - 1) - m_lArrow_Move[i] : Mathf.Min(1, m_lArrow_Move[i]);
+          m_lArrows[i].renderer.material.SetFloat("_Alpha", fAlpha);
 					
           Vector3 vEuler = m_lArrows[i].localEulerAngles;
           vEuler.y = m_fWindDirIN;
