@@ -110,19 +110,19 @@ public class TouchControl : MonoBehaviour
                 // no movement detected? then look for pinch gesture ("zoom")
                 else
                 {
-                    float m_fCurrentDist = 0.0f;
+                    float t_fPinchAmount = 0.0f;
                     bool t_bPinchEnding = false;
                     bool t_bExtendedGestures = true;
                     float t_fSpeedFactor = Mathf.Max(10.0f, CameraControl.m_dTargetZoom / 10.0f);
 
-                    if(m_ScreenInput.GetPinch(out m_fCurrentDist, out t_bPinchEnding) && t_bExtendedGestures && !Timeline.m_bShowHelp)
+                    if(m_ScreenInput.GetPinch(out t_fPinchAmount, out t_bPinchEnding) && t_bExtendedGestures && !Timeline.m_bShowHelp)
                     {
                         if(t_bPinchEnding==true)
                         {
                             m_fCurrentZoom = CameraControl.m_dTargetZoom;
                         }
 
-                        float t_fValue = m_fCurrentZoom + m_fCurrentDist * t_fSpeedFactor;
+                        float t_fValue = m_fCurrentZoom + t_fPinchAmount * t_fSpeedFactor;
                         CameraControl.m_dTargetZoom = CameraControl.ClipValue(t_fValue, 10.0f, m_fMaxZoom);
                         m_fZoomTimeout = 5.0f;
                     }
