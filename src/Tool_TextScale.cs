@@ -27,10 +27,10 @@ public class Tool_TextScale : MonoBehaviour {
     void Update () {
 
         // Without a TextMesh the object's scale is left untouched.
-        TextMesh m_Text = GetComponent("TextMesh") as TextMesh;
+        TextMesh textMesh = GetComponent("TextMesh") as TextMesh;
         
         // Are we dealing with text
-        if (m_Text != null) {
+        if (textMesh != null) {
 
             //Restore scaling            
             transform.localScale = m_v3OrigScale;            
