@@ -106,7 +106,7 @@ public class CameraControl : MonoBehaviour
 	private static void SetOverview()
 	{
 		m_goTarget.transform.position 	= RaceData.m_v3LegLineCenter;
-		m_dTargetZoom					= (float)RaceData.m_fCourseWidth;
+		m_dTargetZoom					= RaceData.m_fCourseWidth;
 		m_dTargetAngle					= 45;		
 	}
 	
