@@ -174,11 +174,11 @@ public class CameraControl : MonoBehaviour
                 m_dCurrentZoom = (m_dTargetZoom * 0.3f + m_dCurrentZoom * 0.7f);
                 
 				// Calculate projections of angle
-				var check = Mathf.Cos(m_dCurrentAngle / 57.29f);
+				var horizProjection = Mathf.Cos(m_dCurrentAngle / 57.29f);
 
 				// Calculate x, y, z
-				m_v3CameraPosition.x = m_v3CameraTarget.x + m_dCurrentZoom * (Mathf.Sin((m_dCurrentRotation) / 57.29f)) * check;
-				m_v3CameraPosition.z = m_v3CameraTarget.z + m_dCurrentZoom * (Mathf.Cos((m_dCurrentRotation) / 57.29f)) * check;
+				m_v3CameraPosition.x = m_v3CameraTarget.x + m_dCurrentZoom * (Mathf.Sin((m_dCurrentRotation) / 57.29f)) * horizProjection;
+				m_v3CameraPosition.z = m_v3CameraTarget.z + m_dCurrentZoom * (Mathf.Cos((m_dCurrentRotation) / 57.29f)) * horizProjection;
 				// Height comes from the angle alone and is measured from y = 0, not from the
 				// target's height.
 				m_v3CameraPosition.y = m_dCurrentZoom * (Mathf.Sin((m_dCurrentAngle)  / 57.29f));
