@@ -16,7 +16,6 @@ public class RainEffect : MonoBehaviour {
 		{
 			if(child.name.StartsWith("Drop"))
 			{
-				float fAlpha = child.renderer.material.GetFloat("_Alpha");
 				child.renderer.material.SetFloat("_Alpha", 0.5f + Random.value*0.5f);
 				child.localPosition = new Vector3(-3 + 6*Random.value, 1, -1 + 2*Random.value);
 				float fScale = (0.75f + Random.value*0.5f) * 0.01f;
