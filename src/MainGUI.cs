@@ -132,7 +132,7 @@ public class MainGUI : MonoBehaviour
 
         m_cbClass = new ComboBox(new Rect(965, 140, 200, 60), new GUIContent("Class"), m_gcClass, m_GUISkin_Menu.customStyles[22], m_GUISkin_Menu.customStyles[23], m_GUISkin_Menu.customStyles[24], m_GUISkin_Menu.verticalSlider, m_GUISkin_Menu.verticalSliderThumb, m_TouchControl);
 
-        Screen.sleepTimeout = (int)SleepTimeout.NeverSleep;
+        Screen.sleepTimeout = SleepTimeout.NeverSleep;
         useGUILayout = false;
 
         m_Timeline = this.gameObject.GetComponent<Timeline>();
