@@ -262,7 +262,7 @@ public class DatePicker
             this.m_dtStartDate   = value; 
             // This moves the displayed month to the start date's month. The grid is rebuilt only
             // on the next CreateCalendar call.
-            this.m_dtCurrentDate = this.m_dtCurrentDate = new System.DateTime(value.Year, value.Month, 1); 
+            this.m_dtCurrentDate = new System.DateTime(value.Year, value.Month, 1); 
         } 
     } 
      
