@@ -58,18 +58,18 @@ public class ComboBox
             m_bForceToUnshow = false;
             m_bIsComboButtonClicked = false;
         }
-        bool bComboButtonClicked = false;
+        bool bCloseList = false;
         if (GUI.Button(m_rectButton, m_gcButtonContent, m_gsButtonStyle))
         {
             m_bIsComboButtonClicked = !m_bIsComboButtonClicked;
             // Opening leaves this false. Closing with the button sets it true, so the scroll
             // position is reset below.
-            bComboButtonClicked = !m_bIsComboButtonClicked;
+            bCloseList = !m_bIsComboButtonClicked;
         }
         if (GUI.Button(new Rect(m_rectButton.x + m_rectButton.width + 10, m_rectButton.y, m_rectButton.height, m_rectButton.height), "X", m_gsButtonStyle))
         {
             m_bIsComboButtonClicked = false;
-            bComboButtonClicked = true;
+            bCloseList = true;
 			// Clearing selects item 0, so the list must not be empty.
 			SelectedItemIndex = 0;
         }
@@ -140,7 +140,7 @@ public class ComboBox
 				// A change of selection during a drag is ignored, so scrolling never picks an
 				// item.
 				if(m_bTouchMoved == false) {
-					bComboButtonClicked = true;
+					bCloseList = true;
 					m_iSelectedItemIndex = newSelectedItemIndex;
 					m_gcButtonContent = m_lListContent[m_iSelectedItemIndex];
 				}
@@ -149,7 +149,7 @@ public class ComboBox
             MainGUI.m_bGuiEnabled = false;
             GUI.enabled = false;
         }
-        if (bComboButtonClicked)
+        if (bCloseList)
         {
             m_v2ScrollPos.y = 0;
             m_bIsComboButtonClicked = false;
