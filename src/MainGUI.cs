@@ -477,7 +477,7 @@ public class MainGUI : MonoBehaviour
             NodeJSClient.GetInstance("SAXT_PROD").m_State != NodeJSClient.NodeStates.Ready)
         {            
             // Shows the spinner as long as none of the startup error flags is set. These flags are
-            // never cleared here, so after an error the retry button stays on screen even while
+            // kept on retry, except m_bSocketIOError, so the retry button stays on screen even while
             // the retry is loading.
             if(!m_bNodeConfigError && !m_bEventListError && !m_bBoatListError && !m_bSocketIOError && !m_bPermissionConfigError && !m_bPermissionRefused)
             {
@@ -869,7 +869,7 @@ public class MainGUI : MonoBehaviour
             // Time
             GUI.Label(new Rect(50, (m_bUse16_10 ? 960 : 1160), 300, 40), "Local time: " + DateTime.UtcNow.AddMinutes(EventData.m_SailingEvent.LocalOffset).ToShortTimeString(), m_GUISkin_Menu.customStyles[26]);
             
-            // Event List Slider (needed for Windows Platform)
+            // Race List Slider (needed for Windows Platform)
             m_v2RaceScrollPosition.y = GUI.VerticalSlider(new Rect(1500, 275, 50, (m_bUse16_10 ? 675 : 875)), m_v2RaceScrollPosition.y, 0, m_iRaceScrollViewHeight - (m_bUse16_10 ? 675 : 875), m_GUISkin_Menu.verticalSlider, m_GUISkin_Menu.verticalSliderThumb);
 
             GUI.Label(new Rect(840, 150, 100, 45), "Filter by:", m_GUISkin_Menu.customStyles[21]);
