@@ -4,7 +4,7 @@ using System.Linq;
 using Xunit;
 using static Harness;
 
-public class SlipTests
+public class MenuTests
 {
     static bool Racing(List<string[]> s) => Has(s, "back") && Has(s, "Race 1") && s.Any(e => e.Length > 1 && (e[1].StartsWith("Race is") || e[1].StartsWith("Preparing") || e[1].StartsWith("No start")));
 
