@@ -103,8 +103,8 @@ public class Import2Tests
 
         IList trackers = (IList)Field(typeof(RaceData), "m_lTrackers");
         Assert.Equal(new object[] { "AUT1", "AUT", "Anna", RaceData.TrackerType.Competitor, "MK1", RaceData.TrackerType.Buoy },
-            new[] { Field(trackers[0], "sID"), Field(trackers[0], "sNation"), Field(trackers[0], "sName"), Field(trackers[0], "sType"),
-                    Field(trackers[1], "sID"), Field(trackers[1], "sType") });
+            new[] { Field(trackers[0], "sID"), Field(trackers[0], "sNation"), Field(trackers[0], "sName"), Field(trackers[0], "eType"),
+                    Field(trackers[1], "sID"), Field(trackers[1], "eType") });
         Assert.Equal(new[] { 5.5f, 6f }, (List<float>)Field(trackers[0], "fSpeed"));
         Assert.Equal(new[] { 255, 255 }, (List<int>)Field(trackers[1], "iValid"));
     }
